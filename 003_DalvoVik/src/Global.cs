@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using static iTextSharp.text.pdf.AcroFields;
 using System.Linq.Expressions;
-using DalvoVik.Repositories.MasterSessionFile;
 using System.Runtime.InteropServices.ComTypes;
 
 namespace DalvoVik {

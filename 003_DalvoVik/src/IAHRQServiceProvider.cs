@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Concurrent;
-using DalvoVik.QUALANIXServices;
 
 namespace DalvoVik
 {

@@ -4,7 +4,6 @@ using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using DalvoVik.Generator.Infrastructure.Models.Generator;
 using CsvHelper;
-using Generator.Common.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PSIGenerator.Helpers;

@@ -1,6 +1,3 @@
-using DalvoVik.QUALANIXServices;
-using Generator.Common;
-using DalvoVik.Models.ApiDataModels;
 using System;
 
 namespace DalvoVik.Attributes

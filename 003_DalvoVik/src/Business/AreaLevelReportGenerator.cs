@@ -1,5 +1,4 @@
 using DalvoVik.Repositories;
-using Excel = Microsoft.Office.Interop.Excel;
 using DalvoVik.Models;
 using DalvoVik.Services;
 using System.Data;

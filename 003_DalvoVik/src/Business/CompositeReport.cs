@@ -10,7 +10,6 @@ using DalvoVik.Models;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using DalvoVik.Models.ReportModels;
-using DalvoVik.Models.DalvoVikExcelAddin;
 
 namespace DalvoVik.Business
 {

@@ -167,7 +167,7 @@ namespace DalvoVik.Business
             UpdateCrossWalkData(crosswalkVariables);
             if (logHandler.isErrorLog(logMsgCount))
             {
-                var arr = new n<bool, string>(false, Global.logMsg[Global.logMsg.Count -1].logTxt);
+                var arr = new { result = false, message = Global.logMsg[Global.logMsg.Count -1].logTxt };
                 return arr;
             }
 
@@ -176,13 +176,13 @@ namespace DalvoVik.Business
             UpdateDataCheckLog(crosswalkVariables);
             if (logHandler.isErrorLog(logMsgCount))
             {
-                var arr = new n<bool, string>(false, Global.logMsg[Global.logMsg.Count - 1].logTxt);
+                var arr = new { result = false, message = Global.logMsg[Global.logMsg.Count - 1].logTxt };
                 return arr;
             }
             // save mapped x-walked file
             if (WriteInputFileMappedCrosswalked(crosswalkVariables))
-                return new u<bool>(true);
-            return new n<bool, string>(false, "Could not save Mapped file Crosswalked");
+                return new { result = true };
+            return new { result = false, message = "Could not save Mapped file Crosswalked" };
         }
 
         private void UpdateDataCheckLog(List<CrosswalkVariables> crosswalkVariables)

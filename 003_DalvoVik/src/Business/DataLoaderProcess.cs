@@ -73,9 +73,14 @@ namespace DalvoVik.Business
         /// Gets the data column errors of the given pass
         /// </summary>
         /// <returns>The errors matching the requested warning level</returns>
-        public List<DataErrorItem> GetErrors(int pass, WarningLevelsToDisplay level)
+        public List<DataErrorItem> GetErrors(int pass, WarningLevelsToDisplay level) =>
+            GetErrors(JsonConvert.DeserializeObject<List<DataColumnError>>(_sessionConfig.GetConfigValue("Data Column Errors Prepare XWalk")), pass, level);
+
+        /// <summary>
+        /// The errors of the given pass and warning level out of a list of column errors
+        /// </summary>
+        public static List<DataErrorItem> GetErrors(List<DataColumnError> errorsReportList, int pass, WarningLevelsToDisplay level)
         {
-            List<DataColumnError> errorsReportList = JsonConvert.DeserializeObject<List<DataColumnError>>(_sessionConfig.GetConfigValue("Data Column Errors Prepare XWalk"));
             List<DataErrorItem> allErrorsReportList = new();
 
             foreach (var item in errorsReportList)
@@ -134,14 +139,19 @@ namespace DalvoVik.Business
         /// <param name="filePath"></param>
         /// <param name="pass"></param>
         /// <param name="isCSV"></param>
-        public void SaveDataErrorsReport(string filePath, int pass, bool isCSV)
+        public void SaveDataErrorsReport(string filePath, int pass, bool isCSV) =>
+            WriteDataErrorsReport(filePath, GetErrors(pass, WarningLevelsToDisplay.AllWarnings), _sessionConfig.GetConfigValue("Current Data Version"), isCSV);
+
+        /// <summary>
+        /// Writes the Data Errors Report of the given errors
+        /// </summary>
+        public static void WriteDataErrorsReport(string filePath, List<DataErrorItem> allErrorsReportList, string version, bool isCSV)
         {
-            List<DataErrorItem> allErrorsReportList = GetErrors(pass, WarningLevelsToDisplay.AllWarnings);
             using var streamWriter = System.IO.File.CreateText(filePath);
             using var csvWriter = new CsvWriter(streamWriter);
 
             //write the report header
-            csvWriter.WriteField("QUALITY INDICATORS VERSION: v" + _sessionConfig.GetConfigValue("Current Data Version"));
+            csvWriter.WriteField("QUALITY INDICATORS VERSION: v" + version);
             csvWriter.NextRecord();
             csvWriter.WriteField("Date Exported: " + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt"));
             csvWriter.NextRecord();

@@ -97,14 +97,14 @@ namespace DalvoVik.Business
             string filePath = Path.Combine(Global.AutoScriptFolderPath(userDir), fileTitle.Trim());
             if (!IsInsideFolder(Global.AutoScriptFolderPath(userDir), filePath))
             {
-                return new DataResult<bool, string>(false, "The name of automation script file is invalid! Please rename your script file name and try again.");
+                return new { status = false, message = "The name of automation script file is invalid! Please rename your script file name and try again." };
             }
             string description = (string)options["fileDescription"];
             // The call refuses to overwrite an existing script: it returns a failure result before
             // any template is read or any state is changed.
             if (File.Exists(filePath))
             {
-                return new DataResult<bool, string>(false, "The name of automation script file is already exist! Please rename your script file name and try again.");
+                return new { status = false, message = "The name of automation script file is already exist! Please rename your script file name and try again." };
             }
             // GenerateObject fills apiServices, inputFile, mappingFile and outputFolder, and the
             // Automation built on the next line reads them, so this call must come first.

@@ -2,8 +2,8 @@ using DalvoVik.Database.Models;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
 using Newtonsoft.Json;
-using static DalvoVik.Business.FileImportProcess.FileFormats;
-using static DalvoVik.Models.Mapping;
+using DalvoVik.Business.FileImportProcess.FileFormats;
+using static DalvoVik.Business.Mapping;
 
 namespace DalvoVik.Business
 {

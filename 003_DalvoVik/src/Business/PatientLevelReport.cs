@@ -528,7 +528,7 @@ namespace DalvoVik.Business
             }
         }
 
-        public (List<Dictionary<string, object>>, int) ProcessReportRequest(PatientReportRequest request, string reportfile)
+        public (List<Dictionary<string, object>> Records, int RecordCount) ProcessReportRequest(PatientReportRequest request, string reportfile)
         {
             using (var sr = new StreamReader(reportfile))
             using (var csv = new CsvReader(sr))

@@ -1,6 +1,5 @@
 using DalvoVik.Business.FileImportProcess;
 using DalvoVik.Models;
-using Generator.Common;
 using Newtonsoft.Json;
 using System;
 

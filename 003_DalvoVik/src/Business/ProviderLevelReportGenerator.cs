@@ -21,7 +21,7 @@ namespace DalvoVik.Business
     {
         private readonly QiOptionsRepository _qiOptionsRepository;
         private readonly SessionConfig _sessionconfig;
-        private readonly DalvoVik.Models.Global Global;
+        private readonly DalvoVik.Global Global;
         private readonly ReportServiceProvider _reportService;
         private readonly TelemetryLogger _telemetryLogger;
 
@@ -30,7 +30,7 @@ namespace DalvoVik.Business
         private string _versionController { get { return _qiOptionsRepository.GetByNameFileLevel(_versionControlName, Global)?.Value; } }
 
 
-        public ProviderLevelReportGenerator(QiOptionsRepository qiOptionsRepository, DalvoVik.Models.Global global, SessionConfig sessionConfig, GenOrchestrator genOrchestrator, TelemetryLogger logger, ReportServiceProvider reportServiceProvider) : base(qiOptionsRepository, global, sessionConfig, genOrchestrator, logger, reportServiceProvider)
+        public ProviderLevelReportGenerator(QiOptionsRepository qiOptionsRepository, DalvoVik.Global global, SessionConfig sessionConfig, GenOrchestrator genOrchestrator, TelemetryLogger logger, ReportServiceProvider reportServiceProvider) : base(qiOptionsRepository, global, sessionConfig, genOrchestrator, logger, reportServiceProvider)
         {
             _qiOptionsRepository = qiOptionsRepository;
             _sessionconfig = sessionConfig;

@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using System.Threading;
 using CsvHelper;
-using Microsoft.Office.Interop.Excel;
 using System.Data.Common;
 
 namespace DalvoVik.Business

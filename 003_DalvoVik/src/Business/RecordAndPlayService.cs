@@ -6,14 +6,12 @@ using DalvoVik.Business.Helper;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using System.Dynamic;
-using Generator.Common;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System.IO;
 using DalvoVik.Models;
 using CsvHelper;
-using Generator.Common.Models.Generator;
 using Microsoft.AspNetCore.Http;
 using System.Net.Mime;
 

@@ -4,8 +4,6 @@ using DalvoVik.Generator.Common.QIFormats;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
-using DalvoVik.Models.Face2Face;
-using DalvoVik.Models.QualityIndicator;
 using DalvoVik.Models.ReportModels;
 using DalvoVik.Repositories;
 using DalvoVik.Services;

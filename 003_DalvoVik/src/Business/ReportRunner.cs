@@ -433,6 +433,11 @@ namespace DalvoVik.Business
     /// </summary>
     public class SessionConfig : Dictionary<string, string>
     {
+        /// <summary>
+        /// Keys of the mapping step, named through nameof.
+        /// </summary>
+        public enum configs { MapFile, MapInputVarList, MappedInputFile }
+
         private readonly Global Global;
 
         public SessionConfig(Global global)

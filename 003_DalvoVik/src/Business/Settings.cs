@@ -2,7 +2,6 @@ using DalvoVik.Constants;
 using DalvoVik.Database.Models;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
-using Generator.Common.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Win32;

@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Business;
 using DalvoVik.Models;
 using DalvoVik.Models.ReportModels;
-using Generator.Common;
-using DalvoVik.Infrastructure;
 using DalvoVik.Generator;
 using DalvoVik.Repositories;
 using DalvoVik.Attributes;
@@ -332,13 +330,13 @@ namespace DalvoVik.Controllers
         {
             var reportjson = postParams["AreaLevelReport"];
             int pageno = 1;
-            int n1;
+            int n1 = 0;
             if (reportjson["CurrentPage"] != null && Int32.TryParse(reportjson["CurrentPage"].ToString(), out n1))
             {
                 pageno = n1;
             }
             int pagesize = 20;
-            int n2;
+            int n2 = 0;
             if (reportjson["RowsPerPage"] != null && Int32.TryParse(reportjson["RowsPerPage"].ToString(), out n2))
             {
                 pagesize = n2;

@@ -1,7 +1,6 @@
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Helpers;
-using Generator.Common.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -5,7 +5,6 @@ using DalvoVik.Models;
 using DalvoVik.Helpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -135,7 +134,7 @@ namespace DalvoVik.Controllers
              bool hasOtherSession = HttpRequestHelper.NotifyOtherSession(HttpContext.Request , User.GetUserName());
 
 
-            return Ok(new ApiResult<bool>(hasOtherSession));
+            return Ok(new { result = hasOtherSession });
         }
 
 

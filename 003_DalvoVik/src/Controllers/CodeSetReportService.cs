@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
-using DalvoVik.Business.ViewModels;
 using DalvoVik.Generator;
 using DalvoVik.Helpers;
 using DalvoVik.Services;

@@ -4,8 +4,6 @@ using DalvoVik.Database;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
-using DalvoVik.Utills;
-using Genetator.Infrastructure;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;

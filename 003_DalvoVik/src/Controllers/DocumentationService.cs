@@ -1,11 +1,5 @@
 using DalvoVik.Attributes;
-using DalvoVik.CloudFunction;
-using DalvoVik.DalvoVikClass;
-using DalvoVik.Documentation;
 using DalvoVik.Models.Document;
-using DalvoVik.Util;
-using DalvoVikDB.Entities.Document;
-using DalvoVikDB.Services.Document;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System.Collections.Generic;

@@ -3,8 +3,6 @@ using DalvoVik.Business;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
-using GenetatorCore.Register;
-using GenetatorInfrastructure;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;

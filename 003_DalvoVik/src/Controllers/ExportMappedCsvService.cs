@@ -3,10 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Net.Http;
 using CsvHelper;
 using CsvHelper.Configuration;
-using DalvoVik.Business.DataAccess.FreeRich;
-using Generator.Common.Enums;
-using Generator.Common;
-using DalvoVik.Logs;
 using Microsoft.AspNetCore.Cors;
 using DalvoVik.Attributes;
 

@@ -10,13 +10,8 @@ using DalvoVik.Models;
 using CsvHelper;
 using System.IO;
 using DalvoVik.Business.Helper; 
-using DalvoVik.Business.DataAccess.FreeRich; 
-using DalvoVik.Business.DataAccess;
-using DalvoVik.Business.DataAccess.DataBase;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.Authorization; 
-using DalvoVik.Logs;
-using Generator.Common;
 using DalvoVik.Attributes;
 using DalvoVik.Helpers;
 

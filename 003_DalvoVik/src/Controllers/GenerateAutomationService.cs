@@ -1,9 +1,7 @@
 using System.Collections.Generic; 
 using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Business;
-using DalvoVik.Business.DataAccess.FreeRich;
 using Microsoft.AspNetCore.Cors;
-using DalvoVik.Logs;
 using DalvoVik.Attributes;
 
 namespace DalvoVik.Controllers

@@ -14,7 +14,6 @@ using System.IO;
 using DalvoVik.Constants;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Generator.Common;
 using DalvoVik.Generator;
 using DalvoVik.Models.ReportModels;
 using Microsoft.EntityFrameworkCore;

@@ -3,14 +3,9 @@ using DalvoVik.Business;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
-using Generator.Models.CensusFiles;
-using Generator.Models.Common;
-using Generator.Models.Const;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using QI.Common;
-using QI.Common.ProcessData;
 using Serilog;
 using System;
 

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Data;
 using System.Security.Claims;
 using DalvoVik.Models.ReportModels;
-using DalvoVik.Database.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using DalvoVik.Repositories;
@@ -19,7 +18,6 @@ using DalvoVik.Database;
 using DalvoVik.Database.Models;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
-using Microsoft.Office.Interop.Excel;
 using Microsoft.AspNetCore.Authentication;
 
 namespace DalvoVik.Controllers
@@ -163,7 +161,7 @@ namespace DalvoVik.Controllers
                 string logFeatures = this._usersRepository.GetUserLoggingOptions(userName);
                 if (string.IsNullOrEmpty(logFeatures))
                 {
-                    var logOptions = LoggingOptions.GetValueOrDefault(userDir: userDir);
+                    var logOptions = LoggingOptions.GetValueOrDefault(null, userDir: userDir);
                     logFeatures = JsonConvert.SerializeObject(logOptions);
                     this._usersRepository.UpdateUserLoggingOptions(userName, JsonConvert.SerializeObject(logOptions, Formatting.Indented));
                 }
@@ -232,7 +230,7 @@ namespace DalvoVik.Controllers
                 // if there are no other options for this user insert user level defaults 
                 if (string.IsNullOrEmpty(otherOptionsString))
                 {
-                    var otherOptions = OtherOptions.GetValueOrDefault();
+                    var otherOptions = OtherOptions.GetValueOrDefault(null);
                     otherOptionsString = JsonConvert.SerializeObject(otherOptions);
                     this._usersRepository.UpdateUserOtherOptions(userName, JsonConvert.SerializeObject(otherOptions, Formatting.Indented));
                 }

@@ -63,9 +63,9 @@ namespace DalvoVik.Controllers
             string FileFullName = path;
             if (FileFullName != null)
             {
-                var defaultResult = new n<bool, string>(true, "");
+                var defaultResult = new { result = true, message = "" };
                 var saveResult = _MappingCheckProcess.SaveMappingCheckAllVars(FileFullName);
-                var result = Global.Cast<n<bool, string>>(defaultResult, saveResult);
+                var result = Global.Cast(defaultResult, saveResult);
                 if (result.result)
                 {
                     Response.Headers.Add("Description", description);
@@ -111,9 +111,9 @@ namespace DalvoVik.Controllers
             string FileFullName = path;
             if (FileFullName != null)
             {
-                var defaultResult = new n<bool, string>(true, "");
+                var defaultResult = new { result = true, message = "" };
                 var saveResult = _MappingCheckProcess.SaveMappingCheckRecommandVars((string)FileFullName);
-                var result = Global.Cast<n<bool, string>>(defaultResult, saveResult);
+                var result = Global.Cast(defaultResult, saveResult);
                 if (Response != null)
                 {
                     Response.Headers.Add("Description", (string)(description ?? ""));

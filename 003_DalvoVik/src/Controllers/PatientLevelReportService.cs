@@ -3,14 +3,13 @@ using System.Xml.Serialization;
 using DalvoVik.Business;
 using DalvoVik.Constants;
 using DalvoVik.Generator;
-using DalvoVik.Generator.Infrastructure.Exceptions;
 using DalvoVik.Generator.Infrastructure.Models.Events;
-using DalvoVik.Generator.Infrastructure.Utils;
 using Hardware.Info;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace DalvoVik.Controllers
 {
@@ -279,7 +278,7 @@ namespace DalvoVik.Controllers
                     if (item.Key == "ExpectedAgeSex")
                     {
                         // check if value can be converted to double
-                        list.Add(x.ContainsKey(item.Key) ? double.TryParse(x[item.Key], out double asdouble) ? $"{asdouble:N6}" : "" : "");
+                        list.Add(x.ContainsKey(item.Key) ? double.TryParse(x[item.Key]?.ToString(), out double asdouble) ? $"{asdouble:N6}" : "" : "");
                     }
                     else
                     {
@@ -651,10 +650,12 @@ namespace DalvoVik.Controllers
 
             var columns = _dataTypeSettingRepository.GetValue(Global.FileUploadDataType, "PatientLevelCaseDetailRows").Value;
             // Build QUALANIX api Params
-            Generator.Infrastructure.Models.GenParams genParams = new Generator.Infrastructure.Models.GenParams();
-            genParams.action = "casedetail";
-            // For Emergency, the module is really the PQE
-            genParams.module = Global.FileUploadDataType == "Emergency" ? "PQE" : "PSI";
+            Generator.Infrastructure.Models.GenParams genParams = new Generator.Infrastructure.Models.GenParams
+            {
+                action = "casedetail",
+                // For Emergency, the module is really the PQE
+                module = Global.FileUploadDataType == "Emergency" ? "PQE" : "PSI"
+            };
             genParams.version = _sessionconfig.GetConfigValue("Current Data Version");
             genParams.parameters.Add("output", _sessionconfig.OutputFolderPath);
             genParams.parameters.Add("input", mappedxwalkedInputFile);

@@ -57,7 +57,7 @@ namespace DalvoVik.Controllers
                 KiloBytesTotal = userProgress.KiloBytesTotal,
                 Message = userProgress.Message,
                 ResultCode = userProgress.ResultCode,
-                hasError = (userProgress.ResultCode == Models.ResultCode.Success)? true : false
+                hasError = (userProgress.ResultCode == Models.EResultCode.OK)? true : false
             });
         }
 

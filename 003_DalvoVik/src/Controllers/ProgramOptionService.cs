@@ -5,7 +5,6 @@ using DalvoVik.Models;
 using Newtonsoft.Json;
 using DalvoVik.Database;
 using DalvoVik.Business;
-using static DalvoVik.Database.BaseRepository;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,8 +1,6 @@
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Models.ReportModels;
-using DalvoVik.Service;
-using Generator.Common;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -37,7 +37,7 @@ namespace DalvoVik.Controllers
                 string Version = "version_" + _sessionconfig.GetConfigValue("Current Data Version");
                 Logger.Log("    Data version (no template): " + Version,Global);
 
-                QIOptions QI2 = _qiOptionsRepository.GetByNameFileLevel(Version,Global);
+                Database.Models.QiOption QI2 = _qiOptionsRepository.GetByNameFileLevel(Version,Global);
 
                 VersionController Config = JsonConvert.DeserializeObject<VersionController>(QI2?.Value);
 
@@ -46,7 +46,7 @@ namespace DalvoVik.Controllers
                 var modules = reportModule.SelectedIndicators.Where(i => i.isSelected).Select(i => i.module).ToList();
                 var selectedIndicators = reportModule.SelectedIndicators.Where(i => i.isSelected).Select(i => string.Join(',', i.indicatorIDs)).ToList();
 
-                string FilePath = Config.Generated.GeneratedFiles; 
+                var FilePath = Config.Generated.GeneratedFiles; 
 
                 return (Ok(_runReport.StartRunReport(FilePath, modules, _sessionconfig.GetConfigValue("Generator Folder"), _sessionconfig.GetConfigValue("Current Data Version"),
                             selectedIndicators, Config.ReportSelection.ProviderReportSelection.SelectedStratifierIDs, Config.ReportSelection.ProviderReportSelection.ReportOption, 

@@ -78,7 +78,7 @@ namespace DalvoVik.Controllers
             // gives an empty list.
             var hospList = _reportGenerator.GetHospitals().Hospitals
                 .Where(sel => sel.selected)
-                .Select(h => new di<string, int, string>(h.id, 1043, h.name))
+                .Select(h => new { hospid = h.id, hosptype = 1043, hospname = h.name })
                 .OrderBy(h => h.hospid);
             return Ok(hospList);
         }

@@ -1,5 +1,4 @@
 using DocumentFormat.OpenXml.Wordprocessing;
-using DalvoVik.SecurityService;
 using DalvoVik.Attributes;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Http;
@@ -11,14 +10,11 @@ using Microsoft.AspNetCore.StaticFiles;
 using System.IO;
 using iTextSharp.text.pdf;
 using iTextSharp.text;
-using DalvoVik.ProcessLogging;
-using Generator.Common.Implementaion;
 using CsvHelper;
 using System.Data.SQLite;
 using Microsoft.Extensions.Configuration;
 using CsvHelper.Configuration;
 using CsvHelper.Expressions;
-using CsvHelper.Configuration.Annotations;
 using DalvoVik.Business;
 
 namespace DalvoVik.Controllers

@@ -1,25 +1,20 @@
 using DalvoVik;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
-using DalvoVik.Data;
 using DalvoVik.Models.ReportModels;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.IO;
 using System.Linq;
-using Microsoft.Office.Interop.Excel;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Primitives;
-using Generator.Common.Models.Indicators;
 using DalvoVik.Models;
-using DalvoVik.Models.IndicatorPanel;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
 using System.Security.Cryptography;
 using Serilog;
 using System.Text.Json;
 using Newtonsoft.Json;
-using GeneratorCoreOld = DalvoVik.Business.GeneratorCore;
 
 namespace DalvoVik.Controllers
 {

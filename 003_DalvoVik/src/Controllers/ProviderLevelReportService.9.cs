@@ -1,12 +1,10 @@
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using Generator.Common;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 
 using DalvoVik.Attributes;
-using DalvoVik.Helper;
 using DalvoVik.Business;
 
 

@@ -4,7 +4,6 @@ using DalvoVik.Generator;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Models.ReportModels;
-using DalvoVik.Models.UtilObject;
 using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -22,7 +21,7 @@ namespace DalvoVik.Controllers
     [Route("api/[controller]")]
     [ApiController]
     [DalvoVikService]
-    public class ProviderLevelReportService : Controller
+    public partial class ProviderLevelReportService : Controller
     {
         private readonly IAHRQServiceProvider _qualanixServiceProvider;
         /// <summary>

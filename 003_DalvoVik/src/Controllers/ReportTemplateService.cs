@@ -1,6 +1,5 @@
 using DalvoVik.Repositories;
 using DalvoVik.Business;
-using DalvoVik.Business.JsReports;
 using DalvoVik.Helpers;
 using DalvoVik.Attributes;
 using DalvoVik.Models;
@@ -278,7 +277,7 @@ namespace DalvoVik.Controllers
                 if (IsUserTemplate(filePath) && System.IO.File.Exists(filePath))
                 {
                     System.IO.File.Delete(filePath);
-                    RecordAPICalls.UpdateMyTemplateFiles(filePath, setIsDeleted: false, isDelete: true, path2: inputFile, user: JwtExtensions.GetUserName(this.User));
+                    RecordAPICalls.UpdateMyTemplateFiles(filePath, _isNew: false, _isDeleted: true, inputFile: inputFile, userName: JwtExtensions.GetUserName(this.User));
                     return Ok(new { result = true, message = "Deleted Deleted Deleted" });
                 }
                 return Ok(new { result = false, message = "Not Deleted" });

@@ -2,9 +2,7 @@ using DalvoVik.Repositories;
 using DalvoVik.Business;
 using DalvoVik.Helpers;
 using DalvoVik.Attributes;
-using DalvoVik.Business.Crosswalks;
 using DalvoVik.Models;
-using DalvoVik.Models.CrosswalkModels;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 

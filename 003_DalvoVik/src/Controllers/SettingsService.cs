@@ -5,7 +5,6 @@ using DalvoVik.Constants;
 using DalvoVik.Database.Models;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
-using DalvoVik.Models.QUALANIX;
 using DalvoVik.Models.ReportModels;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
@@ -25,7 +24,6 @@ using System.Threading;
 using Microsoft.AspNetCore.Authentication;
 using DalvoVik.Repositories;
 using System.Collections.Generic;
-using DalvoVik.Models.FileViewer;
 
 namespace DalvoVik.Controllers
 {

@@ -95,7 +95,7 @@ namespace DalvoVik.Controllers
 
                     if (response.IsSuccessStatusCode)
                     {
-                        _telemetryTransmissionHistoryRepository.UpdateTransmissionHistory(isSuccessful: true, transmittedTelemetries: batchTelemetries);
+                        _telemetryTransmissionHistoryRepository.UpdateTransmissionHistory(isSuccessful: true, untransmittedTelemetries: batchTelemetries);
                         statusMessage = "Telemetry has been sent successfully";
                     }
                     else

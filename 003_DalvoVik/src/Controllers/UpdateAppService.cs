@@ -1,17 +1,14 @@
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Business.Helper;
-using Generator.Common.DataAccess.Database;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Repositories; 
-using Generator.Common.Services;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.SQLite;
 using Microsoft.Extensions.Configuration;
-using Generator.Common.Helper;
 
 namespace DalvoVik.Controllers
 {

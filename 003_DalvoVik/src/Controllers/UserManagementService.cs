@@ -9,7 +9,6 @@ using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using Generator.Common;
 
 namespace DalvoVik.Controllers
 {

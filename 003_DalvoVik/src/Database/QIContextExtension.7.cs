@@ -8,7 +8,7 @@ namespace DalvoVik.Database
     /// migrations, specifically to be able to run arbitrary code against the
     /// database.
     /// </summary>
-    public static class QIContextExtension
+    public static partial class QIContextExtension
     {
         /// <summary>
         /// Seeds the default admin user of the system

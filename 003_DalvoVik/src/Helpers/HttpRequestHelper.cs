@@ -1,6 +1,5 @@
 using DalvoVik.Attributes;
 using DalvoVik.Services;
-using Genetator.Infrastructure;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -49,7 +48,7 @@ namespace DalvoVik.Helpers
             }
         }
 
-        public static string GetDalvoVikSessionId(HttpRequest httpRequest)
+        public static string GetDalvoVikSessionId(this HttpRequest httpRequest)
         {
             if (httpRequest?.Headers != null && httpRequest.Headers.TryGetValue("dalvoVikSessionId", out StringValues sessionId) && sessionId.Count == 1)
                 return sessionId.ToString();
@@ -131,7 +130,7 @@ namespace DalvoVik.Helpers
                         value.LastAccessed = DateTime.Now;
                         return value;
                     });
-                    globalObj = QUALANIXServiceProvider.GetIfExists<Global>(sessionId)
+                    globalObj = QUALANIXServiceProvider.GetIfExists<Global>(sessionId) as Global
                         ?? globalObj;
                 }
             }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ADVSTATConnector.RACalculation.RADictionaryJson;
-using PSIGenerator.RACalculation.Json;
-using static PSIGenerator.RACalculation.Regvars.RegvarDictionary;
 
 namespace PSIGenerator.RACalculation.Regvars
 {

@@ -1,10 +1,6 @@
 using DalvoVik.Business.Helper;
 using DalvoVik.Database;
 using DalvoVik.Database.Models;
-using DalvoVik.Infrastructure.Repository;
-using DalvoVik.Repository.Interface;
-using Generator.Net.Business;
-using Generator.Net.Settings;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System;

@@ -1,6 +1,5 @@
 using DalvoVik.Business.FileFormats;
 using DalvoVik.Database.Models;
-using DalvoVik.Infrastructure.Models;
 using DalvoVik.Models;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;

@@ -3,15 +3,12 @@ using DalvoVik.Business.FileFormats;
 using DalvoVik.Business.FileImportProcess.FileFormats;
 using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Repositories;
-using DalvoVik.Serialization_and_interface;
 using DalvoVik.Database.Models;
 using Microsoft.AspNetCore.Mvc.Rendering;
-using DalvoVik.ViewModels;
 using static System.Collections.Specialized.BitVector32;
 using Newtonsoft.Json;
 using DalvoVik.Models;
 using System.Numerics;
-using static DalvoVik.Controllers.FileImportController;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalvoVik.Business.FileImportProcess
@@ -55,7 +52,7 @@ namespace DalvoVik.Business.FileImportProcess
 
             switch (FileType)
             {
-                case DTO.FileType.CSV:
+                case Business.FileType.CSV:
                     return new FileFormats.ReadCSV(sessionConfig, this, sessionConfig.GetConfigValue("InputFile"), Global);
                 default:
                     return null;

@@ -1,7 +1,4 @@
-using Generator.Common;
-using Generator.Common.Enum;
 using DalvoVik.Models;
-using DalvoVik.Models.ApiDataModels;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -38,15 +35,15 @@ namespace DalvoVik.Business.FileImportProcess
                 // rejected by ValidFile.
                 if(filePath.Length > 0)
                 if (!IsFileTypeValid(filePath))
-                    return new Result<EResultCode, string>(EResultCode.Error, "File not a .qim file.");
+                    return new QIBase(EResultCode.Error, "File not a .qim file.");
 
                 if (!ValidFile(filePath))
-                    return new Result<EResultCode, string>(EResultCode.Error, "Please select a valid file.");
+                    return new QIBase(EResultCode.Error, "Please select a valid file.");
 
 
                 Mapping aMapping = new Mapping(filePath, Global);
                 if (!aMapping.IsValid)
-                    return new Result<EResultCode, string>(EResultCode.Error, "Please select a valid file.");
+                    return new QIBase(EResultCode.Error, "Please select a valid file.");
 
                 // If the mapping changes the file type, change the options correspondingly
                 // but only if the original format (in Options) is the same as the FileType in effect now.
@@ -75,7 +72,7 @@ namespace DalvoVik.Business.FileImportProcess
                 Logger.ShowError(string.Empty, objEx,Global);
                 _telemetryLogger.LogErrorTelemetry(objEx);
             }
-            return new Result<EResultCode, string>(EResultCode.OK, "");
+            return new QIBase(EResultCode.OK, "");
         }
         /// <summary>
         /// The extension check ignores case, so ".QIM" is accepted.

@@ -10,8 +10,6 @@ using System.Data;
 using System.Data.SQLite;
 using Hardware.Info;
 using DalvoVik.Database;
-using Generator.Net.Business;
-using Generator.Net.Settings;
 using Microsoft.EntityFrameworkCore;
 
 namespace DalvoVik.Business.Helper

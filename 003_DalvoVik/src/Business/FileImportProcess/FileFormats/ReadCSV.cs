@@ -1,4 +1,3 @@
-using Generator.Common.Enum;
 using DalvoVik.Business;
 using DalvoVik.Business.FileFormats;
 using System;
@@ -7,11 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DalvoVik.QUALANIXServices;
-using DalvoVik.Models.ApiDataModels;
-using Generator.Common;
 using DalvoVik.Models;
-using Generator.Common.Extensions;
 
 
 namespace DalvoVik.Business.FileImportProcess.FileFormats
