@@ -340,7 +340,7 @@ namespace PSIGenerator.CaseDetails
             return "";
         }
         /// <summary>
-        /// Looks up a set description from Data\Set_Name_Description.csv, cached in descriptionDic.
+        /// Looks up a set description from Data/Set_Name_Description.csv, cached in descriptionDic.
         /// A cache miss rereads the whole file each time, so a code that is absent from the file
         /// costs a full read on every call.
         /// </summary>
@@ -354,7 +354,7 @@ namespace PSIGenerator.CaseDetails
                 // in the file can therefore never be found, and their misses trigger rereads.
                 if (descriptionDic.Count == 0 || !descriptionDic.ContainsKey(cd.ToUpper()))
                 {
-                    var data = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Data\Set_Name_Description.csv");
+                    var data = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data", "Set_Name_Description.csv");
                     string line = null;
                     string name = null;
                     string desc = null;

@@ -1958,7 +1958,7 @@ namespace PSIGenerator.Measures
                                                         // exists, and defaults to "0" otherwise. The
                                                         // aggregation is passed the raw row number, header
                                                         // included.
-                                                        data = operators.AggregationCalculator(dischargeRowData.Dict, data, PSI_PREVENT_INDICATORS: TPPS_PREVENT_INDICATORS, rownum: irownum, PSTCO: AH.IndexOf("PSTCO") >= 0 ? fields[AH.IndexOf("PSTCO")] : "0");
+                                                        data = operators.AggregationCalculator(dischargeRowData.Dict, data, TP: TPPS_PREVENT_INDICATORS, currentRow: irownum, pstco: AH.IndexOf("PSTCO") >= 0 ? fields[AH.IndexOf("PSTCO")] : "0");
                                                         // rownum counts accepted rows only. irownum, used
                                                         // for the ROWNUM column, counts every line read.
                                                         rownum += 1;

@@ -1,5 +1,6 @@
 using System.Reflection;
 using DalvoVik.Generator.Common;
+using QIFormats = DalvoVik.Generator.Common.QIFormats;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;

@@ -1,4 +1,3 @@
-using Generator.Common.Models.PQEGenertor;
 using MelleRa.Macros;
 using System;
 using System.Collections.Generic;
@@ -8,9 +7,6 @@ using System.Reflection.Metadata.Ecma335;
 using System.Transactions;
 using MelleRa.RACalculation;
 using Newtonsoft.Json.Linq;
-using DalvoVik.Generator.Infrastructure.Models.Generator.HospitalPqdEntities.ExcelDataSelect;
-using MelleRa.RACalculation.AreaNumerator;
-using static Generator.Common.Helpers.EnumHelper;
 
 namespace MelleRa.Helpers
 {

@@ -24,7 +24,7 @@ namespace MelleRa.Reports
     /// Generator is an entry point of the library.
     /// So, it must have the same name with a processor call from the controller.
     /// </summary>
-    [Generator(name: "PQE", proc: "observe")]
+    [Generator(module: "PQE", action: "observe")]
     internal class ObservedReport : GeneratorBase
     {
         /// <summary>

@@ -16,7 +16,7 @@ namespace MelleRa.Reports
     /// Generator is an entry point of the library.
     /// So, it must have the same name with a processor call from the controller.
     /// </summary>
-    [Generator(name: "PQE", proc: "getpopulationref")]
+    [Generator(module: "PQE", action: "getpopulationref")]
     public class PopulationRef : ResultGeneratorBase<Dictionary<string, double>>
     {
         public override async Task Generate(GenParams args, CancellationToken cancellationToken)

@@ -17,7 +17,7 @@ namespace MelleRa.Reports
     /// Generator is an entry point of the library.
     /// So, it must have the same name with a processor call from the controller.
     /// </summary>
-    [Generator(name: "PQE", proc: "getreportvariablelist")]
+    [Generator(module: "PQE", action: "getreportvariablelist")]
     public class ReportVariableList : ResultGeneratorBase<string>
     {
         public override async Task Generate(GenParams args, CancellationToken cancellationToken)

@@ -21,7 +21,7 @@ namespace MelleRa.Reports
     /// Generator is an entry point of the library.
     /// So, it must have the same name with a processor call from the controller.
     /// </summary>
-    [Generator(name: "PQE", proc: "riskadjust")]
+    [Generator(module: "PQE", action: "riskadjust")]
     internal class RiskAdjustedReport : GeneratorBase
     {
         /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using DalvoVik.Generator.Common;
-using DalvoVik.Generator.Common.ConcurrencyQueue;
-using DalvoVik.Generator.Common.Threads;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;

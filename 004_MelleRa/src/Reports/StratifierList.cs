@@ -1,11 +1,9 @@
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Common;
 using System;
-using DalvoVik.Generator.Common.Threads;
 using DalvoVik.Generator.Infrastructure.Models;
 using System.Threading;
 using System.Threading.Tasks;
-using DalvoVik.Generator.Common.ConcurrencyQueue;
 using System.IO;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using System.Reflection;

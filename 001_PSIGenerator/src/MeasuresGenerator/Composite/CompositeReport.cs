@@ -10,6 +10,7 @@ using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using PSIGenerator.Helpers;
 using PSIGenerator.RACalculation;
+using MeasuresGenerator.RACalculation;
 
 namespace MeasuresGenerator.Composite
 {

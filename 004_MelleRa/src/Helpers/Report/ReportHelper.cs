@@ -1,9 +1,6 @@
 using DalvoVik.Generator.Common.QIFormats;
 using CsvHelper;
 using CsvHelper.Configuration;
-using Generator.Infrastructure.Core;
-using Generator.Infrastructure.Logic;
-using Generator.Infrastructure.Logic.DataAccess;
 using Newtonsoft.Json;
 using MelleRa.Helpers.Report.Services;
 using MelleRa.RACalculation;

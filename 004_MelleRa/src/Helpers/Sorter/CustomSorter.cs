@@ -1,7 +1,6 @@
 using DalvoVik.Generator.Infrastructure.Models.Generator;
 using CsvHelper;
 using CsvHelper.Configuration;
-using MelleRa.AverageLOSCalculator;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

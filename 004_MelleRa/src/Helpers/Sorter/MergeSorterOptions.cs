@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelleRa.Global;
 
 namespace MelleRa.Helpers.Sorter
 {
