@@ -1,4 +1,3 @@
-using System.Net.Mail;
 using System.Reflection;
 using DalvoVik.Models;
 using DalvoVik.Constants;
@@ -8,11 +7,9 @@ using DalvoVik.Database.Models;
 using DalvoVik.Business;
 using Hardware.Info;
 using System.Security.Principal;
-using System.Security.Policy;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Microsoft.Win32;
 using static iTextSharp.text.pdf.AcroFields;
 using System.Linq.Expressions;
 using System.Runtime.InteropServices.ComTypes;

@@ -1,6 +1,5 @@
 using DalvoVik.Business;
 using DalvoVik.Controllers;
-using DalvoVik.Database;
 using DalvoVik.Database.Models;
 using DalvoVik.Models;
 using Microsoft.AspNetCore;

@@ -1,11 +1,9 @@
-using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Common;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using PSIGenerator.Helpers;
 using PSIGenerator.RACalculation;
-using PSIGenerator.Macros;
 using DalvoVik.Generator.Infrastructure.Models.Generator;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using System.Xml;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using PSIGenerator.Helpers.Measure;
 using DalvoVik.Generator.Common;
-using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using DalvoVik.Generator.Infrastructure.Models.Generator;

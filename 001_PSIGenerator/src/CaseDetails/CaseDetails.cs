@@ -1,6 +1,5 @@
 using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
-using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Generator;
 using PSIGenerator.Helpers;
 using PSIGenerator.Macros;

@@ -1,5 +1,4 @@
 using System.Data;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using PSIGenerator.Helpers.Report.Services;

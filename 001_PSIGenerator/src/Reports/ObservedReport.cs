@@ -3,7 +3,6 @@ using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using PSIGenerator.Helpers;
-using System.Diagnostics;
 
 namespace PSIGenerator.Reports
 {

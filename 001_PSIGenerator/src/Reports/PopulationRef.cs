@@ -2,7 +2,6 @@ using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
-using PSIGenerator;
 using System.Diagnostics;
 
 namespace PSIGenerator.Reports

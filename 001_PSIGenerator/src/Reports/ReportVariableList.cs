@@ -2,9 +2,7 @@ using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
-using System.Diagnostics;
 using System.Reflection;
-using PSIGenerator.Helpers;
 
 namespace PSIGenerator.Reports
 {

@@ -3,7 +3,6 @@ using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
-using PSIGenerator.Helpers;
 
 namespace PSIGenerator.Reports
 {

@@ -1,5 +1,4 @@
 using DalvoVik.Models;
-using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Security.Claims;
 

@@ -16,7 +16,6 @@ using System.Threading;
 using System.Web;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using System.Security.Claims;
-using System.Collections.Concurrent;
 
 namespace DalvoVik.Business
 {

@@ -1,5 +1,4 @@
 using System.Data;
-using DalvoVik.Models;
 using DalvoVik.Repositories;
 using CsvHelper;
 

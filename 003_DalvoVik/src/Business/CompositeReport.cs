@@ -1,5 +1,4 @@
 using System.Text;
-using System.Reflection;
 using System;
 using System.Data;
 using CsvHelper;

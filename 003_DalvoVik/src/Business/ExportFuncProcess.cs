@@ -9,7 +9,6 @@ using DocumentFormat.OpenXml.Packaging;
 using System;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml;
-using CsvHelper;
 using System.IO;
 using DalvoVik.Repositories;
 using DalvoVik.Models;

@@ -1,4 +1,3 @@
-using DalvoVik.Business;
 
 namespace DalvoVik.Business
 {

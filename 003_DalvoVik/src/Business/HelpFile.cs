@@ -1,5 +1,4 @@
 using DalvoVik.Models;
-using DalvoVik.Repositories;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using DalvoVik.Business.FileImportProcess;
 using DalvoVik.Models;
-using DalvoVik.Repositories;
 using System;
 
 namespace DalvoVik.Business

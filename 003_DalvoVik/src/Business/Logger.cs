@@ -6,7 +6,6 @@ using DalvoVik.Helpers;
 using DalvoVik.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Collections;
 
 namespace DalvoVik.Business
 {

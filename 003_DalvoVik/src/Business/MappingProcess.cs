@@ -1,4 +1,3 @@
-using DalvoVik.Database.Models;
 using DalvoVik.Models;
 using DalvoVik.Repositories;
 using Newtonsoft.Json;

@@ -1,6 +1,5 @@
 using DalvoVik.Models.ReportModels;
 using CsvHelper;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

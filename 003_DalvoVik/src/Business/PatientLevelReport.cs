@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DalvoVik.Constants;
-using DalvoVik.Helpers;
 using DalvoVik.Models;
 using CsvHelper;
 using Newtonsoft.Json;

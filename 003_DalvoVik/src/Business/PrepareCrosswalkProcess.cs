@@ -1,6 +1,5 @@
 using DalvoVik.Business.FileImportProcess;
 using DalvoVik.Models;
-using Newtonsoft.Json;
 using System;
 
 namespace DalvoVik.Business

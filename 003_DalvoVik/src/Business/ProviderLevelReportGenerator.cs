@@ -3,7 +3,6 @@ using DalvoVik.Models.ReportModels;
 using DalvoVik.Generator;
 using DalvoVik.Repositories;
 using DalvoVik.Services;
-using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

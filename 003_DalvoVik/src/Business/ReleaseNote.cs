@@ -2,7 +2,6 @@ using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using DalvoVik.Business.Helper;
-using Microsoft.AspNetCore.SignalR;
 
 namespace DalvoVik.Business
 {

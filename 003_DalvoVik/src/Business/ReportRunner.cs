@@ -1,7 +1,5 @@
 #nullable enable
-using DalvoVik.Business;
 using DalvoVik.Constants;
-using DalvoVik.Controllers;
 using DalvoVik.Generator;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;

@@ -2,7 +2,6 @@ using Serilog.Context;
 using DalvoVik.Models;
 using Microsoft.Extensions.Logging;
 using DalvoVik.Models.Diagnostics;
-using Newtonsoft.Json;
 using DalvoVik.Models.ReportModels;
 using DalvoVik.Repositories;
 

@@ -1,11 +1,9 @@
 using DalvoVik.Attributes;
-using DalvoVik.Business;
 using DalvoVik.Models.ReportModels;
 using DalvoVik.Models;
 using DalvoVik.Helpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 

@@ -3,7 +3,6 @@ using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Models.ReportModels;
 using DalvoVik.Models;
-using DalvoVik.Helpers;
 using System.Collections.Generic;
 
 namespace DalvoVik.Controllers

@@ -1,7 +1,5 @@
 using DalvoVik.Attributes;
-using DalvoVik.Models.Document;
 using Microsoft.AspNetCore.Mvc;
-using Newtonsoft.Json;
 using System.Collections.Generic;
 using static DalvoVik.Models.Document.get_services;
 using static DalvoVik.Models.Document.service_list;

@@ -1,4 +1,3 @@
-using System.Web;
 using Microsoft.AspNetCore.Mvc;
 using System.Net.Http;
 using CsvHelper;

@@ -1,7 +1,6 @@
 using System.Collections.Generic; 
 using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Business;
-using Microsoft.AspNetCore.Cors;
 using DalvoVik.Attributes;
 
 namespace DalvoVik.Controllers

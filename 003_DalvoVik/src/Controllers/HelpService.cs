@@ -1,12 +1,9 @@
 using DalvoVik.Attributes;
 using DalvoVik.Business;
-using DalvoVik.Helpers;
 using DalvoVik.Models;
-using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using Serilog;
 using System;
 
 namespace DalvoVik.Controllers

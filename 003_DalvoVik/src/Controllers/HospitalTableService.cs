@@ -4,7 +4,6 @@ using DalvoVik.Helpers;
 using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 
 namespace DalvoVik.Controllers

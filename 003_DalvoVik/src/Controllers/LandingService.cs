@@ -7,18 +7,15 @@ using DalvoVik.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System.Data;
-using System.Security.Claims;
 using DalvoVik.Models.ReportModels;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using DalvoVik.Repositories;
 using DalvoVik.Helpers;
 using DalvoVik.Business;
-using DalvoVik.Database;
 using DalvoVik.Database.Models;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
-using Microsoft.AspNetCore.Authentication;
 
 namespace DalvoVik.Controllers
 {

@@ -1,14 +1,12 @@
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using DalvoVik;
 using DalvoVik.Business;
 using DalvoVik.Database.Models;
 using DalvoVik.Models;
 using DalvoVik.Attributes;
 
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using DalvoVik.Repositories;
 using DalvoVik.Helpers;
 

@@ -11,7 +11,6 @@ using DalvoVik.Models.ReportModels;
 using DalvoVik.Business;
 using DalvoVik.Attributes;
 using DalvoVik.Helpers;
-using DalvoVik.Models;
 
 
 namespace DalvoVik.Controllers

@@ -1,10 +1,7 @@
-using System.Text.Json;
 using System.Xml.Serialization;
 using DalvoVik.Business;
-using DalvoVik.Constants;
 using DalvoVik.Generator;
 using DalvoVik.Generator.Infrastructure.Models.Events;
-using Hardware.Info;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;

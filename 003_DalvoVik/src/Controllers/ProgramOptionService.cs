@@ -3,7 +3,6 @@ using DalvoVik.Attributes;
 using DalvoVik.Repositories;
 using DalvoVik.Models;
 using Newtonsoft.Json;
-using DalvoVik.Database;
 using DalvoVik.Business;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using Newtonsoft.Json;
 
-using DalvoVik;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Models;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using Newtonsoft.Json;
-using DalvoVik.Repositories;
 using DalvoVik.Generator;
 using DalvoVik.Models;
 

@@ -1,5 +1,4 @@
 using DalvoVik.Attributes;
-using DalvoVik.Business;
 using DalvoVik.Models.ReportModels;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,6 @@ using DalvoVik.Attributes;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.IdentityModel.Logging;
 
 namespace DalvoVik.Controllers{

@@ -1,6 +1,4 @@
-using DocumentFormat.OpenXml.Wordprocessing;
 using DalvoVik.Attributes;
-using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -1,4 +1,3 @@
-using DalvoVik;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Models.ReportModels;
@@ -10,7 +9,6 @@ using System.Linq;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Primitives;
 using DalvoVik.Models;
-using DocumentFormat.OpenXml.Office2010.ExcelAc;
 using System.Security.Cryptography;
 using Serilog;
 using System.Text.Json;

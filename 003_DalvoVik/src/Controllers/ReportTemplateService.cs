@@ -2,7 +2,6 @@ using DalvoVik.Repositories;
 using DalvoVik.Business;
 using DalvoVik.Helpers;
 using DalvoVik.Attributes;
-using DalvoVik.Models;
 using DalvoVik.Models.ReportModels;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using DalvoVik.Attributes;
 using DalvoVik.Business;
-using DalvoVik.Constants;
 using DalvoVik.Database.Models;
 using DalvoVik.Helpers;
 using DalvoVik.Models;
@@ -14,7 +13,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Serilog;
 using System;
 using System.Diagnostics;
 using System.IO;

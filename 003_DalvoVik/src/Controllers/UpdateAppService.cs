@@ -7,7 +7,6 @@ using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Data.SQLite;
 using Microsoft.Extensions.Configuration;
 
 namespace DalvoVik.Controllers

@@ -4,11 +4,9 @@ using DalvoVik.Attributes;
 using DalvoVik.Business;
 using DalvoVik.Database.Models;
 using DalvoVik.Helpers;
-using DalvoVik.Models;
 using DalvoVik.Repositories;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using Newtonsoft.Json.Linq;
 
 namespace DalvoVik.Controllers
 {

@@ -1,5 +1,4 @@
 using DalvoVik.Database.Models;
-using Microsoft.AspNetCore.Hosting.Server;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using DalvoVik.Attributes;
-using DalvoVik.Services;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -11,9 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Web;
-using DalvoVik.Helpers;
 using Microsoft.Extensions.Primitives;
-using System.Text.Json;
 
 namespace DalvoVik.Helpers
 {

@@ -1,8 +1,6 @@
-using Newtonsoft.Json.Linq;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Nodes;
-using System.Text.Json;
 
 namespace DalvoVik.Helpers
 {

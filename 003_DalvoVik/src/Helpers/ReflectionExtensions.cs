@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
 using Newtonsoft.Json;
-using System.Text.Json.Nodes;
 
 namespace DalvoVik.Helpers
 {

@@ -1,4 +1,3 @@
-using DalvoVik.Business;
 using Newtonsoft.Json;
 
 namespace DalvoVik.Models

@@ -6,7 +6,6 @@ using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using DalvoVik.Generator.Infrastructure.Models.Generator;
-using MelleRa.Helpers.Measure;
 using MelleRa.Macros;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +16,6 @@ using System.ComponentModel;
 using MelleRa.Helpers;
 using MelleRa.Helpers.Report.Services;
 using CsvHelper;
-using System.Collections;
 using DalvoVik.Generator.Common.QIFormats;
 using System.Xml;
 

@@ -1,4 +1,3 @@
-using MelleRa.Macros;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,7 +5,6 @@ using System.Linq;
 using System.Reflection.Metadata.Ecma335;
 using System.Transactions;
 using MelleRa.RACalculation;
-using Newtonsoft.Json.Linq;
 
 namespace MelleRa.Helpers
 {

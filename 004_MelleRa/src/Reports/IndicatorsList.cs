@@ -9,7 +9,6 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Data;
-using CsvHelper.Configuration;
 using CsvHelper.Configuration.Attributes;
 using CsvHelper.Expressions;
 using CsvHelper;

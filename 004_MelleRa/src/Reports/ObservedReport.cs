@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MelleRa.Helpers;
 using MelleRa.Helpers.Report;
-using MelleRa.RACalculation;
 using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;

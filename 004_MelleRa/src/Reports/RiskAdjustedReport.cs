@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelleRa.Helpers;
 using MelleRa.Helpers.Report;
-using MelleRa.RACalculation;
 using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure;
 using DalvoVik.Generator.Infrastructure.Models;

@@ -9,7 +9,6 @@ using DalvoVik.Generator.Infrastructure.Models;
 using DalvoVik.Generator.Common;
 using DalvoVik.Generator.Infrastructure.Models.Events;
 using PSIGenerator.Helpers;
-using PSIGenerator.RACalculation;
 using MeasuresGenerator.RACalculation;
 
 namespace MeasuresGenerator.Composite

@@ -1,7 +1,5 @@
-using DalvoVik.Business.Helper;
 using DalvoVik.Database;
 using DalvoVik.Database.Models;
-using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System;
 using System.Data.SQLite;

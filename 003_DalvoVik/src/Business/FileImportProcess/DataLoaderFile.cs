@@ -1,4 +1,3 @@
-using DalvoVik.Business.FileFormats;
 using DalvoVik.Business.FileImportProcess.FileFormats;
 using DalvoVik.Database.Models;
 using Newtonsoft.Json;

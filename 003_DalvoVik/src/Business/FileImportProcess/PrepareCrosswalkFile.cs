@@ -1,14 +1,10 @@
-using System.Text;
 using DalvoVik.Business.FileFormats;
-using DalvoVik.Business.FileImportProcess.FileFormats;
 using Microsoft.AspNetCore.Mvc;
 using DalvoVik.Repositories;
-using DalvoVik.Database.Models;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using static System.Collections.Specialized.BitVector32;
 using Newtonsoft.Json;
 using DalvoVik.Models;
-using System.Numerics;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalvoVik.Business.FileImportProcess

@@ -1,4 +1,3 @@
-using DalvoVik.Business.Helper;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Net;

@@ -5,7 +5,6 @@ using System.IO;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using System.Text;
-using Serilog;
 using System.Data;
 using System.Data.SQLite;
 using Hardware.Info;

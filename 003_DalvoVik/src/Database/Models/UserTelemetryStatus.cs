@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 
 namespace DalvoVik.Database.Models
 {

@@ -1,11 +1,8 @@
-using DalvoVik.Generator.Common.QIFormats;
 using CsvHelper;
-using CsvHelper.Configuration;
 using Newtonsoft.Json;
 using MelleRa.Helpers.Report.Services;
 using MelleRa.RACalculation;
 using System.Data;
-using System.Data.Common;
 using System.Reflection;
 
 namespace MelleRa.Helpers.Report

@@ -1,6 +1,4 @@
-using DalvoVik.Generator.Infrastructure.Models.Generator;
 using CsvHelper;
-using CsvHelper.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -8,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using static MelleRa.Helpers.Sorter.CustomSorter;
 

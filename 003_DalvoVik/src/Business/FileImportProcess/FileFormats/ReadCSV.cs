@@ -1,4 +1,3 @@
-using DalvoVik.Business;
 using DalvoVik.Business.FileFormats;
 using System;
 using System.Collections.Generic;
@@ -6,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DalvoVik.Models;
 
 
 namespace DalvoVik.Business.FileImportProcess.FileFormats

@@ -1,4 +1,3 @@
-using DalvoVik.Business;
 using DalvoVik.Business.FileFormats;
 using System;
 using System.Collections.Generic;
