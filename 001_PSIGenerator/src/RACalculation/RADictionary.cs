@@ -22,7 +22,7 @@ namespace PSIGenerator.RACalculation
         /// </summary>
         public static Dictionary<string, double> ARRYP3 { get; } = new Dictionary<string, double>
         {
-            { "PS03", 0.0040 }, { "PS06", 0.0020 }, { "PS08", 0.0010 }, { "PS09", 0.0030 }, { "PS10", 0.0012 },
+            { "PS03", 0.0040 }, { "PS06", 0.0020 }, { "PS07", 0.0015 }, { "PS08", 0.0010 }, { "PS09", 0.0030 }, { "PS10", 0.0012 },
             { "PS11", 0.0080 }, { "PS12", 0.0035 }, { "PS13", 0.0045 }, { "PS14", 0.0015 }, { "PS15", 0.0010 }
         };
 
@@ -31,7 +31,7 @@ namespace PSIGenerator.RACalculation
         /// </summary>
         public static Dictionary<string, double> ARRYP2 { get; } = new Dictionary<string, double>
         {
-            { "PS03", 0.000004 }, { "PS06", 0.000001 }, { "PS08", 0.0000005 }, { "PS09", 0.000002 }, { "PS10", 0.000001 },
+            { "PS03", 0.000004 }, { "PS06", 0.000001 }, { "PS07", 0.0000009 }, { "PS08", 0.0000005 }, { "PS09", 0.000002 }, { "PS10", 0.000001 },
             { "PS11", 0.000006 }, { "PS12", 0.000003 }, { "PS13", 0.000004 }, { "PS14", 0.000001 }, { "PS15", 0.0000008 }
         };
 
@@ -40,7 +40,7 @@ namespace PSIGenerator.RACalculation
         /// </summary>
         public static Dictionary<string, double> OE { get; } = new Dictionary<string, double>
         {
-            { "PS03", 1.0 }, { "PS06", 1.0 }, { "PS08", 1.0 }, { "PS09", 1.0 }, { "PS10", 1.0 },
+            { "PS03", 1.0 }, { "PS06", 1.0 }, { "PS07", 1.0 }, { "PS08", 1.0 }, { "PS09", 1.0 }, { "PS10", 1.0 },
             { "PS11", 1.0 }, { "PS12", 1.0 }, { "PS13", 1.0 }, { "PS14", 1.0 }, { "PS15", 1.0 }
         };
 

@@ -1,0 +1,112 @@
+using Xunit;
+
+namespace DalvoVik.Tests;
+
+public class PsiPluginTests
+{
+    private static readonly PluginHost Host = PluginHost.Shared;
+
+    /// <summary>
+    /// Six stays: 1 flags PS06, 2 flags PS07, 4 flags both, 3 and 5 flag neither, and 6 has a DRG
+    /// that is neither medical nor surgical, so it is in no denominator.
+    /// </summary>
+    internal static string Generate(string folder)
+    {
+        var input = Path.Combine(folder, "inpatient.csv");
+        File.WriteAllLines(input, new[]
+        {
+            "KEY,HOSPID,DRG,MDC,SEX,AGE,RACE,YEAR,DQTR,PAY1,DISP,LOS,ATYPE,DX1,DX2,DX3,DXPOA1,DXPOA2,DXPOA3,PR1",
+            "1,H1,901,4,1,72,1,2023,2,1,1,5,1,XA001,XA100,,Y,N,,",
+            "2,H1,902,4,2,55,2,2023,2,2,1,4,1,XA001,XA200,,Y,N,,",
+            "3,H1,901,4,2,40,1,2023,3,3,1,3,1,XA001,,,Y,,,",
+            "4,H2,901,4,1,80,1,2023,3,1,1,6,1,XA001,XA100,XA200,Y,N,N,",
+            "5,H2,902,4,2,30,1,2023,4,1,1,2,1,XA001,,,Y,,,",
+            "6,H2,800,4,1,60,1,2023,4,1,1,2,1,XA001,XA100,,Y,N,,"
+        });
+        var errors = Host.Run("PSI", "generate", new() { ["input"] = input, ["saveto"] = folder, ["flags"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" });
+        Assert.Empty(errors);
+        return Path.Combine(folder, "PSI_HOSP_MEASURES_OUTFILE_MEAS.csv");
+    }
+
+    internal static List<Dictionary<string, string>> ReadCsv(string path)
+    {
+        var lines = File.ReadAllLines(path).Select(l => l.Split(',').Select(v => v.Trim('"')).ToArray()).ToList();
+        return lines.Skip(1).Select(v => lines[0].Select(h => h.Trim('"')).Zip(v).ToDictionary(p => p.First, p => p.Second)).ToList();
+    }
+
+    [Fact]
+    public void GenerateFlagsTheStaysWhoseCodesMeetTheIndicators()
+    {
+        var folder = PluginHost.NewFolder();
+        var rows = ReadCsv(Generate(folder));
+
+        Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, rows.Select(r => r["KEY"]));
+        Assert.Equal(new[] { "1", "0", "0", "1", "0", "" }, rows.Select(r => r["TPPS06"]));
+        Assert.Equal(new[] { "0", "1", "0", "1", "0", "" }, rows.Select(r => r["TPPS07"]));
+        Assert.Equal(new[] { "1", "1", "1", "1", "1", "" }, rows.Select(r => r["PPPS06"]));
+        Assert.True(File.Exists(Path.Combine(folder, "PSI_QuickReport.qualanix")));
+    }
+
+    [Fact]
+    public void RiskAdjustAndCompositeComputeRatesPerHospital()
+    {
+        var folder = PluginHost.NewFolder();
+        var measures = Generate(folder);
+        var errors = Host.Run("PSI", "riskadjust", new() { ["input"] = measures, ["output"] = Path.Combine(folder, "PSI_Provider.csv"), ["indicators"] = "PS06,PS07", ["stratifiers"] = "HOSPID", ["options"] = "" });
+        Assert.Empty(errors);
+
+        var observed = ReadCsv(Path.Combine(folder, "PSI_ProvObserved.csv"));
+        Assert.Equal(new[] { "H1", "H2", "Total" }, observed.Select(r => r["HOSPID"]));
+        Assert.Equal(new[] { "3", "2", "5" }, observed.Select(r => r["PPPS06"]));
+        Assert.Equal(1.0 / 3, double.Parse(observed[0]["OPPS06"]), 9);
+        Assert.Equal(0.4, double.Parse(observed[2]["OPPS07"]), 9);
+        var adjusted = ReadCsv(Path.Combine(folder, "PSI_ProvRA.csv"))[0];
+        var expected = double.Parse(adjusted["EPPS06"]);
+        Assert.InRange(expected, 0.0001, 0.1);
+        Assert.Equal(1.0 / 3 / expected * 0.002, double.Parse(adjusted["RPPS06"]), 9);
+
+        errors = Host.Run("PSI", "composite", new() { ["input"] = Path.Combine(folder, "PSI_ProvRA.csv"), ["option"] = "95", ["stratifiers"] = "HOSPID" });
+        Assert.Empty(errors);
+        var composite = ReadCsv(Path.Combine(folder, "PSI_Provider_Composite.csv"));
+        Assert.Equal(new[] { "H1", "H2", "Total" }, composite.Select(r => r["HOSPID"]));
+        Assert.Equal(adjusted["RPPS06"], composite[0]["PSI6 Risk-adjusted rates"]);
+        Assert.True(double.Parse(composite[0]["Composite Rate or Ratio"]) > 1);
+    }
+
+    [Fact]
+    public void CaseDetailWritesTheXmlOfAFlaggedStay()
+    {
+        var folder = PluginHost.NewFolder();
+        Generate(folder);
+        var errors = Host.Run("PSI", "casedetail", new() { ["input"] = Path.Combine(folder, "inpatient.csv"), ["output"] = folder, ["row"] = "2", ["indicator"] = "PS06", ["columns"] = "Key,LOS,ROW,SEX,AGE,DRG", ["options"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" });
+        Assert.Empty(errors);
+        var xml = File.ReadAllText(Path.Combine(folder, "CaseDetail_PS06_row2.xml"));
+        Assert.Contains("Secondary Diagnosis above matches a Diagnosis in set IATROID", xml);
+        Assert.Contains("Case is flagged for the numerator", xml);
+    }
+
+    [Fact]
+    public void LookupsAnswerWhatTheDataFilesHold()
+    {
+        var indicators = Host.Result<DalvoVik.Generator.Common.Indicators.Models.IndicatorsList>("PSI", "getindicatorslist", new() { ["target"] = "Provider" });
+        Assert.Equal(new[] { "PS06", "PS07" }, indicators.Indicators.Select(i => i.indID));
+        Assert.Contains("AGECAT", Host.Result<string>("PSI", "getstratifiers"));
+        var codes = Host.Result<List<DalvoVik.Generator.Common.QIFormats.QIFormat>>("PSI", "getstratifiercodelist", new() { ["stratifiers"] = "SEXCAT" });
+        Assert.Equal(new[] { "Male", "Female" }, codes.Select(c => c.Description));
+        var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PSI", "getcodelist", new() { ["codename"] = "IATROID" }));
+        Assert.Equal("Sample iatrogenic pneumothorax diagnosis codes", (string)codeSet["SetNameDescription"]);
+        Assert.Equal("XA100", (string)codeSet["FormatList"][0]["Code"]);
+        Assert.Equal("Alder County, XA", Host.Result<Dictionary<string, Dictionary<string, string>>>("PSI", "getcountyname")["MAREA"]["91001"]);
+        Assert.Contains("\"RP\"", Host.Result<string>("PSI", "getreportvariablelist"));
+        Assert.Contains("PS15", Host.Result<string>("PSI", "getcompositeindicatorlist"));
+        Assert.Equal(0.002, Host.Result<Dictionary<string, double>>("PSI", "getpopulationref")["PS06"]);
+    }
+
+    [Fact]
+    public void GenerateWithoutItsFlagsRaisesTheErrorEvent()
+    {
+        var folder = PluginHost.NewFolder();
+        var errors = Host.Run("PSI", "generate", new() { ["input"] = Path.Combine(folder, "none.csv"), ["saveto"] = folder, ["version"] = "2024" });
+        Assert.Contains("Error: Flags are not provided", errors);
+    }
+}
