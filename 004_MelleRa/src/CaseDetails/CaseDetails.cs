@@ -1295,7 +1295,7 @@ namespace MelleRa.CaseDetails
 
             if (descriptionDic.Count == 0 || !descriptionDic.ContainsKey(cd.ToUpper()))
             {
-                string csvFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data\\Set_Name_Description.csv");
+                string csvFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data", "Set_Name_Description.csv");
 
                 string line = null;
                 string fmt = null;
