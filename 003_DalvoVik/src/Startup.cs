@@ -150,6 +150,7 @@ namespace DalvoVik
                 endpoints.MapControllerRoute(
                     name: "default",
                     pattern: "{controller}/{action=Index}/{id?}");
+                endpoints.MapRazorPages();
             });
 
             // Placed last so unmatched requests fall through to the single page app.
@@ -182,11 +183,19 @@ namespace DalvoVik
             string url = (Program.DalvoVikUrls[0].Replace("*", "localhost", StringComparison.InvariantCultureIgnoreCase)) + "?v=2024.0.0";
             Console.WriteLine("Loading " + url);
 
-            // UseShellExecute is needed on .NET Core to open a URL in the default browser.
-            Process.Start(new ProcessStartInfo(url)
+            // UseShellExecute is needed on .NET Core to open a URL in the default browser. This
+            // runs on the timer's thread, so a machine without a browser is caught here.
+            try
             {
-                UseShellExecute = true
-            });
+                Process.Start(new ProcessStartInfo(url)
+                {
+                    UseShellExecute = true
+                });
+            }
+            catch
+            {
+                Console.WriteLine("Error loading url");
+            }
         }
 
         private static void HandleDataFolders()
@@ -421,6 +430,7 @@ namespace DalvoVik
                 MoveInputFiles(context);
             }
 
+            if (!File.Exists(Global.DatabaseFileUploadedBasedPath)) new FileQIContextDatabaseCreator().Create(Global.DatabaseFileUploadedBasedPath);
             var options = new DbContextOptionsBuilder<FileQIContext>().UseSqlite(Global.ConnectionStringFileBased).Options;
             using (var context = new FileQIContext(options))
             {

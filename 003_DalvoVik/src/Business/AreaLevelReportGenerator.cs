@@ -125,9 +125,7 @@ namespace DalvoVik.Business
 
             List<string> selectedInd = GetModulesByTarget(_controller);
             Dictionary<string, string> validStates = _controller.Generated.GeneratedFiles;
-            // Trims the entry assembly path at its last backslash to get its folder, so this
-            // relies on Windows-style separators.
-            var exeLocation = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
+            var exeLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string stateFileName = Path.Combine(Path.Combine(exeLocation, "resources"), "usstatefips.txt");
             List<StateFips> exStates = ReadStateFipsCSV(stateFileName);
             foreach (string ind in selectedInd)
@@ -154,7 +152,7 @@ namespace DalvoVik.Business
         internal List<Dictionary<string, object>> GetCountiesFilterList()
         {
             List<Dictionary<string, object>> contiesList = new List<Dictionary<string, object>>();
-            var exeLocation = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
+            var exeLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string countyFileName = Path.Combine(Path.Combine(exeLocation, "resources"), "uspstco.json");
             Dictionary<string, Dictionary<string, string>> countyDictionary = new Dictionary<string, Dictionary<string, string>>();
             // Builds the controller directly rather than through GetControllerByTarget, so

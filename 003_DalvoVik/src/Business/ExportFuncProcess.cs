@@ -226,7 +226,7 @@ namespace DalvoVik.Business
             }
             else
             {
-                string path = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
+                string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 string rowExportVariablesFilePath = Path.Combine(Path.Combine(path, "resources"), "rowExportVariables.common.json");
 
                 if (Path.Exists(rowExportVariablesFilePath))

@@ -34,11 +34,8 @@ namespace DalvoVik.Business
 
         public HelpFile()
         {
-            // Cuts the assembly path at the last backslash, so this path logic only works with
-            // Windows-style separators.
-            var currentExecutableFolderFullName = Assembly.GetEntryAssembly().Location
-                .Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
-            var fn = Path.Combine(currentExecutableFolderFullName, @"resources\helplookup.csv");
+            var currentExecutableFolderFullName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            var fn = Path.Combine(currentExecutableFolderFullName, "resources", "helplookup.csv");
             if (File.Exists(fn))
             {
                 using (StreamReader streamReader = new StreamReader(fn))

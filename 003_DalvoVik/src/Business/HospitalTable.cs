@@ -41,8 +41,7 @@ namespace DalvoVik.Business
             {
 
                 var hospitals = GetHospitals();
-                var exePath = Assembly.GetEntryAssembly().Location
-                    .Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
+                var exePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 // uspstco.json maps a five-character state-county code to an object that has
                 // "abbreviation" and "county" entries.
                 var fn = Path.Combine(Path.Combine(exePath, "resources"), @"uspstco.json");

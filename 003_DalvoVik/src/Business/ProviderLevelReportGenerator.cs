@@ -46,7 +46,7 @@ namespace DalvoVik.Business
             TargetReportSelection trs = controller.ReportSelection.GetTargetReportSelection(Target.Provider);
             List<string> selectedHospitalIds= (trs as ProviderReportSelection).SelectedHosipitals;
 
-            var _filePath = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
+            var _filePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             var _fileName = Path.Combine(Path.Combine(_filePath, "resources"), "usstatefips.txt");
 
             hospitals.Hospitals = new List<Hospital>();

@@ -224,8 +224,8 @@ namespace DalvoVik.Controllers
         [HttpPost]
         public IActionResult OpenReadMe()
         {
-            var parentPath = Assembly.GetEntryAssembly().Location.Substring(0, Assembly.GetEntryAssembly().Location.LastIndexOf("\\"));
-            var readMeFilePath = Path.Combine(parentPath, "resources\\DalvoVik_Release_Notes.txt");
+            var parentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            var readMeFilePath = Path.Combine(parentPath, "resources", "DalvoVik_Release_Notes.txt");
             var FileInfo = new FileInfo(readMeFilePath);
 
             if (FileInfo.Exists)
