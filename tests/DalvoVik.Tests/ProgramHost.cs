@@ -1,0 +1,50 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+
+namespace DalvoVik.Tests;
+
+/// <summary>
+/// The program as Program and Startup join it, on a fresh data folder: appsettings.json leaves
+/// DataFolder empty, so the data lands in the user's application-data folder, which this test run
+/// points at a temporary folder.
+/// </summary>
+public sealed class ProgramHost : WebApplicationFactory<Program>
+{
+    public static readonly ProgramHost Shared = new();
+
+    private ProgramHost()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("data").FullName);
+        Program.Mode = "gui";
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(AppContext.BaseDirectory);
+
+    /// <summary>A client of one DalvoVik session, logged in as the seeded user.</summary>
+    public HttpClient LoggedInClient(string session)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("dalvoVikSessionId", session);
+        var token = (string)Post(client, "UserLoginService/Login", new { email = "systemadmin", password = "admin" })["token"];
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    public static JToken Post(HttpClient client, string api, object body)
+    {
+        var response = client.PostAsJsonAsync("/api/" + api, body).Result;
+        return Parse(response);
+    }
+
+    public static JToken Get(HttpClient client, string api) => Parse(client.GetAsync("/api/" + api).Result);
+
+    private static JToken Parse(HttpResponseMessage response)
+    {
+        var text = response.Content.ReadAsStringAsync().Result;
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException($"{(int)response.StatusCode}: {text}");
+        return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+    }
+}
