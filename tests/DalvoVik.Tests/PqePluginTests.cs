@@ -17,13 +17,13 @@ public class PqePluginTests
         File.WriteAllLines(input, new[]
         {
             "KEY,HOSPID,AGE,FEMALE,HOSPST,PSTCO,VISITLINK,DAYSTOEVENT,YEAR,DQTR,LOS,DIED,EDADMIT,HCUP_ED,DX1,DX2",
-            "4,E1,60,0,XA,91003,V4,10,2023,2,0,0,0,1,XD100,",
-            "2,E1,70,1,XA,91001,V2,20,2023,1,0,0,0,1,XH100,",
-            "1,E1,30,1,XA,91001,V1,10,2023,1,0,0,0,1,XD100,",
-            "3,E1,25,0,XA,91001,V3,15,2023,1,0,0,0,1,XD100,XD900",
-            "5,E2,20,1,XA,91003,V5,30,2023,3,0,0,0,1,XH100,",
-            "6,E2,50,0,XA,92001,V6,40,2023,3,0,0,0,1,XD100,",
-            "7,E2,45,1,XA,91001,V7,50,2023,4,0,0,0,0,XD100,"
+            "4,E1,60,0,XA,91003,V4,10,2023,2,0,0,0,1,Y0100,",
+            "2,E1,70,1,XA,91001,V2,20,2023,1,0,0,0,1,Y1100,",
+            "1,E1,30,1,XA,91001,V1,10,2023,1,0,0,0,1,Y0100,",
+            "3,E1,25,0,XA,91001,V3,15,2023,1,0,0,0,1,Y0100,Y0900",
+            "5,E2,20,1,XA,91003,V5,30,2023,3,0,0,0,1,Y1100,",
+            "6,E2,50,0,XA,92001,V6,40,2023,3,0,0,0,1,Y0100,",
+            "7,E2,45,1,XA,91001,V7,50,2023,4,0,0,0,0,Y0100,"
         });
         var errors = Host.Run("PQE", "generate", new() { ["input"] = input, ["saveto"] = folder, ["flags"] = "NDX:2" });
         Assert.Empty(errors);
@@ -74,7 +74,7 @@ public class PqePluginTests
         var xml = File.ReadAllText(Path.Combine(folder, "CaseDetail_QE01_row2.xml"));
         Assert.Contains("Visits for Non-Traumatic Dental Conditions in ED", xml);
         Assert.Contains("Any Diagnosis above matches a Diagnosis in set TraumaToFace", xml);
-        Assert.Contains("<td1>XD100</td1>", xml);
+        Assert.Contains("<td1>Y0100</td1>", xml);
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class PqePluginTests
         Assert.Contains("MAREA", Host.Result<string>("PQE", "getstratifiers"));
         Assert.Equal(18, Host.Result<List<DalvoVik.Generator.Common.QIFormats.QIFormat>>("PQE", "getstratifiercodelist", new() { ["stratifiers"] = "POPCAT" }).Count);
         var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PQE", "getcodelist", new() { ["codename"] = "HeartFailure" }));
-        Assert.Equal("XH100", (string)codeSet["Formats"][0]["Code"]);
+        Assert.Equal("Y1100", (string)codeSet["Formats"][0]["Code"]);
         Assert.Equal("Sample heart failure diagnosis codes", (string)codeSet["SetName"]);
         Assert.Equal("Cedar County, XB", Host.Result<Dictionary<string, Dictionary<string, string>>>("PQE", "getcountyname")["MAREA"]["92001"]);
         Assert.Contains("\"RA\"", Host.Result<string>("PQE", "getreportvariablelist"));

@@ -16,12 +16,12 @@ public class PsiPluginTests
         File.WriteAllLines(input, new[]
         {
             "KEY,HOSPID,DRG,MDC,SEX,AGE,RACE,YEAR,DQTR,PAY1,DISP,LOS,ATYPE,DX1,DX2,DX3,DXPOA1,DXPOA2,DXPOA3,PR1",
-            "1,H1,901,4,1,72,1,2023,2,1,1,5,1,XA001,XA100,,Y,N,,",
-            "2,H1,902,4,2,55,2,2023,2,2,1,4,1,XA001,XA200,,Y,N,,",
-            "3,H1,901,4,2,40,1,2023,3,3,1,3,1,XA001,,,Y,,,",
-            "4,H2,901,4,1,80,1,2023,3,1,1,6,1,XA001,XA100,XA200,Y,N,N,",
-            "5,H2,902,4,2,30,1,2023,4,1,1,2,1,XA001,,,Y,,,",
-            "6,H2,800,4,1,60,1,2023,4,1,1,2,1,XA001,XA100,,Y,N,,"
+            "1,H1,901,4,1,72,1,2023,2,1,1,5,1,X0001,X0100,,Y,N,,",
+            "2,H1,902,4,2,55,2,2023,2,2,1,4,1,X0001,X0200,,Y,N,,",
+            "3,H1,901,4,2,40,1,2023,3,3,1,3,1,X0001,,,Y,,,",
+            "4,H2,901,4,1,80,1,2023,3,1,1,6,1,X0001,X0100,X0200,Y,N,N,",
+            "5,H2,902,4,2,30,1,2023,4,1,1,2,1,X0001,,,Y,,,",
+            "6,H2,800,4,1,60,1,2023,4,1,1,2,1,X0001,X0100,,Y,N,,"
         });
         var errors = Host.Run("PSI", "generate", new() { ["input"] = input, ["saveto"] = folder, ["flags"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" });
         Assert.Empty(errors);
@@ -95,7 +95,7 @@ public class PsiPluginTests
         Assert.Equal(new[] { "Male", "Female" }, codes.Select(c => c.Description));
         var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PSI", "getcodelist", new() { ["codename"] = "IATROID" }));
         Assert.Equal("Sample iatrogenic pneumothorax diagnosis codes", (string)codeSet["SetNameDescription"]);
-        Assert.Equal("XA100", (string)codeSet["FormatList"][0]["Code"]);
+        Assert.Equal("X0100", (string)codeSet["FormatList"][0]["Code"]);
         Assert.Equal("Alder County, XA", Host.Result<Dictionary<string, Dictionary<string, string>>>("PSI", "getcountyname")["MAREA"]["91001"]);
         Assert.Contains("\"RP\"", Host.Result<string>("PSI", "getreportvariablelist"));
         Assert.Contains("PS15", Host.Result<string>("PSI", "getcompositeindicatorlist"));
