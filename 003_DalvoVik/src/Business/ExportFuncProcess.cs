@@ -41,7 +41,7 @@ namespace DalvoVik.Business
             var count = logHandler.logMsgCount();
             if (logHandler.isErrorLog(count))
             {
-                return new { success = false, error = Global.logMsg[Global.logMsg.Count - 1].logTxt };
+                return new { result = false, message = Global.logMsg[Global.logMsg.Count - 1].logTxt };
             }
             bool byPosition = (bool)options["ByPosition"];
             bool byName = (bool)options["ByName"];
@@ -70,13 +70,13 @@ namespace DalvoVik.Business
                         if (Global.CurrentMapping == null)
                         {
                             Global.logMsg.Add(new Log { logType = LogType.MessageBox, logTxt = "Currently, you can only save a mapping file during the same session that you loaded the data." });
-                            return new { success = false, error = Global.logMsg[Global.logMsg.Count - 1].logTxt };
+                            return new { result = false, message = Global.logMsg[Global.logMsg.Count - 1].logTxt };
                         }
                         var fileHeaders = JsonConvert.DeserializeObject<List<DataMappingInputColumn>>(_sessionConfig.GetConfigValue("StageColumns"));
                         if (fileHeaders.Any(x => x.ColumnName.Contains(":")))
                         {
                             Global.logMsg.Add(new Log { logType = LogType.MessageBox, logTxt = "You cannot save this mapping 'By Name' because some of your columns have a colon (:) character in their names. Try saving this mapping 'By Position' instead, or remove the colons from your column names." });
-                            return new { success = false, error = Global.logMsg[Global.logMsg.Count - 1].logTxt };
+                            return new { result = false, message = Global.logMsg[Global.logMsg.Count - 1].logTxt };
                         }
                         // make sure the target file exists
                         if (!File.Exists(fileFullName))
@@ -98,14 +98,14 @@ namespace DalvoVik.Business
             {
                 Logger.ShowError("", ex, Global);
                 _telemetryLogger.LogErrorTelemetry(ex);
-                return new { success = false, error = ex.Message };
+                return new { result = false, message = ex.Message };
             }
             if (logHandler.isErrorLog(count))
             {
-                return new { success = false, error = Global.logMsg[Global.logMsg.Count - 1].logTxt };
+                return new { result = false, message = Global.logMsg[Global.logMsg.Count - 1].logTxt };
             }
 
-            return new { success = true, error = "" };
+            return new { result = true, message = "" };
         }
 
         public object ExportData(Dictionary<string, object> options)

@@ -220,8 +220,9 @@ namespace DalvoVik.Business.FileImportProcess.FileFormats
             bytesProcessed += lineBytes;
 
             // The percentage is rounded up and guarded against a zero-size file. Example: 150 of
-            // 1000 bytes gives 15, and 151 gives 16.
-            percentProcessed = fileSizeInBytes > 0 ? Math.Ceiling((bytesProcessed * 100.0) / fileSizeInBytes) : 0;
+            // 1000 bytes gives 15, and 151 gives 16. Line sizes count a two-byte line end, so a file
+            // with one-byte line ends would pass 100: the percentage stops there.
+            percentProcessed = fileSizeInBytes > 0 ? Math.Min(100, Math.Ceiling((bytesProcessed * 100.0) / fileSizeInBytes)) : 0;
 
             if (Global.CurrentMapping.firstRowIsColumnHeadings)
                 Global.totalFileRecords = rowsRead - 1;
