@@ -40,7 +40,7 @@ public class InputFlow
             column["QiVariableName"] = "Present on Admission " + ((string)column["ColumnName"]).Substring(5);
         Answers["SetMapping"] = ProgramHost.Post(Client, "MappingService/SetMapping", mapping["InputVars"]);
         Answers["GetMappingCheckVars"] = ProgramHost.Get(Client, "MappingCheckService/GetMappingCheckVars");
-        Answers["SaveMappingCheckRecommendedVarsReact"] = JToken.FromObject(Client.PostAsync("/api/MappingCheckService/SaveMappingCheckRecommendedVarsReact", Json(new { format = ".csv", name = session + "_mapcheck", description = "" })).Result.Headers.GetValues("filePath").First());
+        Answers["SaveMappingCheckRecommendedVarsReact"] = JToken.FromObject(Client.PostAsync("/api/MappingCheckService/SaveMappingCheckRecommendedVarsReact", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { format = ".csv", name = session + "_mapcheck", description = "" }), System.Text.Encoding.UTF8, "application/json")).Result.Headers.GetValues("filePath").First());
         ProgramHost.Post(Client, "PrepareCrosswalkService/StartPrepare", new { });
         Answers["GetPrepareCrosswalkProgress"] = Poll("PrepareCrosswalkService/GetPrepareCrosswalkProgress");
         Answers["GetCrossWalkVars"] = ProgramHost.Get(Client, "CrosswalkService/GetCrossWalkVars");
@@ -58,8 +58,6 @@ public class InputFlow
             status = ProgramHost.Get(Client, api);
         return status;
     }
-
-    public static HttpContent Json(object body) => new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
 
     private static byte[] Workbook(string[] lines)
     {

@@ -120,6 +120,9 @@ public class EmergencyInputTests(EmergencyInput flow) : IClassFixture<EmergencyI
         var wrong = new InputFlow("emergency-no-county", "Emergency", "nocounty.csv", lines);
         var warning = wrong.Answers["GetDataLoadReport"]["Warnings"].First();
         Assert.Equal(("Patient State/County Code", "Required field is not mapped - rows not loaded"), ((string)warning["column_name"], (string)warning["message"]));
+        var missing = ProgramHost.Get(wrong.Client, "GenerateIndicatorsService/GetMissingRequiredFields");
+        Assert.Equal("Patient State/County Code", (string)missing["missing_required_fields_list"][0]["Name"]);
+        Assert.Equal("The input file lacks a field that the PQE indicators need.", (string)missing["msg"]);
         var errors = ProgramHost.Post(wrong.Client, "ExportFuncServices/SaveDataErrorsReportReact", new { format = ".csv", name = "errors", description = "", pass = 2 });
         Assert.Contains("Required field is not mapped - rows not loaded", File.ReadAllText((string)errors["filePath"]));
 

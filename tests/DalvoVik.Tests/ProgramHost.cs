@@ -1,5 +1,4 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Newtonsoft.Json.Linq;
@@ -35,8 +34,8 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
 
     public static JToken Post(HttpClient client, string api, object body)
     {
-        var response = client.PostAsJsonAsync("/api/" + api, body).Result;
-        return Parse(response);
+        var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+        return Parse(client.PostAsync("/api/" + api, content).Result);
     }
 
     public static JToken Get(HttpClient client, string api) => Parse(client.GetAsync("/api/" + api).Result);

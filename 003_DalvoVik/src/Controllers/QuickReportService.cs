@@ -57,7 +57,7 @@ namespace DalvoVik.Controllers
             if ((inputPath.ToLower().EndsWith(".csv") || inputPath.ToLower().EndsWith(".txt")) && System.IO.File.Exists(inputPath))
             {
                 bool firstRowContainsNames = false;
-                string reader = _sessionConfig.GetConfigValue("FileOptions");
+                string reader = _sessionConfig.GetConfigValue("FileOptions" + Global.FileUploadDataType);
                 if (reader != null)
                 {
                     Options opt = JsonConvert.DeserializeObject<DalvoVik.Models.Options>(reader);
@@ -112,7 +112,7 @@ namespace DalvoVik.Controllers
                     if ((inputPath.ToLower().EndsWith(".csv") || inputPath.ToLower().EndsWith(".txt")) && System.IO.File.Exists(inputPath))
                     {
                         bool firstRowContainsNames = false;
-                        string reader = _sessionConfig.GetConfigValue("FileOptions");
+                        string reader = _sessionConfig.GetConfigValue("FileOptions" + Global.FileUploadDataType);
                         if (reader != null)
                         {
                             Options opt = JsonConvert.DeserializeObject<DalvoVik.Models.Options>(reader);
