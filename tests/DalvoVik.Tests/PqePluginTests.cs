@@ -86,9 +86,9 @@ public class PqePluginTests
         Assert.Contains("AK,AR", Host.Result<string>("PQE", "getstateswithvisitlinks"));
         Assert.Contains("MAREA", Host.Result<string>("PQE", "getstratifiers"));
         Assert.Equal(18, Host.Result<List<DalvoVik.Generator.Common.QIFormats.QIFormat>>("PQE", "getstratifiercodelist", new() { ["stratifiers"] = "POPCAT" }).Count);
-        var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PQE", "getcodelist", new() { ["codename"] = "HeartFailure" }));
-        Assert.Equal("Y1100", (string)codeSet["Formats"][0]["Code"]);
-        Assert.Equal("Sample heart failure diagnosis codes", (string)codeSet["SetName"]);
+        var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PQE", "getcodelist", new() { ["codename"] = "HEARTFAILURE" }));
+        Assert.Equal("Y1100", (string)codeSet["QIFormats"][0]["Code"]);
+        Assert.Equal("Sample heart failure diagnosis codes", (string)codeSet["SetNameDescription"]);
         Assert.Equal("Cedar County, XB", Host.Result<Dictionary<string, Dictionary<string, string>>>("PQE", "getcountyname")["MAREA"]["92001"]);
         Assert.Contains("\"RA\"", Host.Result<string>("PQE", "getreportvariablelist"));
         Assert.Equal(0.02, Host.Result<Dictionary<string, double>>("PQE", "getpopulationref")["PQ01"]);

@@ -95,7 +95,7 @@ public class PsiPluginTests
         Assert.Equal(new[] { "Male", "Female" }, codes.Select(c => c.Description));
         var codeSet = Newtonsoft.Json.Linq.JObject.Parse(Host.Result<string>("PSI", "getcodelist", new() { ["codename"] = "IATROID" }));
         Assert.Equal("Sample iatrogenic pneumothorax diagnosis codes", (string)codeSet["SetNameDescription"]);
-        Assert.Equal("X0100", (string)codeSet["FormatList"][0]["Code"]);
+        Assert.Equal("X0100", (string)codeSet["QIFormats"][0]["Code"]);
         Assert.Equal("Alder County, XA", Host.Result<Dictionary<string, Dictionary<string, string>>>("PSI", "getcountyname")["MAREA"]["91001"]);
         Assert.Contains("\"RP\"", Host.Result<string>("PSI", "getreportvariablelist"));
         Assert.Contains("PS15", Host.Result<string>("PSI", "getcompositeindicatorlist"));

@@ -52,9 +52,9 @@ namespace PSIGenerator.Reports
 				}
 				else
 					outList.AddRange(qiFormatList.Where((QIFormat p) => p.Name == codename).ToList());
-				// The result is one JSON object with SetNameDescription and FormatList; no matches
+				// The result is one JSON object with SetNameDescription and QIFormats, as the host reads it; no matches
 				// give an empty list, not an error.
-				OnResultGenerated(new ResultCallBackEvent<string> { Result = JsonConvert.SerializeObject(new { SetNameDescription = setNameDescription, FormatList = outList }) });
+				OnResultGenerated(new ResultCallBackEvent<string> { Result = JsonConvert.SerializeObject(new { SetNameDescription = setNameDescription, QIFormats = outList }) });
 			}
 			catch (Exception ex)
 			{

@@ -643,7 +643,7 @@ namespace DalvoVik.Controllers
                 mdcFlag = versionController.Generated.MDCFlag;
             }
 
-            flags = $"-flags \"PRDAY:{prdayFlag},COVID_19:{covidFlag},MDC_PROVIDED:{(mdcFlag ? "1" : "0")}\"";
+            flags = $"PRDAY:{prdayFlag},COVID_19:{covidFlag},MDC_PROVIDED:{(mdcFlag ? "1" : "0")}";
 
             var columns = _dataTypeSettingRepository.GetValue(Global.FileUploadDataType, "PatientLevelCaseDetailRows").Value;
             // Build QUALANIX api Params

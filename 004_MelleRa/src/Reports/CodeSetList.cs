@@ -61,8 +61,8 @@ namespace MelleRa.Reports
                 OnResultGenerated(new ResultCallBackEvent<string>(){
                         Result = JsonConvert.SerializeObject(new
                         {
-                            SetName = setNameDescription,
-                            Formats = outList  
+                            SetNameDescription = setNameDescription,
+                            QIFormats = outList
                         })
                     });
                 
