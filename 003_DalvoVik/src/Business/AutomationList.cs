@@ -54,7 +54,7 @@ namespace DalvoVik.Business
         {
             Thread newThread = new Thread(() => RunScriptFromUI(fileLoc, automationInput, automationMapping, automationExportLoc, automationDataVersion, dalvoVikSessionId, claimsPrincipal));
             newThread.IsBackground = true;
-            newThread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) newThread.SetApartmentState(ApartmentState.STA);
             // The stopwatch is shared by the instance and never reset, so a second run adds its
             // time to the first run's elapsed value.
             stopwatch.Start();

@@ -165,7 +165,7 @@ namespace DalvoVik.Business
                     // The type name comes from the URL path. For example, "/API/Foo/Run" gives
                     // "Dalvovik.Controllers.Foo" and the method "Run". The match ignores case and
                     // also requires DalvoVikServiceAttribute.
-                    string targetService = "Dalvovik" + apiURL.Substring(0, apiURL.LastIndexOf("/")).Replace("/", ".").Replace("API", "Controllers");
+                    string targetService = "Dalvovik" + apiURL.Substring(0, apiURL.LastIndexOf("/")).Replace("/", ".").Replace("API", "Controllers", StringComparison.OrdinalIgnoreCase);
                     string targetMethod = apiURL.Substring(apiURL.LastIndexOf("/") + 1);
                     Type service = Assembly.GetExecutingAssembly().GetTypes()
                                                .Where(t => t.GetCustomAttributes(false).Any(a => a is DalvoVikServiceAttribute) && t.FullName.Equals(targetService, StringComparison.OrdinalIgnoreCase))

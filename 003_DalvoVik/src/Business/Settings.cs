@@ -356,13 +356,13 @@ namespace DalvoVik.Business
             var thread = new Thread(() => DoSendContactUsMessage(mapi));
             // The mail client calls run on a separate STA thread, which COM-based MAPI requires,
             // so the caller is not blocked by the mail window.
-            thread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
         public void SendContactUsMessageWithFile(string downloadFolderPath)
         {
             var thread = new Thread(() => DoSendContactUsMessageWithFile(downloadFolderPath));
-            thread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
         private void DoSendContactUsMessageWithFile(string downloadFolderPath)
@@ -386,13 +386,13 @@ namespace DalvoVik.Business
         {
             var mapi = new MAPI(key);
             var thread = new Thread(() => DoSendSessionLog(path, mapi, userDir));
-            thread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
         public void SendAdvancedSessionLogWithFile(string path, string downloadFolderPath, string userDir)
         {
             var thread = new Thread(() => DoSendSessionLogWithFile(path, downloadFolderPath, userDir));
-            thread.SetApartmentState(ApartmentState.STA);
+            if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
         }
         private void DoSendSessionLog(string filepath, MAPI mapi, string userDir)

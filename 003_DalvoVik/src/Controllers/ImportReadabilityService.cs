@@ -41,7 +41,7 @@ namespace DalvoVik.Controllers
         {
             ImportProgressModel p = _readabilityProcess.GetReadabilityProgress();
             // A new model is returned and hasError is filled from the result code, so it is true
-            // when the code is OK.
+            // when the code is Error.
             return Ok(new ImportProgressModel
             {
                 PercentProcessed = p.PercentProcessed,
@@ -51,7 +51,7 @@ namespace DalvoVik.Controllers
                 KiloBytesTotal = p.KiloBytesTotal,
                 Message = p.Message,
                 ResultCode = p.ResultCode,
-                hasError = p.ResultCode == EResultCode.OK
+                hasError = p.ResultCode == EResultCode.Error
             });
         }
 

@@ -545,7 +545,7 @@ namespace DalvoVik.Controllers
         }
 
         [Attributes.DalvoVikAPI(SkipRecording = true)]
-        [Attributes.DalvoVikApiProgressStatus]
+        [Attributes.DalvoVikApiProgressStatus(PercentProcessed = "Percent", hasError = "Success")]
         [HttpPost("[action]")]
         public ActionResult<Models.ExportAllPatientStatus> ExportAllPatientStatus()
         {

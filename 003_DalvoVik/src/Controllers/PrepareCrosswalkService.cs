@@ -57,7 +57,7 @@ namespace DalvoVik.Controllers
                 KiloBytesTotal = userProgress.KiloBytesTotal,
                 Message = userProgress.Message,
                 ResultCode = userProgress.ResultCode,
-                hasError = (userProgress.ResultCode == Models.EResultCode.OK)? true : false
+                hasError = (userProgress.ResultCode == Models.EResultCode.Error)? true : false
             });
         }
 

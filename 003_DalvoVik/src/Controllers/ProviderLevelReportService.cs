@@ -152,6 +152,7 @@ namespace DalvoVik.Controllers
         /// </summary>
         /// <param name="postParams"></param>
         /// <returns></returns>
+        [DalvoVikAPI]
         [HttpPost("[action]")]
         public IActionResult SetSelectedHospitals([FromBody] SelectedHospital postParams)
         {
