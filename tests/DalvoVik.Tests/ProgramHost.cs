@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Newtonsoft.Json.Linq;
 
 namespace DalvoVik.Tests;
@@ -21,6 +22,14 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(AppContext.BaseDirectory);
+
+    /// <summary>The test server allows synchronous reads of the body, as StartupHelper sets Kestrel to.</summary>
+    protected override TestServer CreateServer(IWebHostBuilder builder)
+    {
+        var server = base.CreateServer(builder);
+        server.AllowSynchronousIO = true;
+        return server;
+    }
 
     /// <summary>A client of one DalvoVik session, logged in as the seeded user.</summary>
     public HttpClient LoggedInClient(string session)

@@ -19,7 +19,7 @@ namespace DalvoVik.Business
         public int downloadPercent = 0;
         public string errorMsg = "";
         public string downloadFile = "";
-        public string downloadDir = SessionConfig.PathCombine(SessionConfig.PathCombine(Environment.ExpandEnvironmentVariables("%userprofile%"), "Downloads"), "DalvoVik") + "\\";
+        public string downloadDir = SessionConfig.PathCombine(SessionConfig.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), "DalvoVik") + Path.DirectorySeparatorChar;
         private static DownloadNewVersion downloader;
         private static bool isDownloadInProgress = false;
         private static object downloadCheckLock = new object();

@@ -146,11 +146,12 @@ namespace DalvoVik.Business
                 // The output file sits next to the input and is named after the module. For
                 // example, input /d/x/PSI.csv with module PSI gives /d/x/PSI_ProvObserved.csv. A
                 // module name missing from inputfiles throws here and lands in the catch below.
+                string inputfile = CurrentReportGeneratorStatus.AllInputFiles[CurrentReportGeneratorStatus.AllmList[0]];
                 Thread TReportProcessing = new
                     (() => StartRunReport(
                         dataVersion,
-                        CurrentReportGeneratorStatus.AllInputFiles[CurrentReportGeneratorStatus.AllmList[0]],
-                        Path.Combine(Path.GetDirectoryName(CurrentReportGeneratorStatus.AllInputFiles[CurrentReportGeneratorStatus.AllmList[0]])!, CurrentReportGeneratorStatus.AllmList[0] + "_ProvObserved.csv"),
+                        inputfile,
+                        Path.Combine(Path.GetDirectoryName(inputfile)!, CurrentReportGeneratorStatus.AllmList[0] + "_ProvObserved.csv"),
                         CurrentReportGeneratorStatus.SelectedIndicatorCommaList,
                         CurrentReportGeneratorStatus.SelectedStratCommaList,
                         selectedDateRange,

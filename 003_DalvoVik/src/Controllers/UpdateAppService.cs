@@ -229,7 +229,7 @@ namespace DalvoVik.Controllers
                 foreach (var v in versions)
                 {
                     QiVersion version = new QiVersion();
-                    var versionNum = v.TrimEnd('\\').Remove(0, v.LastIndexOf("\\") + 1);
+                    var versionNum = Path.GetFileName(v.TrimEnd('\\'));
                     if (CheckVersionInstalled(versionNum) && compatibleDataVersion.Contains(versionNum))
                     {
                         if (System.IO.File.Exists(Path.Combine(v, "versionInfo.txt")))
@@ -246,7 +246,7 @@ namespace DalvoVik.Controllers
                         }
                         else
                         {
-                            version.Version = v.TrimEnd('\\').Remove(0, v.LastIndexOf("\\") + 1);
+                            version.Version = Path.GetFileName(v.TrimEnd('\\'));
                             version.VersionLabel = "v" + version.Version;
                         }
                         qiVersions.Add(version);
