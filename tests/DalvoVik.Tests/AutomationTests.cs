@@ -36,7 +36,7 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
     private static Process CommandLine(params string[] args)
     {
         var tfm = new DirectoryInfo(AppContext.BaseDirectory);
-        var folder = Path.Combine(tfm.Parent.Parent.Parent.Parent.Parent.FullName, "003_DalvoVik", "bin", tfm.Parent.Name, tfm.Name);
+        var folder = Path.Combine(ProgramHost.RepositoryFolder, "003_DalvoVik", "bin", tfm.Parent.Name, tfm.Name);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("DalvoVik.dll");
         foreach (var arg in args) start.ArgumentList.Add(arg);

@@ -15,6 +15,9 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
 {
     public static readonly ProgramHost Shared = new();
 
+    /// <summary>The repository's root, five folders above tests/DalvoVik.Tests/bin/&lt;Configuration&gt;/net10.0/.</summary>
+    public static readonly string RepositoryFolder = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Parent.Parent.Parent.FullName;
+
     private ProgramHost()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("data").FullName);

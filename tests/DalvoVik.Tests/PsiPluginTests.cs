@@ -13,16 +13,7 @@ public class PsiPluginTests
     internal static string Generate(string folder)
     {
         var input = Path.Combine(folder, "inpatient.csv");
-        File.WriteAllLines(input, new[]
-        {
-            "KEY,HOSPID,DRG,MDC,SEX,AGE,RACE,YEAR,DQTR,PAY1,DISP,LOS,ATYPE,DX1,DX2,DX3,DXPOA1,DXPOA2,DXPOA3,PR1",
-            "1,H1,901,4,1,72,1,2023,2,1,1,5,1,X0001,X0100,,Y,N,,",
-            "2,H1,902,4,2,55,2,2023,2,2,1,4,1,X0001,X0200,,Y,N,,",
-            "3,H1,901,4,2,40,1,2023,3,3,1,3,1,X0001,,,Y,,,",
-            "4,H2,901,4,1,80,1,2023,3,1,1,6,1,X0001,X0100,X0200,Y,N,N,",
-            "5,H2,902,4,2,30,1,2023,4,1,1,2,1,X0001,,,Y,,,",
-            "6,H2,800,4,1,60,1,2023,4,1,1,2,1,X0001,X0100,,Y,N,,"
-        });
+        File.WriteAllLines(input, InpatientInput.InpatientLines);
         var errors = Host.Run("PSI", "generate", new() { ["input"] = input, ["saveto"] = folder, ["flags"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" });
         Assert.Empty(errors);
         return Path.Combine(folder, "PSI_HOSP_MEASURES_OUTFILE_MEAS.csv");

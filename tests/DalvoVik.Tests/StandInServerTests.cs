@@ -17,8 +17,7 @@ public sealed class StandInServer : IDisposable
 
     public StandInServer()
     {
-        var tfm = new DirectoryInfo(AppContext.BaseDirectory);
-        var script = Path.Combine(tfm.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "standin_server.py");
+        var script = Path.Combine(ProgramHost.RepositoryFolder, "stubs", "standin_server.py");
         Directory.CreateDirectory(Path.Combine(Folder, "updates"));
         Directory.CreateDirectory(Path.Combine(Folder, "data"));
         var unzipped = Directory.CreateTempSubdirectory("generator").FullName;
