@@ -14,23 +14,38 @@ public class InputFlow
 {
     public HttpClient Client { get; }
     public Dictionary<string, JToken> Answers { get; } = new();
+    private readonly string session;
     public string Upload => (string)Answers["UploadSelectedFile"]["response"];
     public string UploadFolder => Path.GetDirectoryName(Path.GetDirectoryName(Upload));
 
-    public InputFlow(string session, string dataType, string fileName, string[] lines)
+    public InputFlow(string session, string dataType, string fileName, string[] lines) : this(session)
     {
+        Prepare(dataType, fileName, lines, false);
+        Load();
+    }
+
+    public InputFlow(string session)
+    {
+        this.session = session;
         Client = ProgramHost.Shared.LoggedInClient(session);
         Answers["LoadPage"] = ProgramHost.Get(Client, "LandingService/LoadPage");
+    }
+
+    /// <summary>The calls from the upload to the saved crosswalk; an appended file's options are
+    /// set twice, as when the user steps back to the options screen.</summary>
+    public void Prepare(string dataType, string fileName, string[] lines, bool append)
+    {
         var content = new MultipartFormDataContent
         {
             { new StringContent(fileName), "fileName" },
             { new StringContent(dataType), "dataType" },
-            { new StringContent("false"), "isAppend" },
+            { new StringContent(append.ToString().ToLower()), "isAppend" },
             { new ByteArrayContent(fileName.EndsWith(".xlsx") ? Workbook(lines) : System.Text.Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n")), "file", fileName }
         };
         Answers["UploadSelectedFile"] = JToken.Parse(Client.PostAsync("/api/FileUploadService/UploadSelectedFile", content).Result.Content.ReadAsStringAsync().Result);
-        Answers["SelectFile"] = ProgramHost.Post(Client, "SelectInputFileService/SelectFile", new { selectFile = Upload, appendFile = false });
-        Answers["SetOptions"] = ProgramHost.Post(Client, "SelectFileOptionsService/SetOptions", new { FirstRowContainsNames = true, ValuesAreEnclosedInQuotes = false, UnknownFormatOption = true });
+        Answers["SelectFile"] = ProgramHost.Post(Client, "SelectInputFileService/SelectFile", new { selectFile = Upload, appendFile = append });
+        for (var times = append ? 2 : 1; times > 0; times--)
+            Answers["SetOptions"] = ProgramHost.Post(Client, "SelectFileOptionsService/SetOptions", new { FirstRowContainsNames = true, ValuesAreEnclosedInQuotes = false, UnknownFormatOption = true });
         ProgramHost.Get(Client, "ImportReadabilityService/PerformReadabilityValidation");
         Answers["GetStatusReadabilityValidation"] = Poll("ImportReadabilityService/GetStatusReadabilityValidation");
         Answers["GetReadabilityValidationStats"] = ProgramHost.Get(Client, "ImportReadabilityService/GetReadabilityValidationStats");
@@ -45,16 +60,21 @@ public class InputFlow
         Answers["GetPrepareCrosswalkProgress"] = Poll("PrepareCrosswalkService/GetPrepareCrosswalkProgress");
         Answers["GetCrossWalkVars"] = ProgramHost.Get(Client, "CrosswalkService/GetCrossWalkVars");
         Answers["SaveCrossWalkVars"] = ProgramHost.Post(Client, "CrosswalkService/SaveCrossWalkVars", Answers["GetCrossWalkVars"]["resultData"]);
+    }
+
+    public void Load()
+    {
         Answers["StartDataLoad"] = ProgramHost.Post(Client, "DataLoaderService/StartDataLoad", new { });
         Answers["GetStatus"] = Poll("DataLoaderService/GetStatus");
         Answers["GetDataLoadReport"] = ProgramHost.Get(Client, "DataLoaderService/GetDataLoadReport");
         Answers["GetTotalRecordInputFile"] = ProgramHost.Get(Client, "DataCheckService/GetTotalRecordInputFile");
     }
 
-    public JToken Poll(string api)
+    public JToken Poll(string api, Func<JToken, bool> done = null)
     {
+        done ??= status => (double)status["PercentProcessed"] >= 100;
         JToken status = null;
-        for (var tries = 0; tries < 240 && (status == null || (double)status["PercentProcessed"] < 100); tries++, Thread.Sleep(250))
+        for (var tries = 0; tries < 240 && (status == null || !done(status)); tries++, Thread.Sleep(250))
             status = ProgramHost.Get(Client, api);
         return status;
     }

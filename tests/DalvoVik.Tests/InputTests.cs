@@ -131,3 +131,33 @@ public class EmergencyInputTests(EmergencyInput flow) : IClassFixture<EmergencyI
         Assert.DoesNotContain(ProgramHost.Get(wrong.Client, "SettingsService/GetUploadedInputFiles"), f => (int)f["Key"] == key);
     }
 }
+
+public class InputFileTests
+{
+    [Fact]
+    public void AnAppendedFileAddsItsRowsOnceAndTheLoadCountsTheRejectedRow()
+    {
+        var flow = new InputFlow("inpatient-append");
+        flow.Prepare("Inpatient", "first.csv", InpatientInput.InpatientLines, false);
+        flow.Load();
+        string[] more = { InpatientInput.InpatientLines[0], "7,H1,901,4,2,66,1,2023,4,1,1,3,1,X0001,,,Y,,,", "8,H2,901,4,,50,1,2023,4,1,1,3,1,X0001,,,Y,,," };
+        flow.Prepare("Inpatient", "more.csv", more, true);
+        flow.Load();
+        Assert.Equal(InpatientInput.InpatientLines.Concat(more.Skip(1)), File.ReadAllLines(flow.Client.GetStringAsync("/api/SettingsService/GetSelectedInputFile").Result));
+        Assert.Equal((7, 1), ((int)flow.Answers["GetStatus"]["TotalRowsLoaded"], (int)flow.Answers["GetStatus"]["TotalRowsExcluded"]));
+    }
+
+    [Fact]
+    public void ACancelledLoadStopsAndSaysSo()
+    {
+        var flow = new InputFlow("inpatient-cancel");
+        var rows = Enumerable.Range(1, 300000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
+        flow.Prepare("Inpatient", "large.csv", rows.Prepend(InpatientInput.InpatientLines[0]).ToArray(), false);
+        ProgramHost.Post(flow.Client, "DataLoaderService/StartDataLoad", new { });
+        flow.Poll("DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
+        ProgramHost.Post(flow.Client, "DataLoaderService/Cancel", new { });
+        var cancelled = flow.Poll("DataLoaderService/GetStatus", status => (string)status["Status"] != "Loading Rows");
+        Assert.Equal(("ERROR", "\nCancel Reading File Process."), ((string)cancelled["Status"], (string)cancelled["Message"]));
+        Assert.True((double)cancelled["PercentProcessed"] < 100);
+    }
+}

@@ -66,6 +66,7 @@ namespace DalvoVik.Business
 
             // add combine file to the session
             sessionConfig.AddOrUpdateConfig(QiConstants.selectedInputFileKey, combinedFilePath);
+            Global.TempAppendFileCreated = true;
         }
 
         /// <summary>

@@ -53,7 +53,8 @@ namespace DalvoVik.Business
                 res.RowsProcessed = _dataLoaderFile.Reader.RowsRead;
                 res.PercentProcessed = displayPercent;
                 res.KiloBytesTotal = _dataLoaderFile.Reader.FileSizeInBytes / 1024;
-                res.TotalRowsLoaded = _dataLoaderFile._progress.InputRowsProcessed;
+                res.TotalRowsLoaded = _dataLoaderFile._progress.InputRowsAccepted;
+                res.TotalRowsExcluded = _dataLoaderFile._progress.InputRowsRejected;
 
             }
             catch (Exception ex)

@@ -344,7 +344,7 @@ namespace DalvoVik.Controllers
         [HttpPost("[action]")]
         public IActionResult Cancel()
         {
-            return Ok(new { result = true, message = "cancel" });
+            return Ok(new { result = true, message = _qualanixServiceProvider.GetOrSet<Business.FileImportProcess.DataLoaderFile>(sessionId).CancelThreadProcess() });
         }
 
         [DalvoVikAPI]

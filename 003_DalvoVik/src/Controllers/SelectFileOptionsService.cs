@@ -185,11 +185,6 @@ namespace DalvoVik.Controllers
 
                 new AppendFile(Global).UpdateLastAppendConfigsIfApplicable(_sessionConfig, isAppendedFile);
 
-                if (isAppendedFile && !Global.TempAppendFileCreated)
-                {
-                    new AppendFile(Global).HandleAppend(_sessionConfig);
-                }
-
                 bool useMappingFile = o.UseMappingFile ?? false;
 
                 this.Global.CurrentMapping.Filename = useMappingFile ? o.MappingFilename : null;
@@ -206,6 +201,11 @@ namespace DalvoVik.Controllers
                 }
                 this.Global.CurrentMapping.firstRowIsColumnHeadings = o.FirstRowContainsNames ?? this.Global.CurrentMapping.firstRowIsColumnHeadings;
                 this.Global.CurrentMapping.quoteDelimitedStrings = o.ValuesAreEnclosedInQuotes ?? this.Global.CurrentMapping.quoteDelimitedStrings;
+
+                if (isAppendedFile && !Global.TempAppendFileCreated)
+                {
+                    new AppendFile(Global).HandleAppend(_sessionConfig);
+                }
 
                 string filename = _sessionConfig.GetConfigValue("InputFile");
 

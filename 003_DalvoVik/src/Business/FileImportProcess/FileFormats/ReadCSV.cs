@@ -155,8 +155,15 @@ namespace DalvoVik.Business.FileImportProcess.FileFormats
                 .AsParallel()
                 .Select(line => ReadLineAsArray(line.Line, line.Index + 1, sep));
 
+            // Cancel is checked before each line, as in the old reader, and the cancel is reported
+            // as an error.
             foreach (var line in lines)
             {
+                if (CancelPressed)
+                {
+                    Global.AddError("Cancel Reading File Process.");
+                    break;
+                }
                 ProcessLineResult(line);
             }
         }
