@@ -9,7 +9,7 @@ namespace DalvoVik.Tests;
 /// </summary>
 internal static class ReportRun
 {
-    public static JToken Start(HttpClient client, string service, string stratifier, Action<HttpClient> setUp = null)
+    public static JToken Start(HttpClient client, string service, string stratifier, Action<HttpClient> setUp = null, Action<JToken> setOptions = null)
     {
         ProgramHost.Post(client, $"{service}/SetSelectedIndicators", ProgramHost.Get(client, $"{service}/GetIndicators"));
         setUp?.Invoke(client);
@@ -18,6 +18,7 @@ internal static class ReportRun
         var options = ProgramHost.Get(client, $"{service}/GetOptions").First.First;
         options["RiskAdjustedRates"] = true;
         options["ExpectedRates"] = true;
+        setOptions?.Invoke(options);
         ProgramHost.Post(client, $"{service}/SetOptions", new { Options = options });
         ProgramHost.Post(client, $"{service}/StartGeneration", new { });
         JToken status = null;
@@ -34,15 +35,23 @@ internal static class ReportRun
 
 public class InpatientReportTests(InpatientGenerated flow) : IClassFixture<InpatientGenerated>
 {
-    private void ProviderReport() => ReportRun.Start(flow.Client, "ProviderLevelReportService", "Hospital", client =>
-        ProgramHost.Post(client, "ProviderLevelReportService/SetSelectedHospitals", new { Hospitals = ProgramHost.Get(client, "ProviderLevelReportService/GetHospitals")["Hospitals"], showList = true }));
+    private JToken ProviderReport(params string[] hospitalIds)
+    {
+        ReportRun.Start(flow.Client, "ProviderLevelReportService", "Hospital", client =>
+        {
+            var hospitals = ProgramHost.Get(client, "ProviderLevelReportService/GetHospitals")["Hospitals"];
+            foreach (var hospital in hospitals)
+                hospital["selected"] = hospitalIds.Length == 0 || hospitalIds.Contains((string)hospital["id"]);
+            ProgramHost.Post(client, "ProviderLevelReportService/SetSelectedHospitals", new { Hospitals = hospitals, showList = true });
+        });
+        return ReportRun.Report(flow.Client, "ProviderLevelReportService", "ProviderLevelReport");
+    }
 
     [Fact]
     public void ProviderLevelReportGivesTheRatesOfEachHospital()
     {
         Assert.Equal(new[] { "PS06", "PS07" }, ProgramHost.Get(flow.Client, "ProviderLevelReportService/GetIndicators")["Indicators"].Select(i => (string)i["indID"]));
-        ProviderReport();
-        var report = ReportRun.Report(flow.Client, "ProviderLevelReportService", "ProviderLevelReport");
+        var report = ProviderReport();
         Assert.Equal(new[] { "PSI06|H1|1|3", "PSI06|H2|1|2", "PSI06|Total|2|5", "PSI07|H1|1|3", "PSI07|H2|1|2", "PSI07|Total|2|5" }, ReportRun.Rows(report));
         var total = report["Data"][2];
         Assert.Equal(0.4, (double)total[4], 9);
@@ -60,6 +69,13 @@ public class InpatientReportTests(InpatientGenerated flow) : IClassFixture<Inpat
     }
 
     [Fact]
+    public void EachProviderRunUsesTheHospitalsSelectedWhenItStarts()
+    {
+        Assert.Equal(new[] { "PSI06|H2|1|2", "PSI06|Total|1|2" }, ReportRun.Rows(ProviderReport("H2")).Take(2));
+        Assert.Equal(new[] { "PSI06|H1|1|3", "PSI06|H2|1|2", "PSI06|Total|2|5" }, ReportRun.Rows(ProviderReport("H1", "H2")).Take(3));
+    }
+
+    [Fact]
     public void CompositeReportCombinesItsPartsForEachHospital()
     {
         ProviderReport();
@@ -71,6 +87,8 @@ public class InpatientReportTests(InpatientGenerated flow) : IClassFixture<Inpat
 
         var composite = ProgramHost.Post(flow.Client, "ProviderLevelReportService/GetCompositeReport", new { reportType = "all", page = 1, rowPerPage = 20 });
         Assert.Equal(new[] { "PSI Comp|H1", "PSI Comp|H2" }, composite["Data"].Select(r => $"{r[0]}|{r[1]}"));
+        Assert.Equal(2, (int)composite["TotalRow"]);
+        Assert.Equal("H2", (string)ProgramHost.Post(flow.Client, "ProviderLevelReportService/GetCompositeReport", new { reportType = "all", page = 2, rowPerPage = 1 })["Data"].Single()[1]);
         Assert.True((double)composite["Data"][0][2] > 1);
         var exported = ProgramHost.Post(flow.Client, "ProviderLevelReportService/ExportCompositeReport", new { name = "composite", format = ".csv", description = "2024", reportType = "all" });
         Assert.Contains("\"PSI Comp\",\"H1\"", File.ReadAllText((string)exported["path"]));
@@ -105,6 +123,18 @@ public class InpatientReportTests(InpatientGenerated flow) : IClassFixture<Inpat
         var caseReport = ProgramHost.Post(flow.Client, "PatientLevelReportService/ExportCaseDetailsReportReact", new { format = ".html", name = "case", description = "" });
         Assert.Contains("Iatrogenic Pneumothorax", File.ReadAllText((string)caseReport["OutputPath"]));
     }
+
+    [Fact]
+    public void PatientLevelReportComesBackFromItsTemplate()
+    {
+        ProgramHost.Post(flow.Client, "PatientLevelReportService/StartReportByModule", new { });
+        ProgramHost.Post(flow.Client, "PatientLevelReportService/SelectIndicator_Change", new { Indicator = "07" });
+        Assert.True((bool)ProgramHost.Post(flow.Client, "PatientLevelReportService/CreateTemplate", new { tempName = "patients07", tempDesc = "" })["success"]);
+        ProgramHost.Post(flow.Client, "PatientLevelReportService/SelectIndicator_Change", new { Indicator = "06" });
+        var filePath = (string)ProgramHost.Post(flow.Client, "ReportTemplateService/GetTemplateLists", new { }).Single(t => ((string)t["FilePath"]).EndsWith("patients07.ahrqtemp"))["FilePath"];
+        var report = ProgramHost.Post(flow.Client, "PatientLevelReportService/GetReportFromFile", new { filePath })["Report"];
+        Assert.Equal(new[] { "3|2|H1|55", "5|4|H2|80" }, ReportRun.Rows(report["ReportFile"]));
+    }
 }
 
 public class EmergencyReportTests(EmergencyGenerated flow) : IClassFixture<EmergencyGenerated>
@@ -129,6 +159,22 @@ public class EmergencyReportTests(EmergencyGenerated flow) : IClassFixture<Emerg
         Assert.Equal(new[] { "PQE02|91001|1|43190", "PQE02|91003|0|33190", "PQE02|Total|1|76380" }, ReportRun.Rows(pqe02));
         var exported = ProgramHost.Post(flow.Client, "AreaLevelReportService/ExportReport", new { name = "area", format = ".csv", description = "" });
         Assert.Contains($"PQE01,91001,1,72233,{report["Data"][0][4]}", File.ReadAllText((string)exported["path"]));
+    }
+
+    [Fact]
+    public void AreaLevelReportAdjustsForPovertyAndShowsItsIntervalsAndReferenceRate()
+    {
+        var status = ReportRun.Start(flow.Client, "AreaLevelReportService", "County", null, options =>
+        {
+            options["CalcRiskAdjustPovcat"] = true;
+            options["RefPopRate"] = true;
+        });
+        Assert.Equal((100, false), ((double)status["PercentProcessed"], (bool)status["hasError"]));
+        var report = ReportRun.Report(flow.Client, "AreaLevelReportService", "AreaLevelReport");
+        Assert.Equal(new[] { "Indicator", "MAREA", "TA", "PA", "OA", "EA", "RA", "L95A", "U95A", "REFR" }, report["Columns"].Select(c => (string)c));
+        Assert.Equal("PQE01|Total|2|127466", ReportRun.Rows(report)[2]);
+        Assert.Equal((string)report["Data"][0][9], (string)report["Data"][2][9]);
+        Assert.Contains(ProgramHost.Get(flow.Client, "AreaLevelReportService/GetRevisitStates"), s => (string)s["id"] == "NY" && (string)s["name"] == "New York");
     }
 
     [Fact]

@@ -127,9 +127,8 @@ namespace DalvoVik.Business
                 // rowPerPage 10 gives rows 11 through 20.
                 int startRow = ((page - 1) * rowPerPage) + 1;
                 int endRow = startRow + rowPerPage;
-                // The counter starts at 1 even though dataRows holds no header line. With
-                // rowPerPage 10, page 1 therefore shows the first 9 data rows.
-                int totalRows = 1; //exclude header
+                // The counter is the 1-based number of the data row; dataRows holds no header line.
+                int totalRows = 1;
 
                 List<string> stratifiersList = stratifiers.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList();
                 Dictionary<string, List<QIFormat>> stratifierCodeList = _reportGenerator.GetStratifierCodeList("PSI", stratifiersList);
@@ -151,9 +150,8 @@ namespace DalvoVik.Business
 
                 jsonData.Append("]"); //End of Data[
 
-                // totalRows ends at the data count plus 1, so this reports the data count minus 1.
-                // With no rows it reports -1.
-                jsonData.Append($",\"TotalRow\": {totalRows - 2}"); //Exclude header.
+                // totalRows ends at the data count plus 1.
+                jsonData.Append($",\"TotalRow\": {totalRows - 1}");
                 jsonData.Append("}"); //End of Json
             }
             catch (Exception ex)

@@ -57,21 +57,17 @@ namespace DalvoVik.Business
         /// </summary>
         private static ReportOption? reportOption = null;
         private readonly GenOrchestrator _genOrchestrator;
-        private readonly VersionController _controller;
+        private VersionController _controller = null!;
+        private readonly QiOptionsRepository _qiOptionsRepository;
+        private readonly SessionConfig _sessionConfig;
         private readonly Global Global;
         private ReportGeneratorStatus CurrentReportGeneratorStatus;
 
         public RunReport(QiOptionsRepository qiOptionsRepository, SessionConfig sessionConfig, Global global,
             GenOrchestrator genOrchestrator)
         {
-            // The option name is "version_" followed by the session's current data version, for
-            // example "version_2023". The stored JSON value becomes the controller that supplies
-            // hospital selections.
-            var optionKey = "version_" + sessionConfig.GetConfigValue("Current Data Version");
-
-            var qi_option = qiOptionsRepository.GetByNameFileLevel(optionKey, global);
-            var jsonValue = qi_option?.Value;
-            _controller = JsonConvert.DeserializeObject<VersionController>(jsonValue)!;
+            _qiOptionsRepository = qiOptionsRepository;
+            _sessionConfig = sessionConfig;
             _genOrchestrator = genOrchestrator;
             Global = global;
         }
@@ -90,6 +86,14 @@ namespace DalvoVik.Business
             {
                 CurrentReportGeneratorStatus = new ReportGeneratorStatus();
                 CurrentReportGeneratorStatus.StatusReport = "Not Started...";
+                // The option name is "version_" followed by the session's current data version, for
+                // example "version_2023". The stored JSON value becomes the controller that supplies
+                // hospital selections; it is read at each start.
+                var optionKey = "version_" + _sessionConfig.GetConfigValue("Current Data Version");
+
+                var qi_option = _qiOptionsRepository.GetByNameFileLevel(optionKey, Global);
+                var jsonValue = qi_option?.Value;
+                _controller = JsonConvert.DeserializeObject<VersionController>(jsonValue)!;
 
                 if (CurrentReportGeneratorStatus.StartRun == true)
                     return false;

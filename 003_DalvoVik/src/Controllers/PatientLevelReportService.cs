@@ -136,13 +136,13 @@ namespace DalvoVik.Controllers
             // getting string from JToken string
             string filePath = postParams.GetValue("filePath", StringComparison.InvariantCultureIgnoreCase).Value<string>();
             dynamic jsonResult = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(filePath));
-            Global.PatientLevelReportSelectedIndicator = jsonResult.ReportOptions.Indicator?.ToString();
-            Global.PatientLevelReportSelectedModule = jsonResult.ReportOptions.Module;
-            Global.PatientLevelReportSelectedExclusion = jsonResult.ReportOptions.Checkbox;
-            Global.PatientLevelReportSelectedRadio = jsonResult.ReportOptions.Radio;
-            Global.PatientLevelReportPageSize = jsonResult.ReportOptions.Rows;
-            Global.PatientLevelReportPageNumber = jsonResult.ReportOptions.page;
-            Global.PatientLevelReportSelectedKeyword = jsonResult.ReportOptions.searchKey;
+            Global.PatientLevelReportSelectedIndicator = jsonResult.contents.SideBarSelectedIndicator?.ToString();
+            Global.PatientLevelReportSelectedModule = jsonResult.contents.SideBarSelectedModule;
+            Global.PatientLevelReportSelectedExclusion = jsonResult.contents.ShowExcludedRecords;
+            Global.PatientLevelReportSelectedRadio = jsonResult.contents.ReportTypeValue;
+            Global.PatientLevelReportPageSize = jsonResult.contents.SideBarPageSize;
+            Global.PatientLevelReportPageNumber = jsonResult.contents.CurrentPage;
+            Global.PatientLevelReportSelectedKeyword = jsonResult.contents.SearchedKeyword;
             string version = _sessionconfig.GetConfigValue("Current Data Version");
             return GetPatientLevelReport(false, version);
         }

@@ -361,8 +361,7 @@ namespace MelleRa.Helpers.Report
 				reportData[key].Add(SA, null);
 			}
 
-			if (!reportData[key].ContainsKey(REFR))
-				reportData[key].Add(REFR, ARRAYA3[indicator]);
+			reportData[key][REFR] = ARRAYA3[indicator];
 
 			if (!suppressRAData)
 			{
