@@ -9,17 +9,20 @@ public class ExportTests(InpatientGenerated flow) : IClassFixture<InpatientGener
     public void DataAndMappingExportsReadBackAndAreListedInMyExports()
     {
         var options = ProgramHost.Get(flow.Client, "ExportFuncServices/GetExportDataOptions");
+        options["Comorbidities"] = true;
         var data = (string)ProgramHost.Post(flow.Client, "ExportFuncServices/ExportDataReact", new { Options = options, format = ".csv", name = "rawdata", description = "raw data" })["data"];
         Assert.True((bool)ProgramHost.Get(flow.Client, "ExportFuncServices/GetExportDataStatus")["IsExportingDone"]);
         var rows = PsiPluginTests.ReadCsv(data);
         Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, rows.Select(r => r["Key"]));
         Assert.Equal(new[] { "1", "0", "0", "1", "0", "" }, rows.Select(r => r["PSI 06 Numerator"]));
         Assert.Equal("X0200", rows[3]["Diagnosis 3"]);
+        Assert.True((bool)ProgramHost.Get(flow.Client, "ExportFuncServices/GetExportDataOptions")["Comorbidities"]);
 
         Assert.True((bool)ProgramHost.Get(flow.Client, "ExportFuncServices/GetExportMappingOptions")["data"]["includeHeaderRow"]["isChecked"]);
         var map = flow.Client.PostAsync("/api/ExportFuncServices/ExportMapReact", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { Options = new { ByPosition = false, ByName = true, FileFullName = "mapping.qim", Description = "map" } }), System.Text.Encoding.UTF8, "application/json")).Result;
         var mapPath = map.Headers.GetValues("filePath").Single();
         Assert.Contains("Sex : 2 -> 2", File.ReadAllText(mapPath));
+        Assert.Equal($"Saved QI Mapping to '{mapPath}'", (string)ProgramHost.Get(flow.Client, "ExportFuncServices/GetSaveMapStatus")["data"]);
         Assert.Matches(@"DX1 +-> Principal Diagnosis", (string)ProgramHost.Post(flow.Client, "ExportFuncServices/GetFileData", new { filePath = mapPath })["Source"]);
 
         ProgramHost.Post(flow.Client, "MyExportService/SaveMyExportList", new { filePath = data, fileDescript = "raw data", fileType = "Raw Data" });

@@ -11,7 +11,13 @@ public class GenerationFlow : InputFlow
     public List<JToken> Statuses { get; } = new();
     public string Output => Path.Combine(UploadFolder, "Output", "2024");
 
-    public GenerationFlow(string session, string dataType, string fileName, string[] lines, string module) : base(session, dataType, fileName, lines)
+    public GenerationFlow(string session, string dataType, string fileName, string[] lines, string module) : base(session, dataType, fileName, lines) => Generate(module);
+
+    public GenerationFlow(HttpClient client, string session) : base(client, session)
+    {
+    }
+
+    public void Generate(string module)
     {
         Answers["GetModuleStatusReact"] = ProgramHost.Get(Client, "GenerateIndicatorsService/GetModuleStatusReact");
         Answers["SetSelectedModule"] = ProgramHost.Post(Client, "GenerateIndicatorsService/SetSelectedModule", new Dictionary<string, bool> { [module + "ModuleSelected"] = true });

@@ -24,10 +24,14 @@ public class InputFlow
         Load();
     }
 
-    public InputFlow(string session)
+    public InputFlow(string session) : this(ProgramHost.Shared.LoggedInClient(session), session)
+    {
+    }
+
+    public InputFlow(HttpClient client, string session)
     {
         this.session = session;
-        Client = ProgramHost.Shared.LoggedInClient(session);
+        Client = client;
         Answers["LoadPage"] = ProgramHost.Get(Client, "LandingService/LoadPage");
     }
 

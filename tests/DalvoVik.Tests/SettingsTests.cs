@@ -65,6 +65,11 @@ public class ProgramSettingsTests
         Assert.Equal(new[] { "Inpatient", "Emergency" }, ProgramHost.Get(client, "SettingsService/GetSupportedDataTypes").Select(t => (string)t));
         Assert.Equal(new[] { "2.0.0" }, ProgramHost.Get(client, "SettingsService/GetSupportedAutomationVersion").Select(v => (string)v));
         Assert.Equal(30, (int)ProgramHost.Get(client, "SettingsService/GetTimeoutSettings")["LastActiveTimeoutMinutes"]);
+        foreach (var value in new[] { true, false })
+        {
+            Assert.True((bool)ProgramHost.Post(client, "SettingsService/SetCurrentUploadDataTypeSetting", new { settingKey = "ShowFileUploadMDC", dataType = "Emergency", settingValue = value }));
+            Assert.Equal(value.ToString().ToLower(), (string)ProgramHost.Post(client, "SettingsService/GetDataTypeSetting", new { settingKey = "ShowFileUploadMDC", dataType = "Emergency" })["Value"]);
+        }
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public sealed class StandInServer : IDisposable
         Directory.CreateDirectory(Path.Combine(Folder, "data"));
         var unzipped = Directory.CreateTempSubdirectory("generator").FullName;
         ZipFile.ExtractToDirectory(Path.Combine(AppContext.BaseDirectory, "DefaultUserData", "Generators", "Inpatient_2024.zip"), unzipped);
+        File.Delete(Path.Combine(unzipped, "Inpatient_2024", "versionInfo.txt"));
         ZipFile.CreateFromDirectory(Path.Combine(unzipped, "Inpatient_2024"), Path.Combine(Folder, "data", "Inpatient_2025.zip"));
         var installers = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DefaultUserData", "BackupUpgradeData", "dalvovikappupgrade.txt")));
         ((JArray)installers["DalvoVikInstallers"][0]["compatibledataversion"]).Add("Inpatient_2025");
@@ -84,6 +85,9 @@ public class StandInServerTests(StandInServer server) : IClassFixture<StandInSer
     public void ANewDataVersionDownloadsInstallsListsAndBecomesCurrent()
     {
         var client = Admin("updates@example.org");
+        var flow = new GenerationFlow(client, "updates@example.org");
+        flow.Prepare("Inpatient", "inpatient.csv", InpatientInput.InpatientLines, false);
+        flow.Load();
         Assert.Equal(new[] { "Provider-level PSI and area-level PQE reports from the sample data version 2024." },
             ProgramHost.Get(client, "ReleaseNoteServices/GetReleaseNoteInfo")["notes"].Select(n => (string)n));
         var update = ProgramHost.Get(client, "UpdateAppService/GetInpatientAvailableUpdates").Single();
@@ -102,6 +106,9 @@ public class StandInServerTests(StandInServer server) : IClassFixture<StandInSer
             Assert.Contains("2025", ProgramHost.Get(client, "UpdateAppService/GetVersionsToSwitchTo").Select(v => (string)v["Version"]));
             Assert.Equal("2025", (string)ProgramHost.Post(client, "UpdateAppService/ChangeCurrentVersion", new { dataType = "Inpatient", version = "2025" })["currentDataVersion"]);
             Assert.True((bool)ProgramHost.Get(client, "UpdateAppService/GetCurrentDataVersion")["enabled"]);
+            flow.Generate("PSI");
+            Assert.Equal("Completed", (string)flow.Statuses[^1]["Status"]);
+            Assert.True(File.Exists(Path.Combine(flow.UploadFolder, "Output", "2025", "PSI_Hospital.qualanix")));
         }
         finally
         {

@@ -65,6 +65,7 @@ namespace DalvoVik.Business
                     if (valueFromDbASpSetting != null && valueFromDbASpSetting != "" && File.Exists(valueFromDbASpSetting))
                     {
                         File.Copy(valueFromDbASpSetting, fileFullName, true);
+                        _sessionConfig.AddOrUpdateConfig("Latest Export Dirctory", fileFullName);
                     }
                     else {
                         if (Global.CurrentMapping == null)

@@ -109,7 +109,7 @@ namespace DalvoVik.Controllers
 
             try
             {
-                String exportDataType = _sessionConfig.GetConfigValue(Global.FileUploadDataType);
+                String exportDataType = Global.FileUploadDataType;
 
                 var optionsStr = _sessionConfig.GetConfigValue("ExportRawDataOptions_" + exportDataType);
                 if (optionsStr != null)

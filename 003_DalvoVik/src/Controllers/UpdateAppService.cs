@@ -298,7 +298,9 @@ namespace DalvoVik.Controllers
             {
                 return BadRequest("Invalid data type or version.");
             }
-            return Ok(downloader.StartUnzip(Path.Combine(versionBaseFolder, newDataTypeVersion), dalvoVikVersion, Global, _qiOptionsRepository, _telemetryLogger));
+            var result = downloader.StartUnzip(Path.Combine(versionBaseFolder, newDataTypeVersion), dalvoVikVersion, Global, _qiOptionsRepository, _telemetryLogger);
+            _qualanixServiceProvider.GetOrSet<DalvoVik.Generator.GeneratorCacheProvider>(sessionId).InvalidateCache();
+            return Ok(result);
         }
 
         private static bool IsSingleFolderName(string name)

@@ -157,9 +157,10 @@ namespace DalvoVik.Generator
             }
         }
         /// <summary>
-        /// Runs on the watcher's thread while other callers may be reading the cache.
+        /// Runs on the watcher's thread, or after a new version is unzipped, while other callers
+        /// may be reading the cache.
         /// </summary>
-        private void InvalidateCache()
+        public void InvalidateCache()
         {
             if (_typeNamesCache != null) _typeNamesCache.Clear();
             LoadAssemblies();
