@@ -151,7 +151,7 @@ public class InputFileTests
     public void ACancelledLoadStopsAndSaysSo()
     {
         var flow = new InputFlow("inpatient-cancel");
-        var rows = Enumerable.Range(1, 300000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
+        var rows = Enumerable.Range(1, 1000000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
         flow.Prepare("Inpatient", "large.csv", rows.Prepend(InpatientInput.InpatientLines[0]).ToArray(), false);
         ProgramHost.Post(flow.Client, "DataLoaderService/StartDataLoad", new { });
         flow.Poll("DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
