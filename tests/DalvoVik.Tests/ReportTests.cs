@@ -168,12 +168,13 @@ public class EmergencyReportTests(EmergencyGenerated flow) : IClassFixture<Emerg
         {
             options["CalcRiskAdjustPovcat"] = true;
             options["RefPopRate"] = true;
+            options["CI_90"] = true;
         });
         Assert.Equal((100, false), ((double)status["PercentProcessed"], (bool)status["hasError"]));
         var report = ReportRun.Report(flow.Client, "AreaLevelReportService", "AreaLevelReport");
-        Assert.Equal(new[] { "Indicator", "MAREA", "TA", "PA", "OA", "EA", "RA", "L95A", "U95A", "REFR" }, report["Columns"].Select(c => (string)c));
+        Assert.Equal(new[] { "Indicator", "MAREA", "TA", "PA", "OA", "EA", "RA", "L90A", "U90A", "L95A", "U95A", "REFR" }, report["Columns"].Select(c => (string)c));
         Assert.Equal("PQE01|Total|2|127466", ReportRun.Rows(report)[2]);
-        Assert.Equal((string)report["Data"][0][9], (string)report["Data"][2][9]);
+        Assert.Equal((string)report["Data"][0][11], (string)report["Data"][2][11]);
         Assert.Contains(ProgramHost.Get(flow.Client, "AreaLevelReportService/GetRevisitStates"), s => (string)s["id"] == "NY" && (string)s["name"] == "New York");
     }
 
