@@ -63,9 +63,7 @@ public class TemplateTests(EmergencyGenerated flow) : IClassFixture<EmergencyGen
         ProgramHost.Post(flow.Client, "AreaLevelReportService/SetSelectedStratifiers", new { SelectedStratifiers = new[] { "Age" } });
         Assert.True((bool)ProgramHost.Post(flow.Client, "ReportTemplateService/RunByTemplate", new { path })["success"]);
         ProgramHost.Post(flow.Client, "AreaLevelReportService/StartGeneration", new { });
-        JToken status = null;
-        for (var tries = 0; tries < 240 && (status == null || (double)status["PercentProcessed"] < 100); tries++, Thread.Sleep(250))
-            status = ProgramHost.Get(flow.Client, "AreaLevelReportService/GetGenerationStatus");
+        ProgramHost.Poll(flow.Client, "AreaLevelReportService/GetGenerationStatus");
         Assert.Equal(before, ReportRun.Report(flow.Client, "AreaLevelReportService", "AreaLevelReport")["Data"].ToString());
 
         var deleted = flow.Client.PostAsync("/api/ReportTemplateService/DeleteTemplate", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(path), System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;

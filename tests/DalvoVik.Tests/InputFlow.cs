@@ -51,7 +51,7 @@ public class InputFlow
         for (var times = append ? 2 : 1; times > 0; times--)
             Answers["SetOptions"] = ProgramHost.Post(Client, "SelectFileOptionsService/SetOptions", new { FirstRowContainsNames = true, ValuesAreEnclosedInQuotes = false, UnknownFormatOption = true });
         ProgramHost.Get(Client, "ImportReadabilityService/PerformReadabilityValidation");
-        Answers["GetStatusReadabilityValidation"] = Poll("ImportReadabilityService/GetStatusReadabilityValidation");
+        Answers["GetStatusReadabilityValidation"] = ProgramHost.Poll(Client, "ImportReadabilityService/GetStatusReadabilityValidation");
         Answers["GetReadabilityValidationStats"] = ProgramHost.Get(Client, "ImportReadabilityService/GetReadabilityValidationStats");
         var mapping = ProgramHost.Get(Client, "MappingService/GetMapping");
         Answers["GetMapping"] = mapping;
@@ -61,7 +61,7 @@ public class InputFlow
         Answers["GetMappingCheckVars"] = ProgramHost.Get(Client, "MappingCheckService/GetMappingCheckVars");
         Answers["SaveMappingCheckRecommendedVarsReact"] = JToken.FromObject(Client.PostAsync("/api/MappingCheckService/SaveMappingCheckRecommendedVarsReact", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { format = ".csv", name = session + "_mapcheck", description = "" }), System.Text.Encoding.UTF8, "application/json")).Result.Headers.GetValues("filePath").First());
         ProgramHost.Post(Client, "PrepareCrosswalkService/StartPrepare", new { });
-        Answers["GetPrepareCrosswalkProgress"] = Poll("PrepareCrosswalkService/GetPrepareCrosswalkProgress");
+        Answers["GetPrepareCrosswalkProgress"] = ProgramHost.Poll(Client, "PrepareCrosswalkService/GetPrepareCrosswalkProgress");
         Answers["GetCrossWalkVars"] = ProgramHost.Get(Client, "CrosswalkService/GetCrossWalkVars");
         Answers["SaveCrossWalkVars"] = ProgramHost.Post(Client, "CrosswalkService/SaveCrossWalkVars", Answers["GetCrossWalkVars"]["resultData"]);
     }
@@ -69,18 +69,9 @@ public class InputFlow
     public void Load()
     {
         Answers["StartDataLoad"] = ProgramHost.Post(Client, "DataLoaderService/StartDataLoad", new { });
-        Answers["GetStatus"] = Poll("DataLoaderService/GetStatus");
+        Answers["GetStatus"] = ProgramHost.Poll(Client, "DataLoaderService/GetStatus");
         Answers["GetDataLoadReport"] = ProgramHost.Get(Client, "DataLoaderService/GetDataLoadReport");
         Answers["GetTotalRecordInputFile"] = ProgramHost.Get(Client, "DataCheckService/GetTotalRecordInputFile");
-    }
-
-    public JToken Poll(string api, Func<JToken, bool> done = null)
-    {
-        done ??= status => (double)status["PercentProcessed"] >= 100;
-        JToken status = null;
-        for (var tries = 0; tries < 240 && (status == null || !done(status)); tries++, Thread.Sleep(250))
-            status = ProgramHost.Get(Client, api);
-        return status;
     }
 
     private static byte[] Workbook(string[] lines)

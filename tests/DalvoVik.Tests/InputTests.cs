@@ -154,9 +154,9 @@ public class InputFileTests
         var rows = Enumerable.Range(1, 1000000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
         flow.Prepare("Inpatient", "large.csv", rows.Prepend(InpatientInput.InpatientLines[0]).ToArray(), false);
         ProgramHost.Post(flow.Client, "DataLoaderService/StartDataLoad", new { });
-        flow.Poll("DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
+        ProgramHost.Poll(flow.Client, "DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
         ProgramHost.Post(flow.Client, "DataLoaderService/Cancel", new { });
-        var cancelled = flow.Poll("DataLoaderService/GetStatus", status => (string)status["Status"] != "Loading Rows");
+        var cancelled = ProgramHost.Poll(flow.Client, "DataLoaderService/GetStatus", status => (string)status["Status"] != "Loading Rows");
         Assert.Equal(("ERROR", "\nCancel Reading File Process."), ((string)cancelled["Status"], (string)cancelled["Message"]));
         Assert.True((double)cancelled["PercentProcessed"] < 100);
     }

@@ -52,6 +52,16 @@ public sealed class ProgramHost : WebApplicationFactory<Program>
 
     public static JToken Get(HttpClient client, string api) => Parse(client.GetAsync("/api/" + api).Result);
 
+    /// <summary>Asks api every quarter second, for a minute at most, until done (by default at 100 percent).</summary>
+    public static JToken Poll(HttpClient client, string api, Func<JToken, bool> done = null)
+    {
+        done ??= status => (double)status["PercentProcessed"] >= 100;
+        JToken status = null;
+        for (var tries = 0; tries < 240 && (status == null || !done(status)); tries++, Thread.Sleep(250))
+            status = Get(client, api);
+        return status;
+    }
+
     private static JToken Parse(HttpResponseMessage response)
     {
         var text = response.Content.ReadAsStringAsync().Result;

@@ -21,10 +21,7 @@ internal static class ReportRun
         setOptions?.Invoke(options);
         ProgramHost.Post(client, $"{service}/SetOptions", new { Options = options });
         ProgramHost.Post(client, $"{service}/StartGeneration", new { });
-        JToken status = null;
-        for (var tries = 0; tries < 240 && (status == null || (double)status["PercentProcessed"] < 100); tries++, Thread.Sleep(250))
-            status = ProgramHost.Get(client, $"{service}/GetGenerationStatus");
-        return status;
+        return ProgramHost.Poll(client, $"{service}/GetGenerationStatus");
     }
 
     public static JToken Report(HttpClient client, string service, string view, object filter = null) =>
