@@ -1054,7 +1054,7 @@ namespace PSIGenerator.CaseDetails
                         dischargeRowData.Dict["TPPS12"] = "";
 
                     // %if (ORCNT = (&MPRCNT. + &MPRCNTV.)) TPPS12= ;
-                    if (operators.compare(dischargeRowData.Dict["ORCNT"], operators.add("MPRCNT", "MPRCNTV"), "eq"))
+                    if (operators.compare(dischargeRowData.Dict["ORCNT"], operators.add(dischargeRowData.Dict["MPRCNT"], dischargeRowData.Dict["MPRCNTV"]), "eq"))
                         dischargeRowData.Dict["TPPS12"] = "";
 
                     if (operators.isTrue(Macros.Macro.MDXAQ2(dischargeRowData, operators, "NEURTRAD"))) dischargeRowData.Dict["TPPS12"] = "";
@@ -1274,10 +1274,10 @@ namespace PSIGenerator.CaseDetails
                     operators.isTrue(Macros.Macro.missing(operators, dischargeRowData.Dict["YEAR"])), "", null, null, null));
                 exclusions.Add(new exclusion("DRG = 999",
                     operators.compare(dischargeRowData.Dict["DRG"], "999", "eq"), "", null, null, null));
-                // The string "&MDC_PROVIDED." itself is compared with "1", not the control
-                // variable. The skip check above reads the variable through GetControlVar.
+                // The control variable "&MDC_PROVIDED." is read through GetControlVar and
+                // compared with "1", as in the skip check above.
                 exclusions.Add(new exclusion("With missing MDC (MDC=missing) when the user indicates that MDC is provided",
-                    operators.compare("&MDC_PROVIDED.", "1", "eq") &&
+                    operators.compare(operators.GetControlVar("&MDC_PROVIDED."), "1", "eq") &&
                     operators.isTrue(Macros.Macro.missing(operators, dischargeRowData.Dict["MDC"])), "", null, null, null));
                 // These temp variables describe the DRG and OR-procedure status shown for every PS
                 // indicator in the report.
@@ -1366,7 +1366,7 @@ namespace PSIGenerator.CaseDetails
                         operators.isTrue(Macros.Macro.MDX2(dischargeRowData, operators, "FTR3DX")) &&
                         (!operators.isTrue(Macros.Macro.MDX1(dischargeRowData, operators, "FTR3DX")) && !operators.isTrue(Macros.Macro.MDX1(dischargeRowData, operators, "FTR3EXA"))
                          && !operators.isTrue(Macros.Macro.MDX1(dischargeRowData, operators, "FTR3EXB")) && !(dischargeRowData.Dict["MDC"] == "4")
-                         && !operators.isTrue(Macros.Macro.MPR1(dischargeRowData, operators, "LUNGCIP")))
+                         && !operators.isTrue(Macros.Macro.MPR(dischargeRowData, operators, "LUNGCIP")))
                         , "", "", ""));
                     
                     inclusions.Add(new inclusion(
@@ -1803,7 +1803,7 @@ namespace PSIGenerator.CaseDetails
                     exclusions.Add(new exclusion("Where the only operating room procedure above is in set THROMP", 
                         operators.compare(dischargeRowData.Dict["ORCNT"], Macros.Macro.MPRCNT(dischargeRowData, operators, "THROMP"), "eq"), GetDescription("THROMP"), "", "THROMP"));
                     exclusions.Add(new exclusion("ORCNT  =  MPRCNT + MPRCNTV ", 
-                        operators.compare(dischargeRowData.Dict["ORCNT"], operators.add("MPRCNT", "MPRCNTV"), "eq"), GetDescription(""), "", "", null));
+                        operators.compare(dischargeRowData.Dict["ORCNT"], operators.add(dischargeRowData.Dict["MPRCNT"], dischargeRowData.Dict["MPRCNTV"]), "eq"), GetDescription(""), "", "", null));
                     exclusions.Add(new exclusion("Any Diagnosis above that is POA in set NEURTRAD", 
                         operators.isTrue(Macros.Macro.MDXAQ2(dischargeRowData, operators, "NEURTRAD")), GetDescription("NEURTRAD"), "", "NEURTRAD"));
                     exclusions.Add(new exclusion("Any Procedure above matches a Procedure in set ECMOP", 
