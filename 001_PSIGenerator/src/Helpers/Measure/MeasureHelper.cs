@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using PSIGenerator.RACalculation;
@@ -257,8 +258,8 @@ namespace PSIGenerator.Helpers.Measure
                             // Check if parsing is successful before adding to the dictionary
                             double gvalue;
                             // Rows with fewer than three columns or a third column that is not
-                            // numeric are skipped. The parse uses the current culture.
-                            if (splitGEEFileLines.Length >= 3 && double.TryParse(splitGEEFileLines[2], out gvalue))
+                            // numeric are skipped. The parse uses the invariant culture.
+                            if (splitGEEFileLines.Length >= 3 && double.TryParse(splitGEEFileLines[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out gvalue))
                             {
 
                                 string gKey = splitGEEFileLines[0];
