@@ -2002,10 +2002,11 @@ namespace PSIGenerator.Measures
             }
             catch(Exception ex)
             {
-                // The exception is reported, not rethrown. The finally block still closes the
-                // files, and the summary report below still runs against whatever part of the
-                // output was written.
+                // The exception is reported, and only a pending cancellation is rethrown. The
+                // finally block still closes the files, and the summary report below is skipped.
                 OnErrorOccurred(new ErrorCallBackEvent() { Message = $"Error: {ex.Message} at {irownum}." });
+                cancellationToken.ThrowIfCancellationRequested();
+                return;
             }
             finally
             {
