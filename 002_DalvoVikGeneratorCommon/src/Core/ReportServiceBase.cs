@@ -29,8 +29,8 @@ namespace DalvoVik.Generator.Common.Core
         /// </summary>
         public virtual IndicatorsList GetIndicators(string reportTarget, string modules)
         {
-            // Holds only this module's own name, so a selected row naming any other module throws
-            // KeyNotFoundException when its category is built.
+            // Holds only this module's own name, so a selected row naming any other module gets a
+            // null description when its category is built.
             Dictionary<string, string> modNameDesc = new() { { ModuleName, ModuleDescription } };
             var indicators = new List<Indicator>();
             var indicatorCategories = new List<IndicatorCategory>();
@@ -89,7 +89,7 @@ namespace DalvoVik.Generator.Common.Core
                                 level2 = module,
                                 indicatorNumber = indicatorNumber,
                                 moduleName = module,
-                                moduleDesc = modNameDesc[module], 
+                                moduleDesc = modNameDesc.GetValueOrDefault(module), 
                                 displayName = displayName,
                                 displayOrder = displayOrder});
                         }
@@ -119,7 +119,7 @@ namespace DalvoVik.Generator.Common.Core
                                                 level2 = lvl.Trim(),
                                                 indicatorNumber = indicatorNumber,
                                                 moduleName = module,
-                                                moduleDesc = modNameDesc[module],                                                
+                                                moduleDesc = modNameDesc.GetValueOrDefault(module),                                                
                                                 displayName = displayName,
                                                 displayOrder= displayOrder});
                                         }
@@ -133,7 +133,7 @@ namespace DalvoVik.Generator.Common.Core
                                             level2 = level,
                                             indicatorNumber = indicatorNumber,
                                             moduleName = module,
-                                            moduleDesc = modNameDesc[module],
+                                            moduleDesc = modNameDesc.GetValueOrDefault(module),
                                             displayName = displayName,
                                             displayOrder = displayOrder });
                                     }
