@@ -1303,7 +1303,7 @@ public class RulesParser
         {
             // The generated loop declares i so that indexed array assignments inside it, which use
             // Dict[name[i]], follow the foreach position.
-            customFunc.Add("\t\t\tint i=0;");
+            customFunc.Add("\t\t\t{ int i=0;");
             customFunc.Add("\t\t\tforeach (var a in " + obj.DoIterator + ")");
             customFunc.Add("\t\t\t{");
             foreach (object stmt in obj.Statement)
@@ -1317,7 +1317,7 @@ public class RulesParser
             }
 
             customFunc.Add("\t\t\t    i++;");
-            customFunc.Add("\t\t\t}");
+            customFunc.Add("\t\t\t}}");
         }
 
         return customFunc;
