@@ -124,8 +124,8 @@ public class ParsingUtilities
             }
         }
 
-        // Catch-all shape: any operators call with up to three word tokens; it also matches text
-        // the earlier patterns took.
+        // Catch-all shape: any operators call with up to three word tokens; text the earlier
+        // patterns took is skipped.
         searchString = @"operators\.(?<operator>isTrue|compare|list)\W(?<element>\w*)\W*(?<compareto>\w*)\W*(?<comparevalue>\w*)";
         Regex findString4 = new Regex(searchString);
         myMatches = findString4.Match(newInput);
@@ -133,6 +133,11 @@ public class ParsingUtilities
         {
             for (; myMatches.Success; myMatches = myMatches.NextMatch())
             {
+                if (MatchesAt(findString, newInput, myMatches.Index) ||
+                    MatchesAt(findString2, newInput, myMatches.Index) ||
+                    MatchesAt(findString3, newInput, myMatches.Index))
+                    continue;
+
                 QiRule rule = new QiRule();
                 rule.Operator = myMatches.Groups["operator"].Value;
                 rule.Macro = myMatches.Groups["macro"].Value;
@@ -144,5 +149,11 @@ public class ParsingUtilities
         }
 
         return rules;
+    }
+
+    private static bool MatchesAt(Regex regex, string input, int index)
+    {
+        Match m = regex.Match(input, index);
+        return m.Success && m.Index == index;
     }
 }
