@@ -31,7 +31,7 @@ public class QIFormat
         FormatType = fmtType;
         // DateTime.Parse uses the current culture, so "1/1/1970" and file dates are read by the
         // machine's date format.
-        EffectiveDate = DateTime.Parse(startDate ?? "1/1/1970");
+        EffectiveDate = DateTime.Parse(String.IsNullOrEmpty(startDate) ? "1/1/1970" : startDate);
         // Empty or missing end date becomes the 1/1/1970 default, like a missing start date.
         if (String.IsNullOrEmpty(endDate)){ endDate = "1/1/1970";}
         EndDate = DateTime.Parse(endDate ?? "1/1/1970");
