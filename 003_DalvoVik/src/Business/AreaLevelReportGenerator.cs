@@ -393,7 +393,7 @@ namespace DalvoVik.Business
                 if (y != year.Key)
                     reportYear.Denominators.Add(new Denominator()
                     {
-                        Year = year.Key,
+                        Year = y,
                         Annualize = false,
                         Description = "Population from " + y + "  (a different year)"
                     });
@@ -401,7 +401,7 @@ namespace DalvoVik.Business
                 if (y != year.Key)
                     reportYear.Denominators.Add(new Denominator()
                     {
-                        Year = year.Key,
+                        Year = y,
                         Annualize = true,
                         Description = "Adjusted " + y + " population (annualize rates for selected quarters)"
                     });
@@ -475,10 +475,10 @@ namespace DalvoVik.Business
             // "county" and the result has rows; an empty result comes back unchanged.
             if (reportFilter.Type.Contains("county") && result.Rows.Count > 0)
             {
-                // CopyToDataTable throws InvalidOperationException when no row matches the county
-                // FIPS, so a county with no rows makes this method throw rather than return an
-                // empty table.
-                result = result.AsEnumerable().Where(row => row.Field<string>("MAREA") == reportFilter.CountyFIPS).CopyToDataTable();
+                // When no row matches the county FIPS, an empty table with the same columns is
+                // returned.
+                var countyRows = result.AsEnumerable().Where(row => row.Field<string>("MAREA") == reportFilter.CountyFIPS);
+                result = countyRows.Any() ? countyRows.CopyToDataTable() : result.Clone();
             }
             return result;
         }
