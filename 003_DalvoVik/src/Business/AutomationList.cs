@@ -380,7 +380,7 @@ namespace DalvoVik.Business
                 inputFile = (json.GetValue("inputFile", StringComparison.OrdinalIgnoreCase) != null) ? json.GetValue("inputFile", StringComparison.OrdinalIgnoreCase).Value<string>() : "";
                 mappingFile = (json.GetValue("mappingFile", StringComparison.OrdinalIgnoreCase) != null) ? json.GetValue("mappingFile", StringComparison.OrdinalIgnoreCase).Value<string>() : "";
                 outputFolder = (json.GetValue("outputFolder", StringComparison.OrdinalIgnoreCase) != null) ? json.GetValue("outputFolder", StringComparison.OrdinalIgnoreCase).Value<string>() : "";
-                return new { automationType = fileType, automationDesc = fileDescript, createdBy = createdBy, version = version, dataType = dataType, inputFile = inputFile, mappingFile= mappingFile, outputFolder= outputFolder };
+                return new { automationType = fileType ?? "", automationDesc = fileDescript ?? "", createdBy = createdBy ?? "unknown", version = version ?? "", dataType = dataType ?? "", inputFile = inputFile ?? "", mappingFile= mappingFile ?? "", outputFolder= outputFolder ?? "" };
             }
             catch (Exception)
             {
