@@ -233,7 +233,7 @@ public class Browser
 
                     folders[item] = (new BrowseredItem
                     {
-                        ItemName = currentDir.Substring(currentDir.LastIndexOf("\\") + 1),
+                        ItemName = dir.Name,
                         ItemFullPath = currentDir + "\\",
                         ItemType = "Folder",
                         DateModified = string.Format("{0} {1}", dateModified.ToShortDateString(), dateModified.ToShortTimeString())
@@ -268,7 +268,7 @@ public class Browser
 
                     folders[item] = new BrowseredItem
                     {
-                        ItemName = currentFile.Substring(currentFile.LastIndexOf("\\") + 1),
+                        ItemName = file.Name,
                         ItemFullPath = currentFile,
                         ItemType = "File",
                         ItemExtension = Path.GetExtension(currentFile),
