@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Xsl;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 
 namespace DalvoVik.Business
@@ -80,7 +81,7 @@ namespace DalvoVik.Business
 
             //split by indicator subsets container and se where links must be to keep logic display hierarchy
             string part2 = sHTMLPlusDictionay.Substring(sHTMLPlusDictionay.IndexOf("indicatorSubsetsContainer"));
-            string part1 = sHTMLPlusDictionay.Substring(0, sHTMLPlusDictionay.IndexOf("indicatorSubsetsContainer") - 1);
+            string part1 = sHTMLPlusDictionay.Substring(0, sHTMLPlusDictionay.IndexOf("indicatorSubsetsContainer"));
             //build a list of terms present in the display
             List<string> links = LinkNodes.Cast<XmlNode>().Where(wh => wh.FirstChild != null).Select(sl => sl.FirstChild.Value).Distinct().ToList();
             List<string> specialoccur = xmlDoc.GetElementsByTagName("td3").Cast<XmlNode>().Where(wh => wh.FirstChild != null).Select(sl => sl.FirstChild.Value).Distinct().ToList();
@@ -95,8 +96,9 @@ namespace DalvoVik.Business
             {
                 string codetype = "Diagnosis";
                 string inqueltype = "ifFalseText";
+                string curlinkHtml = WebUtility.HtmlEncode(curlink);
 
-                List<string> Splitted = Regex.Split(part2, "(?<=" + curlink + "[^a-zA-Z])").ToList();
+                List<string> Splitted = Regex.Split(part2, "(?<=" + Regex.Escape(curlink) + "[^a-zA-Z])").ToList();
 
                 for (int i = 0; i < Splitted.Count - 1; i++)
                 {
@@ -133,11 +135,11 @@ namespace DalvoVik.Business
                             {
                                 if (tempp == 0)
                                 {
-                                    temptemp = temparr[tempp].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlink}\">{curlink}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
+                                    temptemp = temparr[tempp].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlinkHtml}\">{curlinkHtml}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
                                 }
                                 else
                                 {
-                                    temptemp =temptemp+secoccurr + temparr[tempp].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlink}\">{curlink}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
+                                    temptemp =temptemp+secoccurr + temparr[tempp].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlinkHtml}\">{curlinkHtml}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
                                 }
                             }
                             Splitted[i] = temptemp;
@@ -145,13 +147,13 @@ namespace DalvoVik.Business
                         }
                         else
                         {
-                            Splitted[i] = Splitted[i].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlink}\">{curlink}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
+                            Splitted[i] = Splitted[i].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlinkHtml}\">{curlinkHtml}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
                         }
 
                     }
                     else
                     {
-                        Splitted[i] = Splitted[i].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlink}\">{curlink}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
+                        Splitted[i] = Splitted[i].Replace(curlink, $"</span><a href='#' codetype=\"{codetype}\" codeset=\"{curlinkHtml}\">{curlinkHtml}</a><span class=\"logicText {inqueltype}\">", StringComparison.OrdinalIgnoreCase);
                     }
                 }
 
