@@ -63,7 +63,21 @@ namespace DalvoVik.Business
             bool isSupport = false;
             // The file is read twice, once here for the version check and again below for
             // execution.
-            JObject joExec = JObject.Parse(File.ReadAllText(autofileLoc));
+            JObject joExec;
+            try
+            {
+                joExec = JObject.Parse(File.ReadAllText(autofileLoc));
+            }
+            catch (Exception e)
+            {
+                string errmsg = e.Message;
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.Error.WriteLine(errmsg);
+                Console.ForegroundColor = ConsoleColor.White;
+                Logger.ShowError(errmsg, Global);
+                AutomationList.AddToLogDictionary(dalvoVikSessionId, errmsg + "<br/>");
+                return ReturnCode.UnspecifiedError;
+            }
             string strVersion = joExec["version"]?.Value<string>() ?? "";
             // The version check ignores "x64" and "x86" markers. The result must exactly match an
             // entry in SupportAutomationVersion in appsettings.json.
@@ -231,12 +245,13 @@ namespace DalvoVik.Business
                         }
                         // It return a ObjectResult, not a task
                         object response = methodInfo.InvokeWithNamedParameters(instance, parameters, isMultipleParam);
-                        Type type = response.GetType();
+                        object payload = response is ObjectResult objectResult ? objectResult.Value : response;
+                        Type type = payload?.GetType();
 
                         // The step counts as failed only when the API attribute names an error
                         // property and the response has that property set to true. A missing
                         // attribute value or missing property counts as success.
-                        bool? isError = hasError != null ? type.GetProperty(hasError) != null ? (bool)type.GetProperty(hasError).GetValue(response) : false : false;
+                        bool? isError = hasError != null && type != null ? type.GetProperty(hasError) != null ? (bool)type.GetProperty(hasError).GetValue(payload) : false : false;
                         if (isError == true)
                         {
                             Console.ForegroundColor = ConsoleColor.Red;                            
