@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Security.Claims;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace DalvoVik.Business
@@ -38,7 +39,7 @@ namespace DalvoVik.Business
 
                     // The path maps to a type name. For example, "/API/Foo/Run" gives the type
                     // "Dalvovik.Controllers.Foo" and the method "Run".
-                    string targetService = "Dalvovik" + apiURL.Substring(0, apiURL.LastIndexOf("/")).Replace("/", ".").Replace("API", "Controllers");
+                    string targetService = "Dalvovik" + Regex.Replace(apiURL.Substring(0, apiURL.LastIndexOf("/")).Replace("/", "."), @"(?<=^|\.)API(?=\.|$)", "Controllers", RegexOptions.IgnoreCase);
                     string targetMethod = apiURL.Substring(apiURL.LastIndexOf("/") + 1);
                     Type service = Assembly.GetExecutingAssembly().GetTypes()
                                                .Where(t => t.GetCustomAttributes(false).Any(a => a is DalvoVikServiceAttribute) && t.FullName.Equals(targetService, StringComparison.OrdinalIgnoreCase))
