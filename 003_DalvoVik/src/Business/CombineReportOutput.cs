@@ -60,8 +60,8 @@ namespace DalvoVik.Business
                 // The output file name uses targetReport as passed, without case normalisation.
                 using (StreamWriter sw = new StreamWriter(Path.Combine(outputFolder, targetReport + "_Combined.csv")))
                 {
-                    // Fields are joined with bare commas and no quoting, so a value that contains
-                    // a comma shifts the columns in the written file.
+                    // Fields are joined with bare commas; a cell value that contains a comma,
+                    // quote or line break is quoted so the columns stay aligned.
                     sw.WriteLine(string.Join(",", combinedtable.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList()));
                     foreach (var dataRow in combinedtable.Rows.Cast<DataRow>().Select(x => x).ToList())
                     {
@@ -71,10 +71,17 @@ namespace DalvoVik.Business
                             rowLine.Add(dataRow[dc].ToString());
                         }
 
-                        sw.WriteLine(string.Join(",", rowLine));
+                        sw.WriteLine(string.Join(",", rowLine.Select(CsvField)));
                     }
                 }
             }
+        }
+
+        private static string CsvField(string value)
+        {
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
