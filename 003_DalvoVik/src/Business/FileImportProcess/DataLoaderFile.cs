@@ -197,11 +197,11 @@ namespace DalvoVik.Business.FileImportProcess
 						foreach (var loadedcolumn in loadedcolumns)
 						{
 								// ColumnNumber is 1-based, and row values are 0-based.
-								var val = row.Values[loadedcolumn.ColumnNumber - 1];
+								var val = loadedcolumn.ColumnNumber - 1 < row.Values.Length ? row.Values[loadedcolumn.ColumnNumber - 1] : null;
 								if (val == null)
 								{
 										//DRG can be blank when the MS-DRG column has a value
-										if (!(loadedcolumn.TargetColumn == "Diagnosis Related Group" && row.Values[_config.MsdrgColumnInfo.ColumnNumber - 1] != null))
+										if (!(loadedcolumn.TargetColumn == "Diagnosis Related Group" && _config.MsdrgColumnInfo.ColumnNumber - 1 < row.Values.Length && row.Values[_config.MsdrgColumnInfo.ColumnNumber - 1] != null))
 												loadedcolumn.NullValueCount++;
 								}
 								else if (loadedcolumn.TargetType == "INTEGER")
