@@ -153,6 +153,7 @@ namespace DalvoVik.Business.FileImportProcess.FileFormats
                 .Select((line, index) => new { Line = line, Index = index })
                 .Skip(Global.CurrentMapping.firstRowIsColumnHeadings ? 1 : 0)
                 .AsParallel()
+                .AsOrdered()
                 .Select(line => ReadLineAsArray(line.Line, line.Index + 1, sep));
 
             // Cancel is checked before each line, as in the old reader, and the cancel is reported
