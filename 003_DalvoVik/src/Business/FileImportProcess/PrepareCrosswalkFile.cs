@@ -403,17 +403,23 @@ namespace DalvoVik.Business.FileImportProcess
                         {
                             errorDetail.Message = "Value is longer than " + col.MaxStringLength.ToString() + " characters.<action>Extra characters will be truncated";
                             errorDetail.RecordsAffected = col.TruncatedDueToDatalength;
+                            entryErrors.Add(errorDetail);
                         }
                         else { col.CountOfFailedICD10 = col.CountOfFailedICD10 - col.TruncatedDueToDatalength; }
-                        // A short-string count replaces the too-long message and count on the same
-                        // entry. It is only reported when some value was also too long.
-                        if (col.StringLessThanMinLength > 0 && col.FailedToMatchICD10 == false)
+                    }
+                    // A short-string count is reported as its own entry.
+                    if (col.StringLessThanMinLength > 0 && col.FailedToMatchICD10 == false)
+                    {
+                        var shortDetail = new DataColumnError
                         {
-                            errorDetail.Message = "Invalid value.  Valid codes must be at least " + col.MinStringLength.ToString() + " characters";
-                            errorDetail.RecordsAffected = col.StringLessThanMinLength;
-                        }
-
-                        entryErrors.Add(errorDetail);
+                            Pass = passNumber,
+                            ColumnName = col.TargetColumn,
+                            Severity = 2,
+                            Message = "Invalid value.  Valid codes must be at least " + col.MinStringLength.ToString() + " characters",
+                            RecordsAffected = col.StringLessThanMinLength,
+                            SortOrder = col.SortOrder
+                        };
+                        entryErrors.Add(shortDetail);
                     }
 
                     if (col.CountOfNullWithNonNullPredecesssors > 0)
@@ -681,11 +687,10 @@ namespace DalvoVik.Business.FileImportProcess
 
                         //set .IsNull bool
                         string val = null;
-                        // The bounds test uses the loop index c, but the value read is at
-                        // ColumnNumber - 1, so the two positions differ whenever column order and
-                        // file order differ. Whitespace-only cells are trimmed and treated as
+                        // The bounds test checks the same position, ColumnNumber - 1, that the
+                        // value is read from. Whitespace-only cells are trimmed and treated as
                         // null.
-                        if (c < vals.Length && vals[col.ColumnNumber - 1] != null)
+                        if (col.ColumnNumber - 1 < vals.Length && vals[col.ColumnNumber - 1] != null)
                         {
                             string temp = vals[col.ColumnNumber - 1].Trim();
                             if (!temp.Equals(""))
