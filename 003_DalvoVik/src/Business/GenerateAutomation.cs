@@ -142,9 +142,9 @@ namespace DalvoVik.Business
             if (!string.IsNullOrWhiteSpace(inputFile))
             {
                 FileInfo fi = new FileInfo((string)options["InputFile"]);
-                // FileInfo.Name already includes the extension, so appending Extension doubles it.
-                // For example, "data.csv" becomes "data.csv.csv".
-                _fileName = fi.Name + fi.Extension;
+                // FileInfo.Name already includes the extension.
+                // For example, "data.csv" stays "data.csv".
+                _fileName = fi.Name;
             }
             string _mappingFile = (string)options["MappingFile"];
             mappingFile = _mappingFile;
