@@ -178,10 +178,12 @@ namespace DalvoVik.Business
                 {
                     _telemetryLogger.LogErrorTelemetry(ex);
                     Logger.ShowError("Error starting process: " + ex.Message, this.Global);
+                    throw;
                 }
 
-                // The run is marked complete even when the inner catch swallowed a start failure.
-                // Errors reach the caller only through GenerateError and the log.
+                // A failure in the run is passed on to the outer catch, so only a finished run is
+                // marked complete. Errors reported through callbacks reach the caller only through
+                // GenerateError and the log.
                 _currentGeneratorStatus.ComorbidityPercent = 100;
                 _currentGeneratorStatus.IsGeneratorComplete = true;
                 result = _currentGeneratorStatus.IsGeneratorComplete;
