@@ -16,9 +16,9 @@ namespace DalvoVik.Business.Helper
             if (System.IO.File.Exists(inputFilePath) && System.IO.File.Exists(outputMeasurePath)) {
                 var outputLines = System.IO.File.ReadAllLines(outputMeasurePath);
                 var inputLines = System.IO.File.ReadAllLines(inputFilePath);
-                var outputHeaderArray1 = outputLines[0].Split(",", StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Replace("\"","")).ToArray();
+                var outputHeaderArray1 = outputLines[0].Split(",", StringSplitOptions.None).Select(x=>x.Replace("\"","")).ToArray();
                 var indexOfROWNUM = Array.IndexOf(outputHeaderArray1,"ROWNUM");
-                var inputHeaderArray = inputLines[0].Split(",", StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Replace("\"","")).ToArray();
+                var inputHeaderArray = inputLines[0].Split(",", StringSplitOptions.None).Select(x=>x.Replace("\"","")).ToArray();
                 // Only report columns absent from the record file are taken from the results file.
                 var otherArray = columnNames.Where(x => !inputHeaderArray.Contains(x)).Select(x => x).ToArray();
                 var dataWriteWithoutRange = outputLines.Skip(1).ToArray();
