@@ -90,17 +90,17 @@ namespace DalvoVik.Business.Helper
                         if (len == 0)
                             throw new Exception("Preamble not Found.");
 
-                        // The newline byte is looked up across the whole buffer, not only the
-                        // first len bytes.
-                        startPos = Array.IndexOf(buffer, enc.GetBytes("\n")[0], startPos);
+                        // The newline byte is looked up only within the first len bytes.
+                        startPos = Array.IndexOf(buffer, enc.GetBytes("\n")[0], startPos, len - startPos);
                         if (startPos >= 0)
                         {
                             startPos++;
                             break;
                         }
                         // Reads a fresh buffer without carrying anything over, and the search
-                        // resumes from startPos in the new data.
+                        // restarts at the beginning of the new data.
                         len = input.Read(buffer, 0, 1024);
+                        startPos = 0;
                     }
                 }
 
