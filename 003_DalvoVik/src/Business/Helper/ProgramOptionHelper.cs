@@ -1,5 +1,6 @@
 using DalvoVik.Database;
 using Microsoft.EntityFrameworkCore;
+using System.Linq;
 
 namespace DalvoVik.Business.Helper
 {
@@ -13,9 +14,8 @@ namespace DalvoVik.Business.Helper
 
 		public static bool DoesDatabaseExist(QIContext context)
 		{
-			// Counts only QiOptions rows already tracked by this context, not rows in the database
-			// file.
-			return context.QiOptions.Local.Count != 0;
+			// Checks whether the database file holds any QiOptions rows.
+			return context.QiOptions.Any();
 		}
 	}
 }
