@@ -156,10 +156,13 @@ namespace DalvoVik.Business
             {
                 Logger.ShowError("Error saving hospital table", ex, Global);
                 _telemetryLogger.LogErrorTelemetry(ex);
+                return new
+                {
+                    saveStatus = false
+                };
             }
 
-            // Reports success even when the catch block above has run, so the caller cannot tell a
-            // failed save from a good one.
+            // Reached only when the save completed without an error.
             return new
             {
                 saveStatus = true
