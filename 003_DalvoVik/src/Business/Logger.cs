@@ -159,10 +159,10 @@ namespace DalvoVik.Business
                     .Select(x => x.logTxt);
             }
             
-            // The lines are inserted into the HTML without encoding. An empty page still gives
+            // The lines are HTML-encoded before being inserted into the HTML. An empty page still gives
             // "<p></p>".
             var html = "<p>" +
-                string.Join("</p><p>", log) +
+                string.Join("</p><p>", log.Select(x => System.Net.WebUtility.HtmlEncode(x))) +
                 "</p>";
             // The whole file is read a second time just to count its lines. IsLastPage is true
             // when (page+1)*1000 reaches the count; for example, page 0 of 1000 lines is the last
