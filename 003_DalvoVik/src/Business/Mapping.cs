@@ -430,9 +430,10 @@ namespace DalvoVik.Business
             sw.WriteLine("# Date Exported: " + DateTime.Now.ToString());
             sw.WriteLine("# Quality Indicators Mapping file"); sw.WriteLine("#");
             sw.WriteLine("QIMVERSION = 3.1");
-            // FILETYPE is taken from the input file's extension, for example ".xlsx" gives "XLSX",
-            // which ReadMappingFromFile reports as an unknown file type; "CSV" is accepted.
-            sw.WriteLine("FILETYPE = " + Path.GetExtension(_sessionConfig.GetConfigValue("InputFile")).Replace(".", "").ToUpper());
+            // FILETYPE is taken from the input file's extension and written as one of the names
+            // ReadMappingFromFile accepts: EXCEL, MSACCESS or CSV.
+            string inputExt = Path.GetExtension(_sessionConfig.GetConfigValue("InputFile")).Replace(".", "").ToUpper();
+            sw.WriteLine("FILETYPE = " + ((inputExt == "XLS" || inputExt == "XLSX") ? FILETYPEEXECL : (inputExt == "MDB" || inputExt == "ACCDB") ? FILETYPEACCESS : FILETYPECSV));
 
             var t = _sessionConfig.GetConfigValue("FileOptions" + this.Global.FileUploadDataType);
 
