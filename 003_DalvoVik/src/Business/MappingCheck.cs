@@ -88,7 +88,7 @@ namespace DalvoVik.Business
                         // is added and counted twice.
                         var found = matches.Count > 0 ? matches[0] : null;
 
-                        if (found != null)
+                        if (found != null && input_variable != null)
                         {
                             MappedInputVariables++;
                             _checkVars.Add(getInfo(found, input_variable, input_column));
