@@ -127,7 +127,7 @@ namespace DalvoVik.Business
                     {
                         // Positional matching uses int.Parse, which throws if a stored heading is
                         // not numeric.
-                        var dmivInAutoMatch = currentMapping == null || currentMapping.MappingType == MappingType.ByName ? 
+                        var dmivInAutoMatch = currentMapping == null || !currentMapping.IsValid || currentMapping.MappingType == MappingType.ByName ? 
                                               automatchProperties.FirstOrDefault(x => x.ColumnHeading.Trim().ToUpper() == dmiv.ColumnName.Trim().ToUpper()) : 
                                               automatchProperties.FirstOrDefault(x => int.Parse(x.ColumnHeading) == dmiv.ColumnNumber);
 
@@ -286,15 +286,15 @@ namespace DalvoVik.Business
                     {
                         if (Global.OtherOptions.SelSeparator == "Comma")
                         {
-                            // All double quotes are removed and not re-escaped, so a quoted field
-                            // containing a comma becomes extra columns.
-                            sr.WriteLine(lines[j].Replace("\"", ""));
+                            // Lines are copied as they are, so a quoted field containing a comma
+                            // keeps its quotes and stays one column.
+                            sr.WriteLine(lines[j]);
                         }
                         else
                         {
                             // Tabs become commas, so the output is always comma-separated to match
                             // the header.
-                            sr.WriteLine(lines[j].Replace('\t', ',').Replace("\"", ""));
+                            sr.WriteLine(string.Join(",", lines[j].Replace("\"", "").Split('\t').Select(v => v.Contains(',') ? "\"" + v + "\"" : v)));
                         }
                     }
                     sr.Close();
