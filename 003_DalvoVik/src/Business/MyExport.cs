@@ -73,9 +73,8 @@ namespace DalvoVik.Business
                     }
                 }
             }
-            // Dates are written in the en-US format, but Convert.ToDateTime here parses them with
-            // the current culture.
-            return myFilesList.OrderByDescending(x => Convert.ToDateTime(x.ExportDate)).ToList(); ;
+            // Dates are written in the en-US format and are parsed here with the same culture.
+            return myFilesList.OrderByDescending(x => Convert.ToDateTime(x.ExportDate, new CultureInfo("en-US"))).ToList(); ;
         }
 
         //when user takes an action (like open folder or open file or export) then this method is fired on that
@@ -106,7 +105,7 @@ namespace DalvoVik.Business
                             //only change if the file is found in the list
                             if (_isDeleted)
                             {
-                                if (split[i] == _filePath)
+                                if (split[i] == _filePath && split[8].Equals(userName, StringComparison.OrdinalIgnoreCase))
                                 {
                                     // Rows with fewer than nine fields throw here when indexed.
                                     split[7] = "TRUE";
@@ -115,7 +114,7 @@ namespace DalvoVik.Business
                             }
                             if (_isNew)
                             {
-                                if (split[i] == _filePath)
+                                if (split[i] == _filePath && split[8].Equals(userName, StringComparison.OrdinalIgnoreCase))
                                 {
                                     split[4] = DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss tt", new CultureInfo("en-US"));
                                     split[7] = "FALSE";
