@@ -107,8 +107,11 @@ namespace DalvoVik.Business
                 exportStatus = "All selected patient reports are exported and zipped successfully.";
                 exportAllFilePath = request.FileName;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                exportStatus = "Error: " + ex.Message;
+                isExportComplete = true;
+                try { System.IO.Directory.Delete(tmpZipDirectory, true); } catch { }
                 return false;
 
             }
@@ -161,8 +164,9 @@ namespace DalvoVik.Business
                     processPercent = maxCount > 0 ? processCount * 100 / maxCount : 0;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                throw;
             }
 
             return files;
@@ -312,7 +316,7 @@ namespace DalvoVik.Business
                     columns.Append(
                         new DocumentFormat.OpenXml.Spreadsheet.Column[]
                         {
-                            new DocumentFormat.OpenXml.Spreadsheet.Column { Min = 2, Max = 3, Width = 20, CustomWidth = true }
+                            new DocumentFormat.OpenXml.Spreadsheet.Column { Min = 3, Max = 3, Width = 20, CustomWidth = true }
                         });
                     columns.Append(
                         new DocumentFormat.OpenXml.Spreadsheet.Column[]
@@ -608,7 +612,7 @@ namespace DalvoVik.Business
                     else
                     {
                         rowInFile++;
-                        if ((request.Filter == "All") || ((request.Filter == "Denominator") && (csv.GetField(denom_field) == "1" || (request.ShowExclusions && csv.GetField(denom_field) == "0"))) || ((request.Filter == "Numerator") && (csv.GetField(num_field) == "1" || (request.ShowExclusions && csv.GetField(num_field) == "0"))))
+                        if ((request.Filter == "All") || ((request.Filter == "Denominator") && (denom == "1" || (request.ShowExclusions && denom == "0"))) || ((request.Filter == "Numerator") && (num == "1" || (request.ShowExclusions && num == "0"))))
                         {
                             if ((!string.IsNullOrEmpty(request.Search) && csv.GetField("KEY").Contains(request.Search)) || string.IsNullOrEmpty(request.Search))
                             {
