@@ -77,7 +77,7 @@ namespace DalvoVik.Business
                     // Keeps the lowest nonzero numeric pstco seen for a hospital across module
                     // files; a stored 0 is always replaced. If either value fails to parse, the
                     // first value seen stays.
-                    if (int.TryParse(allHospitals[p.Name]["pstco"].ToString(), out int currentPstco) && int.TryParse(((object)hov["pstco"]).ToString(), out int newPstco) && (currentPstco == 0 || currentPstco > newPstco)) allHospitals[p.Name]["pstco"] = ((object)hov["pstco"]).ToString();
+                    if (int.TryParse(allHospitals[p.Name]["pstco"].ToString(), out int currentPstco) && int.TryParse(((object)hov["pstco"]).ToString(), out int newPstco) && newPstco != 0 && (currentPstco == 0 || currentPstco > newPstco)) allHospitals[p.Name]["pstco"] = ((object)hov["pstco"]).ToString();
                     if (!allHospitals[p.Name].ContainsKey("listorcount"))
                     {
                         // With several module files, one discharge can appear in more than one
@@ -283,7 +283,7 @@ namespace DalvoVik.Business
                 }
             }
 
-            bool isAnySelected = compositeList.Composites.Count > 0 && compositeList.Composites.Any(c => c.Selected == true);
+            bool isAnySelected = compositeList.Composites != null && compositeList.Composites.Count > 0 && compositeList.Composites.Any(c => c.Selected == true);
             bool configValue = false;
             // A missing or unparsable MDCFlag counts as false, which makes composites unavailable.
             if (!bool.TryParse(_qiOptionsRepository.GetByNameFileLevel("MDCFlag", Global)?.Value, out configValue))
