@@ -204,7 +204,8 @@ namespace DalvoVik.Business
         /// Rewrites the CSV index whole. Columns: name, path, type, description, modified, version,
         /// input file, deleted flag, user. The path match is exact and case-sensitive, against any
         /// column. Rows with fewer than nine fields throw on index 7 or 8. A comma inside a
-        /// description or name shifts later fields, because values are not quoted. Always returns
+        /// template name shifts later fields, because values are not quoted; commas in a
+        /// description or user name are written as spaces. Always returns
         /// true; retVal only records whether a row was found.
         /// </summary>
         public static bool UpdateMyTemplateFiles(string _filePath, bool _isNew, bool _isDeleted, string inputFile, string userName, string _fileDes = "", string _fileType = "")
@@ -254,7 +255,7 @@ namespace DalvoVik.Business
                                     //update deleted to false
                                     valuesArray[7] = "FALSE";
                                     //update created username
-                                    valuesArray[8] = userName;
+                                    valuesArray[8] = userName?.Replace(",", " ");
                                     inputLine = string.Join(",", valuesArray);
                                     retVal = true;
                                 }
@@ -278,7 +279,7 @@ namespace DalvoVik.Business
 
                 // An unmatched new save adds a row here, so each path appears once when saves go
                 // through this method.
-                string[] itemInArray = { tempFileName, _filePath, _fileType, _fileDes, DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt", new System.Globalization.CultureInfo("en-US")), Global.releaseVersion, inputFile, "FALSE", userName };
+                string[] itemInArray = { tempFileName, _filePath, _fileType, _fileDes?.Replace(",", " "), DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss tt", new System.Globalization.CultureInfo("en-US")), Global.releaseVersion, inputFile, "FALSE", userName?.Replace(",", " ") };
                 string itemInString = string.Join(",", itemInArray);
                 textLines.Add(itemInString);
             }
