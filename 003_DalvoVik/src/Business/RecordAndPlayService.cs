@@ -21,6 +21,9 @@ namespace DalvoVik.Business
     public class RecordAndPlayService
     {
         private readonly Global Global;
+        private const string LoadPageEntry = "{  \"apiurl\": \"API/LandingService/LoadPage\",\r\n" +
+                                             "                                                \"apiparam\":null\r\n" +
+                                             "                                            },";
         public RecordAndPlayService(Global global)
         {
             Global = global;
@@ -34,9 +37,7 @@ namespace DalvoVik.Business
             // Every script starts with a LoadPage entry so replay begins from the landing page;
             // each entry ends with a comma, so the file is a list fragment rather than a complete
             // JSON array.
-            Global.automationFile.WriteLine("{  \"apiurl\": \"API/LandingService/LoadPage\",\r\n" +
-                                                "                                                \"apiparam\":null\r\n" +
-                                                "                                            },");
+            Global.automationFile.WriteLine(LoadPageEntry);
             return true;
         }
 
@@ -57,12 +58,14 @@ namespace DalvoVik.Business
 
         public bool AutomationScriptHasActions()
         {
-            if (Global.automationFile == null)
+            if (Global.automationFile == null || Global.automationFile.BaseStream == null)
                 return false;
 
-            // Length counts the LoadPage entry written at start, so this is true as soon as
-            // recording begins; once the writer is closed, reading the length throws.
-            var isNotEmpty = Global.automationFile.BaseStream.Length > 0;
+            // The LoadPage entry written at start is not counted as an action.
+            var writer = Global.automationFile;
+            writer.Flush();
+            var headerLength = writer.Encoding.GetPreamble().Length + writer.Encoding.GetByteCount(LoadPageEntry + writer.NewLine);
+            var isNotEmpty = writer.BaseStream.Length > headerLength;
             return isNotEmpty;
         }
 
