@@ -361,9 +361,9 @@ namespace DalvoVik.Business
 
             foreach (var module in moduleList)
             {
-                // ReadStratifierList returns null for a module with no stratifiers, and AddRange
-                // throws on null.
-                stratifierList.AddRange(ReadStratifierList(module));
+                // ReadStratifierList returns null for a module with no stratifiers, which is
+                // treated as an empty list.
+                stratifierList.AddRange(ReadStratifierList(module) ?? new List<Stratifier>());
             }
 
             var strataData = ReadStratifierData(controller);
@@ -596,7 +596,7 @@ namespace DalvoVik.Business
             List<Stratifier>? stratifierList = new List<Stratifier>();
             foreach (var module in selectedIndModules.Values.Distinct())
             {
-                stratifierList.AddRange(ReadStratifierList(module));
+                stratifierList.AddRange(ReadStratifierList(module) ?? new List<Stratifier>());
             }
 
             // "<auto>" is the title that saved templates store (see ResetReportTitile), so
@@ -637,9 +637,10 @@ namespace DalvoVik.Business
             var selectedStratNames = new List<string>();
             foreach (var strat in selectedStrats)
             {
-                // First throws if a saved stratifier ID is no longer offered by the selected
-                // modules.
-                selectedStratNames.Add(stratifierList.First(x => x._stratifierID == strat)._label);
+                // A saved stratifier ID no longer offered by the selected modules is not named.
+                var stratifier = stratifierList.FirstOrDefault(x => x._stratifierID == strat);
+                if (stratifier != null)
+                    selectedStratNames.Add(stratifier._label);
             }
             report.Stratifications = string.Join(", ", selectedStratNames);
 
@@ -794,9 +795,17 @@ namespace DalvoVik.Business
             return stateFips;
         }
 
+        private static string EscapeCsvValue(string value)
+        {
+            if (value == null) return "";
+            if (value.Contains(',') || value.Contains('"') || value.Contains('\r') || value.Contains('\n'))
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
+            return value;
+        }
+
         /// <summary>
-        /// Joins values with commas without quoting, so a value containing a comma shifts later
-        /// columns. Only header lines that were pre-quoted stay intact.
+        /// Joins values with commas, quoting header texts and data values that contain commas,
+        /// quotes or line breaks. Header lines are written as given.
         /// </summary>
         public object ExportReportViewCSV(string fileName, List<string> HeaderLines, List<string> HeaderTextList, List<List<string>> Data)
         {
@@ -807,7 +816,7 @@ namespace DalvoVik.Business
 
             if (HeaderTextList.Count > 0)
             {
-                var line = string.Join(",", HeaderTextList);
+                var line = string.Join(",", HeaderTextList.Select(EscapeCsvValue));
                 csv.AppendLine(line);
             }
             // ✅ end generate header
@@ -824,8 +833,8 @@ namespace DalvoVik.Business
                 // ✅ Replace null values with empty strings in the export list only
                 for (var i = 0; i < rowValues.Count; i++)
                 {
-                    exportValues.Add(rowValues[i] == null ? "" :
-                                     rowValues[i].Equals(string.Empty) ? "" : rowValues[i]);
+                    exportValues.Add(EscapeCsvValue(rowValues[i] == null ? "" :
+                                     rowValues[i].Equals(string.Empty) ? "" : rowValues[i]));
                 }
 
                 // ✅ Now create the CSV line using the updated export values
@@ -977,7 +986,8 @@ namespace DalvoVik.Business
 
                 // MergeCells must come right after SheetData in the worksheet schema, so it is
                 // inserted there rather than appended after IgnoredErrors.
-                worksheetPart.Worksheet.InsertAfter(mergeCells1, worksheetPart.Worksheet.Elements<DocumentFormat.OpenXml.Spreadsheet.SheetData>().First());
+                if (mergeCells1.HasChildren)
+                    worksheetPart.Worksheet.InsertAfter(mergeCells1, worksheetPart.Worksheet.Elements<DocumentFormat.OpenXml.Spreadsheet.SheetData>().First());
 
 
                 var sheetHosp = new DocumentFormat.OpenXml.Spreadsheet.Sheet()
@@ -1134,9 +1144,8 @@ namespace DalvoVik.Business
             };
 
             _recordApi = ResetReportTitile(targetReport, _recordApi);
-            // Indexing throws KeyNotFoundException if nothing was ever recorded for this target,
-            // and nothing catches it here.
-            if (_recordApi[targetReportString] == null || (_recordApi[targetReportString] != null && _recordApi[targetReportString].Count == 0))
+            // A target with nothing recorded gets the error message below.
+            if (!_recordApi.TryGetValue(targetReportString, out var recordedApis) || recordedApis == null || recordedApis.Count == 0)
             {
                 return new { success = false, message = "System Error! No report setup is saved. Please go through the process and try again." };
             }
@@ -1155,7 +1164,9 @@ namespace DalvoVik.Business
 
             string _apiurl_report = $"API/{targetTypeString}LevelReportService/SetOptions";
 
-            foreach (var item in _tempapiservices[targetTypeString])
+            if (!_tempapiservices.TryGetValue(targetTypeString, out var apiServices) || apiServices == null)
+                return _tempapiservices;
+            foreach (var item in apiServices)
             {
                 if (item.apiurl.Equals(_apiurl_report, StringComparison.OrdinalIgnoreCase))
                 {
@@ -1432,8 +1443,8 @@ namespace DalvoVik.Business
                     break;
                 default:
                     columnValue = row[strat].ToString();
-                    // Throws if no code list was loaded for this stratifier.
-                    var stratifierCode = stratifierCodeList[strat].FirstOrDefault(c => c.Code == columnValue);
+                    // Falls back to the raw code if no code list was loaded for this stratifier.
+                    var stratifierCode = stratifierCodeList.TryGetValue(strat, out var codes) ? codes?.FirstOrDefault(c => c.Code == columnValue) : null;
                     columnValue = stratifierCode != null ? stratifierCode.Description : columnValue;
                     break;
             }
@@ -1696,7 +1707,7 @@ namespace DalvoVik.Business
             // SingleOrDefault throws if two indicators share an indID, and .displayOrder throws a
             // null reference if none matches. Either way the catch in the caller ends the column
             // build.
-            var indOrder = reportIndicatorDetails.Indicators != null && columnLabelDict.ContainsKey(columnKey) ? reportIndicatorDetails.Indicators.SingleOrDefault(x => x.indID == indicatorNumber).displayOrder : 0;
+            var indOrder = reportIndicatorDetails.Indicators != null && columnLabelDict.ContainsKey(columnKey) ? reportIndicatorDetails.Indicators.SingleOrDefault(x => (x.indicatorNumber?.Length == 1 ? x.indID.Insert(2, "0") : x.indID) == indicatorNumber).displayOrder : 0;
             // The order groups columns by indicator, then by measure: displayOrder 3 with
             // sortOrder 5 gives 305. This assumes sortOrder stays below 100.
             tStyle.ColumnOrder = columnLabelDict.ContainsKey(columnKey) ? ((indOrder) * 100) + columnLabelDict[columnKey].sortOrder : 0;
@@ -1905,15 +1916,18 @@ namespace DalvoVik.Business
                     var codeList = _reportService.GetStratifierCodes(module, stratifierCode);
                     foreach (var stratifier in unknownStratifierCode)
                     {
-                        // If the service returns no codes, no entries are added, and a later
-                        // lookup in GetStratifierValue throws.
+                        // If the service returns no codes, no entries are added, and
+                        // GetStratifierValue then shows the raw code.
                         if (codeList != null && codeList.Count > 0)
                         {
                             allStratifierCodeList.Add(stratifier, codeList.Where(x => x.Name == stratifier).ToList());
                         }
                     }
-                    _sessionconfig.AddOrUpdateConfig("WithCodeStratifiers", stratifierCode);
-                    _sessionconfig.AddOrUpdateConfig("StratifierCodes", JsonConvert.SerializeObject(allStratifierCodeList));
+                    if (codeList != null && codeList.Count > 0)
+                    {
+                        _sessionconfig.AddOrUpdateConfig("WithCodeStratifiers", stratifierCode);
+                        _sessionconfig.AddOrUpdateConfig("StratifierCodes", JsonConvert.SerializeObject(allStratifierCodeList));
+                    }
                 }
                 else
                 {
