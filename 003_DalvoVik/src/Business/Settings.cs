@@ -277,8 +277,7 @@ namespace DalvoVik.Business
         /// <summary>
         /// Returns true only when version2 is newer than version1, comparing dot-separated parts
         /// left to right; for example "2.1.0" against "2.3" is true at the second part. Parts must
-        /// parse as integers, and if version2 has more parts than version1 the extra index throws,
-        /// which ShowUpgrade catches and reports as an error message.
+        /// parse as integers; a part missing from version1 counts as zero.
         /// </summary>
         private bool isLaterVersion(string version1, string version2)
         {
@@ -287,12 +286,13 @@ namespace DalvoVik.Business
             List<int> num2 = version2.Split('.').Select(int.Parse).ToList();
             for (int i = 0; i < num2.Count; i++)
             {
-                if (num2[i] > num1[i])
+                int part1 = i < num1.Count ? num1[i] : 0;
+                if (num2[i] > part1)
                 {
                     show = true;
                     break;
                 }
-                else if (num2[i] < num1[i])
+                else if (num2[i] < part1)
                 {
                     break;
                 }
