@@ -88,8 +88,8 @@ public class SpecificationDownloadLinkRepository
             new KeyValuePair<string, string>("IQI171", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_17_Acute_Stroke_Mortality_Rate.pdf"),
             new KeyValuePair<string, string>("IQI172", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_17_Acute_Stroke_Mortality_Rate.pdf"),
             new KeyValuePair<string, string>("IQI173", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_17_Acute_Stroke_Mortality_Rate.pdf"),
-            new KeyValuePair<string, string>("IQI901", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_9_Pancreatic_Resection_Mortality_Rate.pdf"),
-            new KeyValuePair<string, string>("IQI902", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_9_Pancreatic_Resection_Mortality_Rate.pdf"),
+            new KeyValuePair<string, string>("IQI901", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_09_Pancreatic_Resection_Mortality_Rate.pdf"),
+            new KeyValuePair<string, string>("IQI902", $"{qi_url}/Downloads/Modules/IQI/{version}/TechSpecs/IQI_09_Pancreatic_Resection_Mortality_Rate.pdf"),
 
             // PDI
             new KeyValuePair<string, string>("NQI2", $"{qi_url}/Downloads/Modules/PDI/{version}/TechSpecs/NQI_02_Neonatal_Mortality_Rate.pdf"),
