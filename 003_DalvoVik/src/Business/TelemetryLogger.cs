@@ -275,7 +275,7 @@ namespace DalvoVik.Business
             }
             catch (Exception e)
             {
-                LogErrorTelemetry(e);
+                System.Diagnostics.Debug.WriteLine(e.Message);
             }
         }
 
