@@ -388,7 +388,7 @@ namespace DalvoVik.Controllers
             if (postParams != null)
             {
                 var format = postParams.format != null ? postParams.format : "";
-                string fileInfo = postParams.name != null ? postParams.name + format : "";
+                string fileInfo = postParams.name != null ? Path.GetFileName((string)(postParams.name + format)) : "";
                 string desc = postParams.description != null ? postParams.description : "";
 
                 string exportFolderPath = Global.DownloadFolderPath(postParams["automationExportPath"]?.ToString(), JwtExtensions.GetUserDir(User));
@@ -400,9 +400,10 @@ namespace DalvoVik.Controllers
                 string FileFullName = postParams.FileFullName;
                 if (FileFullName != null)
                 {
-                    var temp = FileFullName.Split('.');
-                    if (temp.Length > 1)
-                        FileFullName = temp[0] + DateTime.Now.ToString("yyMMdd") + "." + temp[1];
+                    FileFullName = Path.Combine(exportFolderPath, Path.GetFileName(FileFullName));
+                    var ext = Path.GetExtension(FileFullName);
+                    if (!string.IsNullOrEmpty(ext))
+                        FileFullName = Path.Combine(exportFolderPath, Path.GetFileNameWithoutExtension(FileFullName) + DateTime.Now.ToString("yyMMdd") + ext);
                 }
                 exportFilePath = FileFullName != null ? FileFullName : Path.Combine(exportFolderPath,fileInfo);
 
