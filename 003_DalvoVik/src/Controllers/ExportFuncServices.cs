@@ -165,7 +165,7 @@ namespace DalvoVik.Controllers
 
             var format = (string)postParams["format"];
             var exportDataType = this.Global.FileUploadDataType;
-            string fileName = ((string)postParams["name"]) + format;
+            string fileName = Path.GetFileName(((string)postParams["name"]) + format);
             string description = (string)postParams["description"];
 
             string fullExportPath = Path.Combine(savePath, fileName);
@@ -314,7 +314,7 @@ namespace DalvoVik.Controllers
                 Directory.CreateDirectory(this.Global.DownloadFolderPath(JwtExtensions.GetUserDir(User)));
             }
 
-            string fileName = (string)options["FileFullName"];
+            string fileName = Path.GetFileName((string)options["FileFullName"]);
             string filePath = Path.Combine(this.Global.DownloadFolderPath(JwtExtensions.GetUserDir(User)), fileName);
 
             string description = (string)options["Description"];
@@ -393,7 +393,7 @@ namespace DalvoVik.Controllers
             try
             {
                 var format = (string)postParams["format"];
-                string fileName = ((string)postParams["name"]) + format;
+                string fileName = Path.GetFileName(((string)postParams["name"]) + format);
                 string description = (string)postParams["description"];
                 int pass = (int)postParams["pass"];
 
@@ -466,7 +466,7 @@ namespace DalvoVik.Controllers
             try
             {
                 var format = (string)postParams["format"];
-                string fileName = ((string)postParams["name"]) + format;
+                string fileName = Path.GetFileName(((string)postParams["name"]) + format);
                 string description = (string)postParams["description"];
                 
                 string savePath = this.Global.DownloadFolderPath(JwtExtensions.GetUserDir(User));
