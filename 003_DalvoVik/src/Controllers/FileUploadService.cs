@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web;
 using Microsoft.AspNetCore.Mvc;
-using System.Net;
 using System.Net.Http;
 using DalvoVik.Business;
 using DalvoVik.Models;
@@ -106,12 +105,13 @@ namespace DalvoVik.Controllers
 
         [DalvoVikAPI(SkipRecording = true)]        
         [HttpPost("[action]")]
-        public Object UploadFile(HttpListenerRequest requestObj)
+        public Object UploadFile()
         {
             var result = new HttpResponseMessage();
             try
             {
-                string content = Helper.SaveFile(requestObj.ContentEncoding, Helper.GetBoundary(requestObj.ContentType), requestObj.InputStream);
+                var encoding = Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType).Encoding ?? System.Text.Encoding.UTF8;
+                string content = Helper.SaveFile(encoding, Helper.GetBoundary(Request.ContentType), Request.Body);
                 result.StatusCode = System.Net.HttpStatusCode.OK;
                 result.ReasonPhrase = content;
             }
@@ -122,7 +122,7 @@ namespace DalvoVik.Controllers
                 result.StatusCode = System.Net.HttpStatusCode.InternalServerError;
                 result.ReasonPhrase = ex.Message;
             }
-            return result;
+            return StatusCode((int)result.StatusCode, result.ReasonPhrase);
         }
 
         [DalvoVikAPI(SkipRecording = true)]
