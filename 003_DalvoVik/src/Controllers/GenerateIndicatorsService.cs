@@ -38,7 +38,8 @@ namespace DalvoVik.Controllers
         /// Every per-session service below is resolved by the session id from the current request,
         /// so each call works on that session's state.
         /// </summary>
-        private string sessionId => HttpRequestHelper.GetDalvoVikSessionId(Request);
+        private string _capturedSessionId;
+        private string sessionId => _capturedSessionId ?? HttpRequestHelper.GetDalvoVikSessionId(Request);
         private QiOptionsRepository _qiOptionsRepository => _qualanixServiceProvider.GetOrSet<QiOptionsRepository>(sessionId);
         private SessionConfig _sessionconfig => _qualanixServiceProvider.GetOrSet<SessionConfig>(sessionId);
         private PatientLevelReport _patientLevelReport => _qualanixServiceProvider.GetOrSet<PatientLevelReport>(sessionId);
@@ -70,9 +71,9 @@ namespace DalvoVik.Controllers
                 versionController.Generated = new Generated();
                 versionController.Generated.ModuleGeneratedStatus = new Dictionary<string, bool>();
                 versionController.Generated.GeneratedFiles = new Dictionary<string, string>();
-                if (Global.FileUploadDataType.Equals("Inpatient", StringComparison.OrdinalIgnoreCase))
+                if ("Inpatient".Equals(Global.FileUploadDataType, StringComparison.OrdinalIgnoreCase))
                     versionController.Generated.ModuleGeneratedStatus = QiConstants.InpatientAvaliableModules.ToDictionary(m => m, m => false);
-                else if (Global.FileUploadDataType.Equals("Emergency", StringComparison.OrdinalIgnoreCase))
+                else if ("Emergency".Equals(Global.FileUploadDataType, StringComparison.OrdinalIgnoreCase))
                     versionController.Generated.ModuleGeneratedStatus = QiConstants.EmergencyAvaliableModules.ToDictionary(m => m, m => false);
 
                 _qiOptionsRepository.SaveFileLevel(key, JsonConvert.SerializeObject(versionController), Global);
@@ -222,6 +223,7 @@ namespace DalvoVik.Controllers
             if (Global.AutomationIsRunning)
             {
                 //need to set off another thread for background processing
+                _capturedSessionId = sessionId;
                 Thread newThread = new Thread(new ThreadStart(() => StartGenerationInternal()))
                 {
                     // A background thread does not keep the process alive if the host shuts down
