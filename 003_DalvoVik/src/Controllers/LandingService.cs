@@ -66,7 +66,7 @@ namespace DalvoVik.Controllers
                 // from storage.
                 if (_qualanixServiceProvider.Exists<SessionConfig>(sessionId)
                     && !Global.AutomationIsRunning
-                    && _sessionConfig.GetConfigValue("PopulateSessionConfig") == "True")
+                    && _sessionConfig.GetConfigValue("PopulateSessionConfig") == "true")
                 {
 
                     return Ok(new Report
