@@ -44,6 +44,8 @@ namespace DalvoVik.Controllers
             if (postParams != null)
             {
                 var FileFullName = ((string)postParams.GetValue("FileFullName", StringComparison.OrdinalIgnoreCase));
+                if (FileFullName != null && !IsInsideFolder(Global.DownloadFolderPath(User.GetUserDir()), FileFullName))
+                    return BadRequest();
                 if (FileFullName != null)
                     return Ok(_MappingCheckProcess.SaveMappingCheckAllVars((string)FileFullName));
             }
@@ -85,6 +87,8 @@ namespace DalvoVik.Controllers
             if (postParams != null)
             {
                 var FileFullName = ((string)postParams.GetValue("FileFullName", StringComparison.OrdinalIgnoreCase));
+                if (FileFullName != null && !IsInsideFolder(Global.DownloadFolderPath(User.GetUserDir()), FileFullName))
+                    return BadRequest();
                 if (FileFullName != null)
                     return Ok(_MappingCheckProcess.SaveMappingCheckRecommandVars((string)FileFullName));
             }
