@@ -117,7 +117,12 @@ namespace DalvoVik.Controllers
         public IActionResult DownloadFileByName([FromBody] string fileName)
         {
             string folder = _global.DownloadFolderPath(User.GetUserDir());
-            string _filePath = System.IO.Path.Combine(folder, fileName);
+            string _filePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, fileName));
+            string root = System.IO.Path.GetFullPath(folder).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            if (!_filePath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
             System.IO.FileInfo myFile = new System.IO.FileInfo(_filePath);
             if (myFile.Exists)
             {
