@@ -408,7 +408,7 @@ namespace DalvoVik.Controllers
 
                 var releaseType = versionController.Generated.GeneratedFiles[module];
                 string reportFormat = postParams.GetValue("format", StringComparison.OrdinalIgnoreCase).Value<string>();
-                string outputFileName = postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat;
+                string outputFileName = Path.GetFileName(postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat);
                 string outputFileDescription = postParams.GetValue("description", StringComparison.OrdinalIgnoreCase).Value<string>();
                 string fileBaseLocation = Global.DownloadFolderPath(User.GetUserDir());
                 if (!Directory.Exists(fileBaseLocation))
@@ -446,7 +446,7 @@ namespace DalvoVik.Controllers
         public object ExportAllPatientReportsReact([FromBody] Newtonsoft.Json.Linq.JObject postParams)
         {
             string reportFormat = postParams.GetValue("format", StringComparison.OrdinalIgnoreCase).Value<string>();
-            string outputFileName = postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat;
+            string outputFileName = Path.GetFileName(postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat);
             var defaultPath = postParams.GetValue("automationExportPath", StringComparison.OrdinalIgnoreCase)?.Value<string>();
             string fileBaseLocation = Global.DownloadFolderPath(defaultPath, User.GetUserDir());
             if (!Directory.Exists(fileBaseLocation))
@@ -718,7 +718,7 @@ namespace DalvoVik.Controllers
             {
                 return BadRequest(new { success = false, errormsg = "There was error creating the template. Error: No File" });
             }
-            string templateName = postParams.GetValue("tempName").Value<string>();
+            string templateName = Path.GetFileName(postParams.GetValue("tempName").Value<string>());
             string templateTitle = postParams.GetValue("tempDesc").Value<string>();
             string templateFilePath = _sessionconfig.GetConfigValue("InputFile");
             string templateFileLocation = Path.Combine(Global.ReportTemplateFolderPath(User.GetUserDir()), templateName + ".ahrqtemp");
@@ -761,7 +761,7 @@ namespace DalvoVik.Controllers
         public object ExportCaseDetailsReportReact([FromBody] Newtonsoft.Json.Linq.JObject postParams)
         {
             string reportFormat = postParams.GetValue("format", StringComparison.OrdinalIgnoreCase).Value<string>();
-            string outputFileName = postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat;
+            string outputFileName = Path.GetFileName(postParams.GetValue("name", StringComparison.OrdinalIgnoreCase).Value<string>() + reportFormat);
             string outputFileDescription = postParams.GetValue("description", StringComparison.OrdinalIgnoreCase).Value<string>();
             string fileBaseLocation = Global.DownloadFolderPath(User.GetUserDir());
             if (!Directory.Exists(fileBaseLocation))
