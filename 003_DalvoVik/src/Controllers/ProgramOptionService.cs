@@ -156,6 +156,7 @@ namespace DalvoVik.Controllers
             {
                 Logger.ShowError("Error saving other settings", e, Global);
                 _telemetryLogger.LogErrorTelemetry(e);
+                return Ok(new { success = false });
             }
 
             return Ok(new { success = true });
