@@ -101,6 +101,7 @@ namespace DalvoVik.Controllers
                 try
                 {
                     string strPath = postParams.name + postParams.format;
+                    strPath = Path.GetFileName(strPath);
                     if (!Directory.Exists(Global.DownloadFolderPath(User.GetUserDir())))
                     {
                         Directory.CreateDirectory(Global.DownloadFolderPath(User.GetUserDir()));
