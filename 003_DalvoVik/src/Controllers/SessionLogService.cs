@@ -77,7 +77,7 @@ namespace DalvoVik.Controllers
 				}
 				else
 				{
-					System.IO.File.Copy(Global.SessionLogFilePath(User.GetUserDir()), exportFilePath);
+					System.IO.File.Copy(Global.SessionLogFilePath(User.GetUserDir()), exportFilePath, true);
 				}
 				return Ok(new { success = true, path = exportFilePath, Description = postParams.Description, name = fileType });
 			}
