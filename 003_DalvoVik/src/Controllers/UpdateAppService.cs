@@ -5,6 +5,7 @@ using DalvoVik.Helpers;
 using DalvoVik.Models;
 using DalvoVik.Repositories; 
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Configuration;
@@ -59,7 +60,7 @@ namespace DalvoVik.Controllers
                 foreach (var version in versions)
                 {
                     if (version["allow-upgrade"].ToString().ToLower() == "true" &&
-                        compatibleDataVersion.Contains(version["version"].ToString()))
+                        compatibleDataVersion.Contains(version["datatype"].ToString() + "_" + version["version"].ToString()))
                     {
                         latestVersion = version["version"].ToString();
 
@@ -369,7 +370,7 @@ namespace DalvoVik.Controllers
         [DalvoVikAPI(SkipRecording = true)]
         [HttpGet("[action]")]
         [HttpPost("[action]")]
-        public IActionResult GetCurrentDataVersionWithDataType([FromBody] JObject dataTypeObj)
+        public IActionResult GetCurrentDataVersionWithDataType([FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] JObject dataTypeObj)
         {
             string dataType = _sessionConfig.GetConfigValue("InputFileDataType");
             string currentDataVersion = _sessionConfig.GetConfigValue("Current Data Version");
