@@ -56,6 +56,10 @@ namespace DalvoVik.Controllers
         public ActionResult ActivateUser([FromBody] dynamic postParams)
         {
             var email = (postParams?.GetValue("email", StringComparison.OrdinalIgnoreCase) != null) ? postParams.GetValue("email", StringComparison.OrdinalIgnoreCase).Value : "";
+            if (User.GetUserData().Role != "Admin")
+            {
+                return Ok(new { success = false, message = "Not Authorized", email });
+            }
             try
             {
                 _usersRepository.ActivateUser(email.ToLower());
@@ -75,6 +79,10 @@ namespace DalvoVik.Controllers
         public ActionResult DeactivateUser([FromBody] dynamic postParams)
         {
             var email = (postParams?.GetValue("email", StringComparison.OrdinalIgnoreCase) != null) ? postParams.GetValue("email", StringComparison.OrdinalIgnoreCase).Value : "";
+            if (User.GetUserData().Role != "Admin")
+            {
+                return Ok(new { success = false, message = "Not Authorized", email });
+            }
             try
             {
                 _usersRepository.DeactivateUser(email);
@@ -95,6 +103,11 @@ namespace DalvoVik.Controllers
         {
             var email = (postParams?.GetValue("email", StringComparison.OrdinalIgnoreCase) != null) ? postParams.GetValue("email", StringComparison.OrdinalIgnoreCase).Value : "";
             var password = (postParams?.GetValue("password", StringComparison.OrdinalIgnoreCase) != null) ? postParams.GetValue("password", StringComparison.OrdinalIgnoreCase).Value : "";
+            var userData = User.GetUserData();
+            if (userData.Role != "Admin" && !string.Equals(userData.UserName, (string)email, StringComparison.OrdinalIgnoreCase))
+            {
+                return Ok(new { success = false, message = "Not Authorized", email });
+            }
 
             try
             {
@@ -171,6 +184,10 @@ namespace DalvoVik.Controllers
         public ActionResult AddNewUser([FromBody] dynamic postParams)
         {
             User user = (postParams["user"] != null) ? postParams["user"].ToObject<User>() : null;
+            if (User.GetUserData().Role != "Admin" && string.Equals(user?.Role, "Admin", StringComparison.OrdinalIgnoreCase))
+            {
+                return Ok(new { success = false, message = "Not Authorized" });
+            }
             try
             {
                 user.Salt = PasswordHelpers.GetSalt();
