@@ -1843,7 +1843,7 @@ namespace DalvoVik.Database
             PairedNullCheck = "",
             DatabaseTable = "discharge_main",
             DatabaseColumn = "pstco",
-            IntBytes = 2,
+            IntBytes = 4,
             MinValue = 1000,
             MaxValue = 99999,
             MinStringLength = 0,
