@@ -97,17 +97,16 @@ namespace DalvoVik.Generator
             // Execute the process
             try
             {
-                // progressCallback is optional in the signature but is called here without a null
-                // check; a NullReferenceException is reported through errorCallback.
-                progressCallback!.Invoke(new ProgressCallBackEvent
+                // progressCallback is optional in the signature and is only called when supplied.
+                progressCallback?.Invoke(new ProgressCallBackEvent
                 {
                     Processor = processor!.GetType().Name,
                     Message = ""
                 });
 
                 //Attach callback methods to  convert the callback with target callback format
-                processor.ProgressChanged += (sender, message) => progressCallback!(message);
-                processor.ErrorOccurred += (sender, exception) => errorCallback!(exception);
+                processor!.ProgressChanged += (sender, message) => progressCallback?.Invoke(message);
+                processor.ErrorOccurred += (sender, exception) => errorCallback?.Invoke(exception);
 
                 // Execute the process
                 stopwatch.Start();
