@@ -138,6 +138,7 @@ namespace DalvoVik.Helpers
             {
                 var fullteUrl = request.Path.Value;
                 if (fullteUrl[fullteUrl.Length - 1] == '/') fullteUrl = fullteUrl.Substring(0, fullteUrl.Length - 1);
+                splitUrl = fullteUrl.Split("/");
                 string targetService = "DalvoVik.Controllers." + splitUrl[splitUrl.Length - 2];
                 string targetAPI = splitUrl[splitUrl.Length - 1];
 
