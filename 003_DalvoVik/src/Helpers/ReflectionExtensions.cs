@@ -12,7 +12,7 @@ namespace DalvoVik.Helpers
         {
             var parameters = MapParameters(self, namedParameters, hasGetQueryScript);
             var paramInfos = self.GetParameters();
-            if (paramInfos.Length != 0 && !hasGetQueryScript)
+            if (paramInfos.Length != 0 && !hasGetQueryScript && parameters[0] != Type.Missing)
             {
                 var typeName = paramInfos[0].ParameterType.FullName;
                 var parameterType = Type.GetType(typeName);
