@@ -62,9 +62,18 @@ namespace DalvoVik.Helpers
                 Log = log,
                 TransmissionTimeStamp = null
             };
-            _context.Telemetries.Add(telemetry);
-            // Saves synchronously on the logging thread, so each event costs one database write.
-            _context.SaveChanges();
+            semaphoreSlim.Wait();
+            try
+            {
+                _context.Telemetries.Add(telemetry);
+                // Saves synchronously on the logging thread, so each event costs one database write.
+                _context.SaveChanges();
+            }
+            finally
+            {
+                _context.Entry(telemetry).State = EntityState.Detached;
+                semaphoreSlim.Release();
+            }
         }
     }
 }
