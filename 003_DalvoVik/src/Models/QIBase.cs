@@ -30,20 +30,20 @@ namespace DalvoVik.Models
 
 
         /// <summary>
-        /// Warnings take precedence over errors, so the Error code is set only when no warnings
+        /// Errors take precedence over warnings, so the Warning code is set only when no errors
         /// exist.
         /// </summary>
         public void ProcessResults(Global Global)
         {
-            if (Global.HasWarnings)
-            {
-                ResultCode = EResultCode.Warning;
-                Message = Global.WarningMessages;
-            }
-            else if (Global.HasErrors)
+            if (Global.HasErrors)
             {
                 ResultCode = EResultCode.Error;
                 Message = Global.ErrorMessages;
+            }
+            else if (Global.HasWarnings)
+            {
+                ResultCode = EResultCode.Warning;
+                Message = Global.WarningMessages;
             }
             else
             {
