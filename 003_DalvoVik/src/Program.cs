@@ -97,8 +97,8 @@ namespace DalvoVik
                     Console.ForegroundColor = ConsoleColor.White;
                 }
 
-                // Exits with code 0 even on failure; only the console text tells the outcome.
-                Environment.Exit(0);
+                // Exits with code 0 on success and 1 on failure.
+                Environment.Exit(consoleRes == ReturnCode.Success ? 0 : 1);
                 return;
             }
             webHostconfig.Run();
