@@ -101,12 +101,12 @@ namespace DalvoVik
                 return (Program.GlobalForAutomation, false);
             }
 
-            // The scope is disposed on exit, so a scoped or transient disposable service returned
-            // from here may already be disposed.
-            using (var scope = _serviceProvider.CreateScope())
-            {
-                if (scope.ServiceProvider.GetService(t) != null) return (scope.ServiceProvider.GetService(t), false);
-            }
+            // The scope is left undisposed when it supplies the service, so a scoped or transient
+            // disposable service returned from here stays usable by the caller.
+            var scope = _serviceProvider.CreateScope();
+            var resolved = scope.ServiceProvider.GetService(t);
+            if (resolved != null) return (resolved, false);
+            scope.Dispose();
 
             // A type without a public constructor falls to Activator.CreateInstance, which throws
             // unless it is a value type.
