@@ -1059,12 +1059,12 @@ namespace MelleRa.CaseDetails
             var formatConditionMatches = new Dictionary<string, List<string>>();
     
 
-            // The clause is split on upper-case "AND" and "OR" text. Each part is tied to the
-            // first tag whose name appears in it. A clause with neither word returns an empty
-            // result.
-            if (_clause.ToUpper().IndexOf("AND") >= 0 || _clause.ToUpper().IndexOf("OR") >= 0)
+            // The clause is split on the upper-case words " AND " and " OR ". Each part is tied to the
+            // first tag whose name appears in it. A clause with neither word is handled as one
+            // part.
+            if (!string.IsNullOrEmpty(_clause))
             {
-                List<string> arr = _clause.Split(new string[] { "AND", "OR" }, StringSplitOptions.None).Select(c => c.Trim()).ToList();
+                List<string> arr = _clause.Split(new string[] { " AND ", " OR " }, StringSplitOptions.None).Select(c => c.Trim()).ToList();
                 foreach (string item in arr)
                 {
                     // When a part mentions no tag, such as an AGE condition, it produces no codes.
@@ -1343,24 +1343,24 @@ namespace MelleRa.CaseDetails
             {
                 throw new ArgumentException("Error: Invalid number of arguments.");
             }
-            if (!args.parameters.ContainsKey("input") && !File.Exists(args.parameters["input"]))
+            if (!args.parameters.ContainsKey("input") || !File.Exists(args.parameters["input"]))
             {
                 throw new ArgumentException("Error: Can not find the input file.");
             }
-            if (!args.parameters.ContainsKey("output") && !Directory.Exists(args.parameters["output"]))
+            if (!args.parameters.ContainsKey("output") || !Directory.Exists(args.parameters["output"]))
             {
                 throw new ArgumentException("Error: Can not find the output folder.");
             }
             int row;
-            if (!args.parameters.ContainsKey("row") && int.TryParse(args.parameters["row"], out row))
+            if (!args.parameters.ContainsKey("row") || !int.TryParse(args.parameters["row"], out row))
             {
                 throw new ArgumentException("Error: Invalid row number or row number not provided.");
             }
-            if (!args.parameters.ContainsKey("indicator") && String.IsNullOrEmpty(args.parameters["indicator"]))
+            if (!args.parameters.ContainsKey("indicator") || String.IsNullOrEmpty(args.parameters["indicator"]))
             {
                 throw new ArgumentException("Error: A valid indicator not provided.");
             }
-            if (!args.parameters.ContainsKey("columns") && String.IsNullOrEmpty(args.parameters["columns"]))
+            if (!args.parameters.ContainsKey("columns") || String.IsNullOrEmpty(args.parameters["columns"]))
             {
                 throw new ArgumentException("Error: Valid case detail columns not provided.");
             }
