@@ -125,7 +125,7 @@ namespace MelleRa.Helpers
 
         public (string hospst, string visitlink) GetVisitLink(Dictionary<string, string> Row)
         {
-            return (Row["HOSPST"], Row["VISITLINK"] ?? "");
+            return (Row["HOSPST"], Row.TryGetValue("VISITLINK", out string visitlink) && visitlink != null ? visitlink : "");
         }
 
         /// <summary>
