@@ -127,7 +127,7 @@ namespace MelleRa.Helpers.Report
 						// 0.02 with PA 5000 adds 100. This runs after the switch, so it already
 						// sees this cell's TA, PA and EHATA values.
 						sum["Numerator"] = sum["Numerator"] + popfileRecords[key1]["TA" + indicator].GetValueOrDefault();
-						sum["EHAT"] = sum["EHAT"] + (popfileRecords[key1]["EHATA" + indicator].GetValueOrDefault() * popfileRecords[key1]["PA" + indicator].GetValueOrDefault());
+						sum["EHAT"] = sum["EHAT"] + (popfileRecords[key1].GetValueOrDefault("EHATA" + indicator).GetValueOrDefault() * popfileRecords[key1]["PA" + indicator].GetValueOrDefault());
 					}
 					counter++;
 					if (counter % 1000 == 0 || counter == totalrecords)
@@ -159,7 +159,7 @@ namespace MelleRa.Helpers.Report
 					if (!popfileRecords[key1].ContainsKey(PHATCat))
 						popfileRecords[key1].Add(PHATCat, null);
 
-					if (popfileRecords[key1][EHATCat] != null)
+					if (popfileRecords[key1].ContainsKey(EHATCat) && popfileRecords[key1][EHATCat] != null)
 					{
 						// The calibration factor is either observed/expected over all cells, or a
 						// fixed ratio for each indicator. For example, a numerator of 120 against
