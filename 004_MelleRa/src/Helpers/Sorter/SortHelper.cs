@@ -11,7 +11,7 @@ namespace MelleRa.Helpers.Sorter
         public static string GetColumnValue(string value, int column, char separator = ',')
         {
             var counter = 0;
-            int columnStart = 0;
+            int columnStart = value.Length;
             for (int i = 0; i < value.Length; i++)
             {
                 if (counter == column)
