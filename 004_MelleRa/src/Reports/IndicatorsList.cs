@@ -41,7 +41,7 @@ namespace MelleRa.Reports
                 var indCatList = new List<IndicatorCategory>();
 
                 //get the proper module names for level 1 category headers
-                var moduleDescriptions = new Dictionary<string, string>() {
+                var moduleDescriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
                     { "PQE", "ED Prevention Quality Indicators" }
                 };
 
