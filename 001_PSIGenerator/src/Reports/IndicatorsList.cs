@@ -37,7 +37,7 @@ namespace PSIGenerator.Reports
                 var dataFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Data", "Indicators_List.csv");
                 var indicatorsList = new List<Indicator>();
                 var indicatorsCategories = new List<IndicatorCategory>();
-                var modules = new Dictionary<string, string>() { { primaryMeasure, $"Patient Safety Indicators" } };
+                var modules = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { primaryMeasure, $"Patient Safety Indicators" } };
 
                 var filePath = Path.Combine(dataFile, "");
 
