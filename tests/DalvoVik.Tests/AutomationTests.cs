@@ -76,6 +76,7 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         var failed = Output(missing);
         Assert.Contains("Automation file \"/no/such/script.qualanix\" does not exist", failed);
         Assert.Contains("Automation Process Failed.", failed);
+        Assert.Equal((0, 1), (runs[0].ExitCode, missing.ExitCode));
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public class UserTests
         ProgramHost.Post(client, "UserManagementService/EditUserDataMyProfile", new { user = new { FirstName = "Anna", LastName = "Lee" } });
         Assert.Equal("Anna", (string)ProgramHost.Get(client, "UserManagementService/GetUsersDataForProfile")["user"]["FirstName"]);
         Assert.Equal("Not Authorized", (string)ProgramHost.Post(client, "UserManagementService/EditUserDataProfile", new { user = ann })["message"]);
+        Assert.Equal("Not Authorized", (string)ProgramHost.Post(client, "UserManagementService/DeactivateUser", new { email = "systemadmin" })["message"]);
         Assert.Equal(new[] { "ann@example.org" }, ProgramHost.Get(client, "UserManagementService/GetUsersList")["usersList"].Select(u => (string)u["Email"]));
         Assert.False((bool)ProgramHost.Post(client, "UserLoginService/CheckIsResetPasswordRequired", new { }));
         Assert.NotNull(ProgramHost.Post(client, "UserLoginService/RefreshToken", new { })["token"]);
@@ -77,6 +78,8 @@ public class ProgramSettingsTests
     {
         ProgramHost.Post(client, "SettingsService/LogUIError", new { log = "the button did nothing" });
         Assert.Contains("UI ERROR: the button did nothing", (string)ProgramHost.Get(client, "SessionLogService/GetLoggerHtml?strIndex=0")["html"]);
+        for (var save = 0; save < 2; save++)
+            Assert.True((bool)ProgramHost.Post(client, "SessionLogService/SaveSessionLogReact", new { Name = "session", Format = ".log" })["success"]);
 
         var downloads = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "QUALANIX", "DalvoVik", "Downloads");
         ProgramHost.Post(client, "SettingsService/SendContactUsMessage", new { });

@@ -92,6 +92,7 @@ public class StandInServerTests(StandInServer server) : IClassFixture<StandInSer
             ProgramHost.Get(client, "ReleaseNoteServices/GetReleaseNoteInfo")["notes"].Select(n => (string)n));
         var update = ProgramHost.Get(client, "UpdateAppService/GetInpatientAvailableUpdates").Single();
         Assert.Equal(("2025", false), ((string)update["Version"], (bool)update["Installed"]));
+        Assert.Equal("2025", (string)ProgramHost.Get(client, "UpdateAppService/GetAvailableUpdates").Single()["Version"]);
         var installed = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "QUALANIX", "DalvoVik", "Generator", "Inpatient_2025");
         try
         {
