@@ -9,7 +9,7 @@ namespace DalvoVik.Generator.Infrastructure.Interfaces
     /// Starts generations and reports through callbacks; the first callback hands back the
     /// generation id used by CancelGeneratorProcess.
     /// </summary>
-    public interface IGenOrchestrator1
+    public interface IGenOrchestrator
     {
         long ExecutionTime { get; set; }
 
