@@ -71,17 +71,10 @@ namespace DalvoVik.Business
                             rowLine.Add(dataRow[dc].ToString());
                         }
 
-                        sw.WriteLine(string.Join(",", rowLine.Select(CsvField)));
+                        sw.WriteLine(string.Join(",", rowLine.Select(ReportGenerator.EscapeCsvValue)));
                     }
                 }
             }
-        }
-
-        private static string CsvField(string value)
-        {
-            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
-                return value;
-            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>

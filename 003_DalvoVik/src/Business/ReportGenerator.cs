@@ -795,7 +795,7 @@ namespace DalvoVik.Business
             return stateFips;
         }
 
-        private static string EscapeCsvValue(string value)
+        internal static string EscapeCsvValue(string value)
         {
             if (value == null) return "";
             if (value.Contains(',') || value.Contains('"') || value.Contains('\r') || value.Contains('\n'))
