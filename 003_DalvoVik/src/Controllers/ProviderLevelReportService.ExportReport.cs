@@ -33,8 +33,7 @@ namespace DalvoVik.Controllers
                     Directory.CreateDirectory(exportFolderPath);
                 string fullPath = Path.Combine(exportFolderPath, fileName);
                 fullPath = fullPath.Replace("AutomationAddDate", Global.GetDateTimeFileFormat(this.Global.AutomationIsRunning ? this.Global.AutomationDateTimeFormat : null));
-                string exportRoot = Path.GetFullPath((string)exportFolderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (!Path.GetFullPath(fullPath).StartsWith(exportRoot, StringComparison.Ordinal))
+                if (!IsPathWithinExportFolder(exportFolderPath, fullPath))
                     fullPath = null;
                 if (fullPath != null)
                 {
