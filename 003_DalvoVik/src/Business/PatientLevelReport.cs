@@ -148,25 +148,18 @@ namespace DalvoVik.Business
             if (!Directory.Exists(filtertypeDirectory))
                 Directory.CreateDirectory(filtertypeDirectory);
 
-            try
+            foreach (var indicator in GetIndicators(request.Module))
             {
-                foreach (var indicator in GetIndicators(request.Module))
-                {
-                    request.Indicator = indicator.Indicator;
-                    request.FileName = Path.Combine(filtertypeDirectory, request.Module + indicator.Indicator + " (" + (!string.IsNullOrEmpty(filterLabel) ? filterLabel : request.Filter) + ").csv");
+                request.Indicator = indicator.Indicator;
+                request.FileName = Path.Combine(filtertypeDirectory, request.Module + indicator.Indicator + " (" + (!string.IsNullOrEmpty(filterLabel) ? filterLabel : request.Filter) + ").csv");
 
-                    // call export
-                    ExportOneReport(request, inputFile);
-                    files.Add(request.FileName);
+                // call export
+                ExportOneReport(request, inputFile);
+                files.Add(request.FileName);
 
-                    exportStatus = String.Format("Export: {0}", request.FileName);
-                    processCount++;
-                    processPercent = maxCount > 0 ? processCount * 100 / maxCount : 0;
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                exportStatus = String.Format("Export: {0}", request.FileName);
+                processCount++;
+                processPercent = maxCount > 0 ? processCount * 100 / maxCount : 0;
             }
 
             return files;
