@@ -294,7 +294,7 @@ namespace DalvoVik.Business
                         {
                             // Tabs become commas, so the output is always comma-separated to match
                             // the header.
-                            sr.WriteLine(string.Join(",", lines[j].Replace("\"", "").Split('\t').Select(v => v.Contains(',') ? "\"" + v + "\"" : v)));
+                            sr.WriteLine(string.Join(",", lines[j].Replace("\"", "").Split('\t').Select(ReportGenerator.EscapeCsvValue)));
                         }
                     }
                     sr.Close();
