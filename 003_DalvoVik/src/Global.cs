@@ -246,6 +246,16 @@ namespace DalvoVik {
         }
 
         /// <summary>
+        /// True when path lies below folder. The trailing separator keeps a sibling such as
+        /// "Downloads2" from passing as inside "Downloads".
+        /// </summary>
+        public static bool IsInsideFolder(string folder, string path) {
+            if (string.IsNullOrEmpty(path)) return false;
+            string baseFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(baseFull, StringComparison.Ordinal);
+        }
+
+        /// <summary>
         /// The order of precedence is the instance's AutomationExportFolderPath, then the
         /// automationExportPath argument, then the per-user download folder. The argument is
         /// ignored unless automation is running.

@@ -268,7 +268,7 @@ namespace DalvoVik
             {
                 // Appends ".old" until the name is free, e.g. "data" becomes "data.old", then
                 // "data.old.old".
-                string path = folderPath.Trim('/');
+                string path = folderPath.TrimEnd('/');
                 var newPath = path;
                 do
                 {

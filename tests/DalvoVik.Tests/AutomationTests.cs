@@ -33,14 +33,16 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
     private static string Mapping(InputFlow flow) => Path.Combine(flow.UploadFolder, "MapFileByName.qim");
 
     /// <summary>The program's own build, run as its users start it from its folder.</summary>
-    private static Process CommandLine(params string[] args)
+    private static Process CommandLine(params string[] args) => CommandLine(Directory.CreateTempSubdirectory("cli").FullName, args);
+
+    private static Process CommandLine(string data, string[] args)
     {
         var tfm = new DirectoryInfo(AppContext.BaseDirectory);
         var folder = Path.Combine(ProgramHost.RepositoryFolder, "003_DalvoVik", "bin", tfm.Parent.Name, tfm.Name);
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add("DalvoVik.dll");
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        start.Environment["XDG_CONFIG_HOME"] = Directory.CreateTempSubdirectory("cli").FullName;
+        start.Environment["XDG_CONFIG_HOME"] = data;
         return Process.Start(start);
     }
 
@@ -58,7 +60,11 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         var folders = new[] { Directory.CreateTempSubdirectory("psi").FullName, Directory.CreateTempSubdirectory("pqe").FullName };
         var runs = new (InputFlow, string, bool)[] { (inpatient, "psi-script", true), (emergency, "pqe-script", false) }.Select((run, i) =>
             CommandLine("-automationfile", Script(run.Item1, run.Item2, run.Item3), "-input", run.Item1.Upload, "-mapping", Mapping(run.Item1), "-exportloc", folders[i], "-append", "false", "-dataVersion", "2024")).ToArray();
-        var missing = CommandLine("-automationfile", "/no/such/script.qualanix", "-input", inpatient.Upload, "-mapping", Mapping(inpatient), "-exportloc", folders[0]);
+        var outdated = Path.Combine(Directory.CreateTempSubdirectory("cli").FullName, "QUALANIX", "DalvoVik");
+        Directory.CreateDirectory(outdated);
+        File.WriteAllText(Path.Combine(outdated, "DalvoVikIndicators.db"), "");
+        File.WriteAllText(Path.Combine(outdated, "AppInfo.txt"), "1.0.0");
+        var missing = CommandLine(Path.GetDirectoryName(Path.GetDirectoryName(outdated)), new[] { "-automationfile", "/no/such/script.qualanix", "-input", inpatient.Upload, "-mapping", Mapping(inpatient), "-exportloc", folders[0] });
 
         var psi = Output(runs[0]);
         Assert.Contains("Automation Process completed successfully.", psi);
@@ -76,6 +82,7 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         var failed = Output(missing);
         Assert.Contains("Automation file \"/no/such/script.qualanix\" does not exist", failed);
         Assert.Contains("Automation Process Failed.", failed);
+        Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(outdated + ".old", "AppInfo.txt")));
         Assert.Equal((0, 1), (runs[0].ExitCode, missing.ExitCode));
     }
 
@@ -85,6 +92,8 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         var form = new MultipartFormDataContent();
         foreach (var (name, path) in new[] { ("automationFile", Script(emergency, "posted", false)), ("inputFile", emergency.Upload), ("mappingFile", Mapping(emergency)) })
             form.Add(new ByteArrayContent(File.ReadAllBytes(path)), name, Path.GetFileName(path));
+        var outside = Directory.CreateTempSubdirectory("output").FullName;
+        form.Add(new StringContent(outside), "outputFolder");
         form.Add(new StringContent("systemadmin"), "email");
         form.Add(new StringContent("admin"), "password");
         var response = ProgramHost.Shared.CreateClient().PostAsync("/api/AutomationListService/RunAutomationScriptWithData", form).Result;
@@ -92,6 +101,7 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         using var zip = new ZipArchive(response.Content.ReadAsStreamAsync().Result);
         var area = zip.Entries.Single(e => e.Name.StartsWith("area_level_report_"));
         Assert.Contains("PQE01,91001,1,", new StreamReader(area.Open()).ReadToEnd());
+        Assert.Empty(Directory.GetFileSystemEntries(outside));
     }
 }
 

@@ -25,20 +25,32 @@ public class ExportTests(InpatientGenerated flow) : IClassFixture<InpatientGener
         Assert.Equal($"Saved QI Mapping to '{mapPath}'", (string)ProgramHost.Get(flow.Client, "ExportFuncServices/GetSaveMapStatus")["data"]);
         Assert.Matches(@"DX1 +-> Principal Diagnosis", (string)ProgramHost.Post(flow.Client, "ExportFuncServices/GetFileData", new { filePath = mapPath })["Source"]);
 
-        ProgramHost.Post(flow.Client, "MyExportService/SaveMyExportList", new { filePath = data, fileDescript = "raw data", fileType = "Raw Data" });
+        ProgramHost.Post(flow.Client, "MyExportService/SaveMyExportList", new { filePath = data, fileDescript = "raw data, all rows", fileType = "Raw Data" });
         ProgramHost.Post(flow.Client, "MyExportService/SaveMyExportList", new { filePath = mapPath, fileDescript = "map", fileType = "Mapping" });
         var listed = ProgramHost.Post(flow.Client, "MyExportService/GetMyExportList", new { }).Select(e => (string)e["FilePath"]).ToList();
         Assert.Contains(data, listed);
         Assert.Contains(mapPath, listed);
+        Assert.Equal("raw data, all rows", (string)ProgramHost.Post(flow.Client, "MyExportService/GetMyExportList", new { }).Single(e => (string)e["FilePath"] == data)["FileDescription"]);
         var download = flow.Client.PostAsync("/api/MyExportService/DownloadFileByName", new StringContent("\"rawdata.csv\"", System.Text.Encoding.UTF8, "application/json")).Result;
         Assert.Equal(File.ReadAllText(data), download.Content.ReadAsStringAsync().Result);
         ProgramHost.Post(flow.Client, "MyExportService/DeleteFromFileReact", new { filePath = mapPath });
         Assert.False(File.Exists(mapPath));
         Assert.DoesNotContain(ProgramHost.Post(flow.Client, "MyExportService/GetMyExportList", new { }), e => (string)e["FilePath"] == mapPath);
+        Assert.Equal(File.ReadAllText(data), Open(data).Content.ReadAsStringAsync().Result);
+
+        var outside = Path.GetTempFileName();
+        Assert.False(Open(outside).IsSuccessStatusCode);
+        Assert.Empty(ProgramHost.Post(flow.Client, "FileUploadService/DownloadFile", new { path = new[] { outside } })["success"]);
+        Assert.False((bool)ProgramHost.Post(flow.Client, "MyExportService/DeleteFromFileReact", new { filePath = outside })["Success"]);
+        ProgramHost.Post(flow.Client, "MyExportService/DeleteFromFile", new { filePath = outside });
+        Assert.True(File.Exists(outside));
 
         ProgramHost.Post(flow.Client, "SettingsService/SaveLatestSavedFile", new { _path = data });
         Assert.Equal(data, flow.Client.PostAsync("/api/SettingsService/GetLatestSavedFile", null).Result.Content.ReadAsStringAsync().Result);
     }
+
+    private HttpResponseMessage Open(string path) =>
+        flow.Client.PostAsync("/api/MyExportService/OpenFile", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(path), System.Text.Encoding.UTF8, "application/json")).Result;
 }
 
 public class TemplateTests(EmergencyGenerated flow) : IClassFixture<EmergencyGenerated>

@@ -125,6 +125,9 @@ public class EmergencyInputTests(EmergencyInput flow) : IClassFixture<EmergencyI
         Assert.Equal("The input file lacks a field that the PQE indicators need.", (string)missing["msg"]);
         var errors = ProgramHost.Post(wrong.Client, "ExportFuncServices/SaveDataErrorsReportReact", new { format = ".csv", name = "errors", description = "", pass = 2 });
         Assert.Contains("Required field is not mapped - rows not loaded", File.ReadAllText((string)errors["filePath"]));
+        var outside = Path.Combine(Directory.CreateTempSubdirectory("errors").FullName, "errors.csv");
+        Assert.Equal(0, (int)ProgramHost.Post(wrong.Client, "ExportFuncServices/SaveDataErrorsReport", new { fullExportFilePath = outside, pass = 2 })["ResultCode"]);
+        Assert.False(File.Exists(outside));
 
         var key = (int)ProgramHost.Get(wrong.Client, "SettingsService/GetUploadedInputFiles").First(f => (string)f["Path"] == wrong.UploadFolder)["Key"];
         ProgramHost.Post(wrong.Client, "LandingService/DeleteUploadedInputFile", new { key });
@@ -153,6 +156,7 @@ public class InputFileTests
         var flow = new InputFlow("inpatient-cancel");
         var rows = Enumerable.Range(1, 1000000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
         flow.Prepare("Inpatient", "large.csv", rows.Prepend(InpatientInput.InpatientLines[0]).ToArray(), false);
+        Assert.False((bool)ProgramHost.Get(flow.Client, "DataLoaderService/GetStatus")["hasError"]);
         ProgramHost.Post(flow.Client, "DataLoaderService/StartDataLoad", new { });
         ProgramHost.Poll(flow.Client, "DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
         ProgramHost.Post(flow.Client, "DataLoaderService/Cancel", new { });

@@ -69,8 +69,11 @@ public class PsiPluginTests
     {
         var folder = PluginHost.NewFolder();
         Generate(folder);
-        var errors = Host.Run("PSI", "casedetail", new() { ["input"] = Path.Combine(folder, "inpatient.csv"), ["output"] = folder, ["row"] = "2", ["indicator"] = "PS06", ["columns"] = "Key,LOS,ROW,SEX,AGE,DRG", ["options"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" });
+        var parameters = new Dictionary<string, string> { ["input"] = Path.Combine(folder, "inpatient.csv"), ["output"] = folder, ["row"] = "2", ["indicator"] = "PS06", ["columns"] = "Key,LOS,ROW,SEX,AGE,DRG", ["options"] = "NDX:3,NPR:1,PRDAY:0,MDC_PROVIDED:1" };
+        var errors = Host.Run("PSI", "casedetail", parameters);
         Assert.Empty(errors);
+        foreach (var (key, value, error) in new[] { ("input", Path.Combine(folder, "none.csv"), "Error: Can not find the input file."), ("output", Path.Combine(folder, "none"), "Error: Can not find the output folder."), ("row", "two", "Error: Invalid row number or row number not provided.") })
+            Assert.Equal(new[] { error }, Host.Run("PSI", "casedetail", new(parameters) { [key] = value }));
         var xml = File.ReadAllText(Path.Combine(folder, "CaseDetail_PS06_row2.xml"));
         Assert.Contains("Secondary Diagnosis above matches a Diagnosis in set IATROID", xml);
         Assert.Contains("Case is flagged for the numerator", xml);

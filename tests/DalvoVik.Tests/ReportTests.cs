@@ -189,5 +189,15 @@ public class EmergencyReportTests(EmergencyGenerated flow) : IClassFixture<Emerg
         Assert.Equal("Y0100", (string)codes["codeinfoList"][0]["codeNo"]);
         var saved = ProgramHost.Post(flow.Client, "CodeSetReportService/SaveCodeSetReportReact", new { codeSet = "DentalVisit", codeType = "Diagnosis", format = ".csv", name = "codes", description = "" });
         Assert.Contains("\"Y0100\",\"Sample dental condition diagnosis\"", File.ReadAllText((string)saved["FilePath"]));
+        var xlsx = ProgramHost.Post(flow.Client, "CodeSetReportService/SaveCodeSetReportReact", new { codeSet = "DentalVisit", codeType = "Diagnosis", format = ".xlsx", name = "codes", description = "" });
+        using (var sheet = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open((string)xlsx["FilePath"], false))
+            Assert.Equal(new uint[] { 1, 2, 3 }, sheet.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>().Where(r => r.RowIndex != null).Select(r => r.RowIndex.Value));
+
+        ProgramHost.Post(flow.Client, "PatientLevelReportService/CreateTemplate", new { tempName = "patients", tempDesc = "" });
+        var template = (string)ProgramHost.Post(flow.Client, "ReportTemplateService/GetTemplateLists", new { }).Single(t => Path.GetFileName((string)t["FilePath"]) == "patients.ahrqtemp")["FilePath"];
+        Assert.Equal(new[] { "2|1|30|1", "5|4|60|0" }, ReportRun.Rows(ProgramHost.Post(flow.Client, "PatientLevelReportService/GetReportFromFile", new { filePath = template })["Report"]["ReportFile"]));
+        var outside = Path.Combine(Directory.CreateTempSubdirectory("template").FullName, "patients.ahrqtemp");
+        File.Copy(template, outside);
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, flow.Client.PostAsync("/api/PatientLevelReportService/GetReportFromFile", new StringContent(new JObject { ["filePath"] = outside }.ToString(), System.Text.Encoding.UTF8, "application/json")).Result.StatusCode);
     }
 }

@@ -384,9 +384,7 @@ namespace PSIGenerator.CaseDetails
             }
         }
         /// <summary>
-        /// Exactly six parameters are required. The per-key checks use &amp;&amp;, so each one only
-        /// throws when the key is present in some other form. A missing key instead makes the
-        /// indexer throw KeyNotFoundException.
+        /// Exactly six parameters are required, each present and valid.
         /// </summary>
         public override void ParseArgs(ref GenParams args)
         {
@@ -394,30 +392,28 @@ namespace PSIGenerator.CaseDetails
                 throw new ArgumentException("Error: Invalid number of arguments.");
 
             if (!args.parameters.ContainsKey("input")
-                && !File.Exists(args.parameters["input"]))
+                || !File.Exists(args.parameters["input"]))
                 throw new ArgumentException("Error: Can not find the input file.");
 
             if (!args.parameters.ContainsKey("output")
-                && !Directory.Exists(args.parameters["output"]))
+                || !Directory.Exists(args.parameters["output"]))
                 throw new ArgumentException("Error: Can not find the output folder.");
 
             int row = 0;
-            // This throws when the key is absent and the value does parse. An unparsable row value
-            // surfaces later, from int.Parse in Generate.
             if (!args.parameters.ContainsKey("row")
-                && int.TryParse(args.parameters["row"], out row))
+                || !int.TryParse(args.parameters["row"], out row))
                 throw new ArgumentException("Error: Invalid row number or row number not provided.");
 
             if (!args.parameters.ContainsKey("indicator")
-                && string.IsNullOrEmpty(args.parameters["indicator"]))
+                || string.IsNullOrEmpty(args.parameters["indicator"]))
                 throw new ArgumentException("Error: A valid indicator not provided.");
 
             if (!args.parameters.ContainsKey("columns")
-                && string.IsNullOrEmpty(args.parameters["columns"]))
+                || string.IsNullOrEmpty(args.parameters["columns"]))
                 throw new ArgumentException("Error: Valid case detail columns not provided.");
 
             if (!args.parameters.ContainsKey("options")
-               && string.IsNullOrEmpty(args.parameters["options"]))
+               || string.IsNullOrEmpty(args.parameters["options"]))
                 throw new ArgumentException("Error: Valid case detail columns not provided.");
         }
 

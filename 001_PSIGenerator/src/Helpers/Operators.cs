@@ -304,13 +304,14 @@ namespace PSIGenerator.Helpers
                     var isParsedEHAT2 = double.TryParse(QuickReport[name]["EHAT"], out doubleEHAT);
                     var isParsedEHAT = Row.ContainsKey("EHAT" + e01 + tempName) && double.TryParse(Row["EHAT" + e01 + tempName], out doubleEHATTemp);
 
-                    // If the row's EHAT is missing or not numeric, the result becomes 0 even when
-                    // an earlier total exists. The running sum is therefore not carried over for
-                    // that row.
+                    // If the row's EHAT is missing or not numeric, the running sum is carried over
+                    // unchanged for that row.
                     if (isParsedEHAT2 && isParsedEHAT)
                         EHAT = doubleEHAT + doubleEHATTemp;
                     else if (isParsedEHAT)
                         EHAT = doubleEHATTemp;
+                    else if (isParsedEHAT2)
+                        EHAT = doubleEHAT;
 
                     QuickReport[name]["EHAT"] = Convert.ToString(EHAT);
                 }                

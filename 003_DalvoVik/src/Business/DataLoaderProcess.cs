@@ -49,10 +49,10 @@ namespace DalvoVik.Business
                     displayPercent = _dataLoaderFile.Reader.PercentProcessed == 100 ? !_dataLoaderFile.isNextEnable ? 99 : _dataLoaderFile.Reader.PercentProcessed : _dataLoaderFile.Reader.PercentProcessed;
                 }
 
-                res.KiloBytesProcessed = _dataLoaderFile.Reader.BytesProcessed / 1024;
-                res.RowsProcessed = _dataLoaderFile.Reader.RowsRead;
+                res.KiloBytesProcessed = _dataLoaderFile.Reader?.BytesProcessed / 1024;
+                res.RowsProcessed = _dataLoaderFile.Reader?.RowsRead ?? 0;
                 res.PercentProcessed = displayPercent;
-                res.KiloBytesTotal = _dataLoaderFile.Reader.FileSizeInBytes / 1024;
+                res.KiloBytesTotal = _dataLoaderFile.Reader?.FileSizeInBytes / 1024 ?? 0;
                 res.TotalRowsLoaded = _dataLoaderFile._progress.InputRowsAccepted;
                 res.TotalRowsExcluded = _dataLoaderFile._progress.InputRowsRejected;
 

@@ -84,11 +84,11 @@ namespace DalvoVik.Business
                 }
 
 
-                // Throws if no run has started or Reader is null; the catch then returns zeros.
-                progressModel.KiloBytesProcessed = awsVerifyFile.Reader.BytesProcessed / 1024;
-                progressModel.RowsProcessed = awsVerifyFile.Reader.RowsRead;
+                // Throws if no run has started; the catch then returns zeros.
+                progressModel.KiloBytesProcessed = awsVerifyFile.Reader?.BytesProcessed / 1024;
+                progressModel.RowsProcessed = awsVerifyFile.Reader?.RowsRead ?? 0;
                 progressModel.PercentProcessed = percentageProgress;
-                progressModel.KiloBytesTotal = awsVerifyFile.Reader.FileSizeInBytes / 1024;
+                progressModel.KiloBytesTotal = awsVerifyFile.Reader?.FileSizeInBytes / 1024 ?? 0;
 
             }
             catch (Exception e)

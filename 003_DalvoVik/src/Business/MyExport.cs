@@ -99,7 +99,7 @@ namespace DalvoVik.Business
                     // Lines without a comma are copied through unchanged.
                     if (line.Contains(","))
                     {
-                        string[] split = line.Split(',');
+                        string[] split = new CsvParser(new StringReader(line)).Read();
                         for (int i = 0; i < split.Length; i++)
                         {
                             //only change if the file is found in the list
@@ -109,7 +109,7 @@ namespace DalvoVik.Business
                                 {
                                     // Rows with fewer than nine fields throw here when indexed.
                                     split[7] = "TRUE";
-                                    line = String.Join(",", split);
+                                    line = String.Join(",", split.Select(ReportGenerator.EscapeCsvValue));
                                 }
                             }
                             if (_isNew)
@@ -119,7 +119,7 @@ namespace DalvoVik.Business
                                     split[4] = DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss tt", new CultureInfo("en-US"));
                                     split[7] = "FALSE";
                                     split[8] = userName;
-                                    line = String.Join(",", split);
+                                    line = String.Join(",", split.Select(ReportGenerator.EscapeCsvValue));
                                     isFound = true;
                                 }
                             }
@@ -142,7 +142,7 @@ namespace DalvoVik.Business
                     string[] fileDetails = { filename, _filePath, _fileType, _fileDes,
                         DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss tt", new CultureInfo("en-US")), DalvoVik.Global.releaseVersion, _selectedinputfile, "FALSE", userName};
 
-                    line = String.Join(",", fileDetails);
+                    line = String.Join(",", fileDetails.Select(ReportGenerator.EscapeCsvValue));
                     content.Add(line);
                 }
             }

@@ -73,10 +73,11 @@ namespace DalvoVik.Business
         }
         /// <summary>
         /// This swaps in a fresh status object, which drops any progress, errors and generation id
-        /// from the previous run.
+        /// from the previous run. A run still generating keeps its status.
         /// </summary>
         public void ClearProcessVariables()
         {
+            if (CurrentReportGeneratorStatus?.StartRun == true) return;
             CurrentReportGeneratorStatus = new ReportGeneratorStatus();
         }
 
@@ -84,6 +85,8 @@ namespace DalvoVik.Business
         {
             try
             {
+                if (CurrentReportGeneratorStatus?.StartRun == true)
+                    return false;
                 CurrentReportGeneratorStatus = new ReportGeneratorStatus();
                 CurrentReportGeneratorStatus.StatusReport = "Not Started...";
                 // The option name is "version_" followed by the session's current data version, for
@@ -94,9 +97,6 @@ namespace DalvoVik.Business
                 var qi_option = _qiOptionsRepository.GetByNameFileLevel(optionKey, Global);
                 var jsonValue = qi_option?.Value;
                 _controller = JsonConvert.DeserializeObject<VersionController>(jsonValue)!;
-
-                if (CurrentReportGeneratorStatus.StartRun == true)
-                    return false;
 
                 CurrentReportGeneratorStatus.StartRun = true;
                 CurrentReportGeneratorStatus.RunError = "";
@@ -267,6 +267,8 @@ namespace DalvoVik.Business
                 // Wait keeps this thread blocked until generation ends, so exceptions from Run
                 // reach the catch below.
                 Task.Run(async () => await _genOrchestrator.Run(passingData, GenerationId, OutputHandler, OutputErrorHandler)).Wait();
+                // The run has ended, whatever its last progress line said.
+                CurrentReportGeneratorStatus.StartRun = false;
             }
             catch (Exception ex)
             {

@@ -252,7 +252,8 @@ namespace DalvoVik.Controllers
                 mappingFile.CopyTo(stream);
             }
 
-            bool useExistingOutputFolder = !string.IsNullOrWhiteSpace(outputFolder) && Directory.Exists(outputFolder);
+            bool useExistingOutputFolder = !string.IsNullOrWhiteSpace(outputFolder) && Directory.Exists(outputFolder)
+                && Global.IsInsideFolder(Path.Combine(Global.DefaultDownloadFolderPath, userData.DirName), outputFolder);
             string automationOutputFolderPath = outputFolder;
 
             if (!useExistingOutputFolder)

@@ -256,11 +256,8 @@ namespace DalvoVik.Controllers
                         CellValue = new CellValue("Code")
                     };
                     row.AppendChild(cell);
-                    sheetData.AppendChild(row);
 
-                    // The "Description" header goes in a second Row element with the same index 3
-                    // as the "Code" header, with its own B3 reference.
-                    row = new Row() { RowIndex = (UInt32)rowIndex };
+                    // The "Description" header goes in the same row as the "Code" header, at B3.
                     cell = new Cell()
                     {
                         CellReference = $"B{rowIndex}",

@@ -377,6 +377,8 @@ namespace DalvoVik.Controllers
                 pass = postParams.GetValue("pass", StringComparison.OrdinalIgnoreCase) != null ? postParams.GetValue("pass", StringComparison.OrdinalIgnoreCase) : 1;
             }
 
+            if (!Global.IsInsideFolder(this.Global.DownloadFolderPath(JwtExtensions.GetUserDir(User)), fullExportPath))
+                fullExportPath = "";
             var result = _dataCheck.SaveDataErrorsReport(fullExportPath, pass);
             return Ok(result);
         }
@@ -450,6 +452,8 @@ namespace DalvoVik.Controllers
                 fullExportPath = postParams.GetValue("fullExportFilePath", StringComparison.OrdinalIgnoreCase) != null ? postParams.GetValue("fullExportFilePath", StringComparison.OrdinalIgnoreCase) : "";
             }
 
+            if (!Global.IsInsideFolder(this.Global.DownloadFolderPath(JwtExtensions.GetUserDir(User)), fullExportPath))
+                fullExportPath = "";
             var result = _dataCheck.SaveDataLoadReport(fullExportPath, this.Global.DataLoadPass);
             return Ok(result);
         }

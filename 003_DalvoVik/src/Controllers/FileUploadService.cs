@@ -136,6 +136,8 @@ namespace DalvoVik.Controllers
                 foreach (var path in rjPath)
                 {
                     string filePath = (string)path;
+                    if (!Global.IsInsideFolder(Global.CurrentBasedUploadFilePath, filePath))
+                        throw new UnauthorizedAccessException("The file is not in the upload folder: " + filePath);
                     Byte[] bytes = System.IO.File.ReadAllBytes(filePath);
                     fileBase64.Add(Convert.ToBase64String(bytes));
                 }

@@ -57,7 +57,7 @@ namespace DalvoVik.Controllers
         public IActionResult DeleteFromFile([FromBody] dynamic postParams)
         {
             string filePath = postParams.GetValue("filePath", StringComparison.OrdinalIgnoreCase);
-            if (System.IO.File.Exists(filePath))
+            if (System.IO.File.Exists(filePath) && Global.IsInsideFolder(_global.DownloadFolderPath(User.GetUserDir()), filePath))
             {
                 System.IO.File.Delete(filePath);
             }
@@ -78,7 +78,7 @@ namespace DalvoVik.Controllers
                 filePath = postParams.GetValue("filePath", StringComparison.OrdinalIgnoreCase).Value;
             }
 
-            if (System.IO.File.Exists(filePath))
+            if (System.IO.File.Exists(filePath) && Global.IsInsideFolder(_global.DownloadFolderPath(User.GetUserDir()), filePath))
             {
                 System.IO.File.Delete(filePath);
                 _myExport.UpdateMyExportedFiles(filePath, false, true, User.GetUserName());
@@ -104,7 +104,7 @@ namespace DalvoVik.Controllers
         public IActionResult OpenFile([FromBody] string _filePath)
         {
             System.IO.FileInfo myFile = new System.IO.FileInfo(_filePath);
-            if (myFile.Exists)
+            if (myFile.Exists && Global.IsInsideFolder(_global.DownloadFolderPath(User.GetUserDir()), myFile.FullName))
             {
                 string contentType = myFile.Extension.GetFormatToDownloadContentType();
                 Response.Headers.Add("fileName", myFile.Name);

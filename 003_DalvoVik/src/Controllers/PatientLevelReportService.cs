@@ -135,6 +135,8 @@ namespace DalvoVik.Controllers
         {
             // getting string from JToken string
             string filePath = postParams.GetValue("filePath", StringComparison.InvariantCultureIgnoreCase).Value<string>();
+            if (!Global.IsInsideFolder(Global.ReportTemplateFolderPath(User.GetUserDir()), filePath))
+                return BadRequest(new { success = false, errormsg = "The file is not in the report template folder." });
             dynamic jsonResult = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(filePath));
             Global.PatientLevelReportSelectedIndicator = jsonResult.contents.SideBarSelectedIndicator?.ToString();
             Global.PatientLevelReportSelectedModule = jsonResult.contents.SideBarSelectedModule;

@@ -19,7 +19,7 @@ namespace DalvoVik.Generator
         /// Stores only the assembly path and type name, so each lookup loads the assembly and
         /// builds a new instance.
         /// </summary>
-        private readonly Dictionary<string, (string? assemblyPath, string? fullTypeName)> _typeNamesCache = new();
+        private readonly ConcurrentDictionary<string, (string? assemblyPath, string? fullTypeName)> _typeNamesCache = new();
         private bool _disposed = false;
         public GeneratorCacheProvider(string pluginDirectoryPath)
         {
@@ -53,7 +53,7 @@ namespace DalvoVik.Generator
 
                     if (!currentVersions.Contains(key_version))
                     {
-                        _typeNamesCache.Remove(key);
+                        _typeNamesCache.TryRemove(key, out _);
                     }
                 }
             }

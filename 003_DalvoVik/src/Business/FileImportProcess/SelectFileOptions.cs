@@ -17,8 +17,8 @@ namespace DalvoVik.Business.FileImportProcess
             _telemetryLogger = logger;
         }
         /// <summary>
-        /// Failures come back as an Error result with a message. An exception is logged and still
-        /// ends in an OK result.
+        /// Failures come back as an Error result with a message. An exception is logged and ends
+        /// in an Error result with its message.
         /// </summary>
         public object SelectMappingFile(string filePath, SessionConfig _sessionConfig, Global Global)
         {
@@ -71,6 +71,7 @@ namespace DalvoVik.Business.FileImportProcess
             {
                 Logger.ShowError(string.Empty, objEx,Global);
                 _telemetryLogger.LogErrorTelemetry(objEx);
+                return new QIBase(EResultCode.Error, objEx.Message);
             }
             return new QIBase(EResultCode.OK, "");
         }
