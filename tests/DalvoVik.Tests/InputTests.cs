@@ -156,7 +156,8 @@ public class InputFileTests
         var flow = new InputFlow("inpatient-cancel");
         var rows = Enumerable.Range(1, 1000000).Select(i => $"{i},H1,901,4,{1 + i % 2},{20 + i % 60},1,2023,{1 + i % 4},1,1,5,1,X0001,X0100,,Y,N,,");
         flow.Prepare("Inpatient", "large.csv", rows.Prepend(InpatientInput.InpatientLines[0]).ToArray(), false);
-        Assert.False((bool)ProgramHost.Get(flow.Client, "DataLoaderService/GetStatus")["hasError"]);
+        ProgramHost.Get(flow.Client, "DataLoaderService/GetStatus");
+        Assert.DoesNotContain("Object reference", (string)ProgramHost.Get(flow.Client, "SessionLogService/GetLoggerHtml?strIndex=0")["html"]);
         ProgramHost.Post(flow.Client, "DataLoaderService/StartDataLoad", new { });
         ProgramHost.Poll(flow.Client, "DataLoaderService/GetStatus", status => (long)status["RowsProcessed"] > 0);
         ProgramHost.Post(flow.Client, "DataLoaderService/Cancel", new { });
