@@ -454,9 +454,8 @@ namespace DalvoVik
 
                     if (Directory.Exists(fromLoc))
                     {
-                        // Takes the text after the last backslash, so paths with forward slashes
-                        // keep their full text as the name.
-                        var name = item.Path.Substring(item.Path.LastIndexOf("\\") + 1, item.Path.Length - item.Path.LastIndexOf("\\") - 1);
+                        // Takes the text after the last backslash or forward slash.
+                        var name = item.Path.Substring(item.Path.LastIndexOfAny(new[] { '\\', '/' }) + 1, item.Path.Length - item.Path.LastIndexOfAny(new[] { '\\', '/' }) - 1);
                         var toLoc = Path.Combine(Global.CurrentBasedUploadFilePath, name);
                         if (!string.IsNullOrEmpty(name))
                         {

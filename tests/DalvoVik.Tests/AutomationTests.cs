@@ -64,7 +64,8 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         Directory.CreateDirectory(outdated);
         File.WriteAllText(Path.Combine(outdated, "DalvoVikIndicators.db"), "");
         File.WriteAllText(Path.Combine(outdated, "AppInfo.txt"), "1.0.0");
-        var missing = CommandLine(Path.GetDirectoryName(Path.GetDirectoryName(outdated)), new[] { "-automationfile", "/no/such/script.qualanix", "-input", inpatient.Upload, "-mapping", Mapping(inpatient), "-exportloc", folders[0] });
+        var missingScript = new[] { "-automationfile", "/no/such/script.qualanix", "-input", inpatient.Upload, "-mapping", Mapping(inpatient), "-exportloc", folders[0] };
+        var missing = CommandLine(Path.GetDirectoryName(Path.GetDirectoryName(outdated)), missingScript);
 
         var psi = Output(runs[0]);
         Assert.Contains("Automation Process completed successfully.", psi);
@@ -83,6 +84,19 @@ public class AutomationTests(InpatientGenerated inpatient, EmergencyGenerated em
         Assert.Contains("Automation file \"/no/such/script.qualanix\" does not exist", failed);
         Assert.Contains("Automation Process Failed.", failed);
         Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(outdated + ".old", "AppInfo.txt")));
+
+        var inputFolder = Directory.CreateTempSubdirectory("input").FullName;
+        File.WriteAllText(Path.Combine(inputFolder, "data.csv"), "KEY");
+        using (var database = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(outdated, "DalvoVikIndicators.db")))
+        {
+            database.Open();
+            var insert = database.CreateCommand();
+            insert.CommandText = "INSERT INTO InputFiles (Name, DataType, Path, IsCurrent, IsComplete) VALUES ('old', 'Inpatient', $path, 0, 1)";
+            insert.Parameters.AddWithValue("$path", inputFolder);
+            insert.ExecuteNonQuery();
+        }
+        Assert.Contains("Automation Process Failed.", Output(CommandLine(Path.GetDirectoryName(Path.GetDirectoryName(outdated)), missingScript)));
+        Assert.Equal("KEY", File.ReadAllText(Path.Combine(outdated, "UploadFiles", Path.GetFileName(inputFolder), "data.csv")));
         Assert.Equal((0, 1), (runs[0].ExitCode, missing.ExitCode));
     }
 

@@ -130,6 +130,14 @@ public class PqePluginTests
         Assert.Empty(Directory.GetFiles(folder).Where(f => f.EndsWith(".unsorted") || f.EndsWith(".sorted") || f.EndsWith(".tmp")));
     }
 
+    [Fact]
+    public void MacrosCutAndFormatValuesToTheAskedWidth()
+    {
+        var operators = new MelleRa.Helpers.Operators();
+        Assert.Equal(("123", "7"), (MelleRa.Macros.Macro.PUT(operators, "12345", "3"), MelleRa.Macros.Macro.PUT(operators, "7", "1")));
+        Assert.Equal(("9", "", "5.00"), (MelleRa.Macros.Macro.SUBSTR("9", "1", "2"), MelleRa.Macros.Macro.INPUT("", "2.2"), MelleRa.Macros.Macro.INPUT("5", "2.2")));
+    }
+
     private sealed class SynchronousProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);

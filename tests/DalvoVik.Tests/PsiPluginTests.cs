@@ -77,6 +77,7 @@ public class PsiPluginTests
         var xml = File.ReadAllText(Path.Combine(folder, "CaseDetail_PS06_row2.xml"));
         Assert.Contains("Secondary Diagnosis above matches a Diagnosis in set IATROID", xml);
         Assert.Contains("Case is flagged for the numerator", xml);
+        Assert.Contains("<td3>X0100 - Sample iatrogenic pneumothorax, secondary diagnosis,Diagnosis</td3>", xml);
     }
 
     [Fact]

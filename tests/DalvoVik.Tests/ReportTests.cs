@@ -48,6 +48,7 @@ public class InpatientReportTests(InpatientGenerated flow) : IClassFixture<Inpat
     public void ProviderLevelReportGivesTheRatesOfEachHospital()
     {
         Assert.Equal(new[] { "PS06", "PS07" }, ProgramHost.Get(flow.Client, "ProviderLevelReportService/GetIndicators")["Indicators"].Select(i => (string)i["indID"]));
+        Assert.Equal(0, (double)ProgramHost.Get(ProgramHost.Shared.LoggedInClient("no-run"), "ProviderLevelReportService/GetGenerationStatus")["PercentProcessed"]);
         var report = ProviderReport();
         Assert.Equal(new[] { "PSI06|H1|1|3", "PSI06|H2|1|2", "PSI06|Total|2|5", "PSI07|H1|1|3", "PSI07|H2|1|2", "PSI07|Total|2|5" }, ReportRun.Rows(report));
         var total = report["Data"][2];

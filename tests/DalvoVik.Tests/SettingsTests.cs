@@ -68,7 +68,7 @@ public class ProgramSettingsTests
         Assert.Equal(30, (int)ProgramHost.Get(client, "SettingsService/GetTimeoutSettings")["LastActiveTimeoutMinutes"]);
         foreach (var value in new[] { true, false })
         {
-            Assert.True((bool)ProgramHost.Post(client, "SettingsService/SetCurrentUploadDataTypeSetting", new { settingKey = "ShowFileUploadMDC", dataType = "Emergency", settingValue = value }));
+            Assert.True((bool)ProgramHost.Post(client, "SettingsService/SetDataTypeSetting", new { settingKey = "ShowFileUploadMDC", dataType = "Emergency", settingValue = value }));
             Assert.Equal(value.ToString().ToLower(), (string)ProgramHost.Post(client, "SettingsService/GetDataTypeSetting", new { settingKey = "ShowFileUploadMDC", dataType = "Emergency" })["Value"]);
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Threading;
 using PSIGenerator.Helpers.Measure;
@@ -29,16 +30,12 @@ namespace PSIGenerator.CaseDetails
         private Dictionary<string, List<string>> getMatchCodes(DischargeRowData dischargeRowData, string _clause, string[] tags, List<QIFormat> qIFormats)
         {
             var result = new Dictionary<string, List<string>>();
-            // A clause with no AND/OR returns an empty result, even if it names a tag. The test is
-            // case-insensitive, but the split below is case-sensitive, so a lower-case "and"
-            // passes here and is never split. Any word containing AND or OR (for example
-            // "PROCEDURE") also passes.
-            if (_clause.ToUpper().Contains("AND") || _clause.ToUpper().Contains("OR"))
+            // A clause with a single condition is one fragment. The clause is split on the whole
+            // words AND and OR in any case, so a lower-case "and" splits too and words that
+            // contain AND or OR stay whole.
+            if (!string.IsNullOrEmpty(_clause))
             {
-                // Splitting on the raw text also cuts words that contain AND or OR, such as
-                // "PRIMARY". That is harmless here only because the checks below test fragments
-                // with Contains.
-                var subClause = _clause.Split(new string[] { "AND", "OR" }, StringSplitOptions.None).ToList().Select(c => c.Trim()).ToList();
+                var subClause = Regex.Split(_clause, @"\b(?:AND|OR)\b", RegexOptions.IgnoreCase).ToList().Select(c => c.Trim()).ToList();
                 foreach (var subc in subClause)
                 {
                     // Only the first tag found in a fragment is used. If tags overlap, for example
@@ -261,10 +258,12 @@ namespace PSIGenerator.CaseDetails
             var line = string.Empty;
             var data = new string[] { };
             using (var reader = new StreamReader(formatFile))
+            using (var parser = new CsvHelper.CsvParser(reader))
             {
-                while ((line = reader.ReadLine()) != null)
+                // Quoted fields may hold commas; malformed quoting is tolerated instead of throwing.
+                parser.Configuration.BadDataFound = null;
+                while ((data = parser.Read()) != null)
                 {
-                    data = line.Split(',');
                     if (data.Count() > 6)
                     {
                         result.Add(new QIFormat(data[0].Replace("\"", ""), data[1].Replace("\"", ""), data[2].Replace("\"", ""), data[4].Replace("\"", ""), data[5].Replace("\"", ""), data[6].Replace("\"", "")));
@@ -430,11 +429,11 @@ namespace PSIGenerator.CaseDetails
             operators.specialDicKey.Clear();
             var raDictionary = new RADictionary();
 
-            // A missing format file is only reported through the event. Execution continues after
-            // it.
+            // A missing format file is reported through the event, and no case detail is written.
             if (!MeasureHelper.SetupFormatFile("PSI", ref operators, ref raDictionary, false, false))
             {
                 this.OnErrorOccurred(new ErrorCallBackEvent { Message = "Error: Can not find the format file." });
+                return;
             }
 
             var input = args.parameters["input"];

@@ -2384,11 +2384,11 @@ namespace PSIGenerator.Measures
                 }
             }
 
-            // A missing format file is reported but does not stop the run. Every later format
-            // lookup would then depend on whatever the tables hold.
+            // A missing format file is reported and stops the run.
             if (!MeasureHelper.SetupFormatFile("PSI", ref operators, ref raDictionary, false, true))
             {
                 OnErrorOccurred(new ErrorCallBackEvent() { Message = $"Error: Can not find the format file." });
+                return;
             }
 
             try

@@ -476,9 +476,9 @@ namespace DalvoVik.Business
                 if (stratifiersList.Contains(header))
                 {
                     // A stratifier column's header becomes its label. If no label is found, header
-                    // becomes null and the column prints as "". SingleOrDefault throws when two
-                    // modules share a stratifier ID.
-                    header = stratifiers.SingleOrDefault(x => x._stratifierID == header)?._label;
+                    // becomes null and the column prints as "". When two modules share a
+                    // stratifier ID, the first one's label is used.
+                    header = stratifiers.FirstOrDefault(x => x._stratifierID == header)?._label;
                 }
                 columnHeader.Add(string.Format("\"{0}\"", header));
             }

@@ -61,7 +61,7 @@ namespace DalvoVik.Business
         private readonly QiOptionsRepository _qiOptionsRepository;
         private readonly SessionConfig _sessionConfig;
         private readonly Global Global;
-        private ReportGeneratorStatus CurrentReportGeneratorStatus;
+        private ReportGeneratorStatus CurrentReportGeneratorStatus = new ReportGeneratorStatus();
 
         public RunReport(QiOptionsRepository qiOptionsRepository, SessionConfig sessionConfig, Global global,
             GenOrchestrator genOrchestrator)

@@ -148,10 +148,9 @@ namespace DalvoVik.Controllers
         {
 
             string settingKey = postParams.GetValue("settingKey").Value<string>();
-            string dataType = postParams.GetValue("dataType").Value<string>();
             var settingValue = postParams.GetValue("settingValue", StringComparison.OrdinalIgnoreCase);
             return Ok(
-                _settings.SetCurrentUploadDataTypeSetting(_dataTypeSettingRepository, dataType, settingKey, JsonConvert.SerializeObject(
+                _settings.SetCurrentUploadDataTypeSetting(_dataTypeSettingRepository, Global.FileUploadDataType, settingKey, JsonConvert.SerializeObject(
                     settingValue, Formatting.Indented)
                 )
             );
@@ -164,9 +163,10 @@ namespace DalvoVik.Controllers
         {
 
             string settingKey = postParams.GetValue("settingKey").Value<string>();
+            string dataType = postParams.GetValue("dataType").Value<string>();
             var settingValue = postParams.GetValue("settingValue", StringComparison.OrdinalIgnoreCase);
             return Ok(
-                _settings.SetCurrentUploadDataTypeSetting(_dataTypeSettingRepository, Global.FileUploadDataType, settingKey, JsonConvert.SerializeObject(
+                _settings.SetCurrentUploadDataTypeSetting(_dataTypeSettingRepository, dataType, settingKey, JsonConvert.SerializeObject(
                     settingValue, Formatting.Indented)
                 )
             );

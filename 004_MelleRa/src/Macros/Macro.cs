@@ -43,8 +43,8 @@ namespace MelleRa.Macros
             if (int.TryParse(FMT, out testResult))
             {
                 // A purely numeric format returns the value unchanged when it is shorter than that
-                // number, and otherwise only its first two characters.
-                return value.Length<testResult? value : value.Substring(0,2);
+                // number, and otherwise only its first that many characters.
+                return value.Length<testResult? value : value.Substring(0,testResult);
             }
 
 
@@ -134,9 +134,9 @@ namespace MelleRa.Macros
             {
                 if (str_pos - 1 >= 0)
                 {
-                    // Substring throws when the position plus the length runs past the end of the
-                    // value.
-                    result = value.Substring(str_pos - 1, str_len);
+                    // When the position plus the length runs past the end of the value, the rest
+                    // of the value from the position is returned.
+                    result = value.Substring(str_pos - 1, Math.Min(str_len, value.Length - str_pos + 1));
                 }
             }
             return result;
@@ -226,15 +226,16 @@ namespace MelleRa.Macros
             if (string.IsNullOrEmpty(FMT))
                 return item;
 
-             // A format like "3.2" formats the value with two decimals; the item must parse as a
-             // double or this throws.
+             // A format like "3.2" formats the value with two decimals; an item that does not
+             // parse as a double, such as a blank one, is returned unchanged.
              if(FMT.Contains(".") && double.TryParse(FMT, out _))
             {
              string[] args = FMT.Split('.');
                 if (int.TryParse(args[1], out int pattern))
                 {
                     string replacement = $"{{0:N{pattern}}}";
-                    return string.Format(replacement,double.Parse(item));
+                    if (double.TryParse(item, out double number))
+                        return string.Format(replacement,number);
                 }
             }
 

@@ -776,10 +776,11 @@ namespace MelleRa.Measures
             operators.lookupDict.Clear();
             operators.specialDicKey.Clear();
 
-            // A missing format file is reported, but the run still goes on.
+            // A missing format file is reported and stops the run.
             if (!MeasureHelper.SetupFormatFile("PQE", ref operators))
             {
                 OnErrorOccurred(new ErrorCallBackEvent { Message = "Error: Can not find the format file." });
+                return;
             }
             try
             {
