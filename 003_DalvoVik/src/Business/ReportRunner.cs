@@ -315,9 +315,10 @@ namespace DalvoVik.Business
                         CurrentReportGeneratorStatus.ProcessCount[CurrentReportGeneratorStatus.GenerateCount - 1] = (m1report_i / CurrentReportGeneratorStatus.GenerateBase);
                         CurrentReportGeneratorStatus.RunStatus = m1reportStatus[1].Trim();
                         // Reaching 100 marks the run completed and no longer active. Any lower
-                        // value leaves the status text as it was.
+                        // value, such as a progress line that arrives after the end, leaves the
+                        // status text and the running flag as they were.
                         CurrentReportGeneratorStatus.StatusReport = m1report_i == 100 ? "Completed" : CurrentReportGeneratorStatus.StatusReport;
-                        CurrentReportGeneratorStatus.StartRun = m1report_i == 100 ? false : true;
+                        CurrentReportGeneratorStatus.StartRun = m1report_i == 100 ? false : CurrentReportGeneratorStatus.StartRun;
                         break;
 
                     case "observed process":
@@ -331,7 +332,7 @@ namespace DalvoVik.Business
                         // attached for display.
                         CurrentReportGeneratorStatus.RunStatus = mreportStatus[1].Trim() + " rows are being read.";
                         CurrentReportGeneratorStatus.StatusReport = report_i == 100 ? "Completed" : CurrentReportGeneratorStatus.StatusReport;
-                        CurrentReportGeneratorStatus.StartRun = report_i == 100 ? false : true;
+                        CurrentReportGeneratorStatus.StartRun = report_i == 100 ? false : CurrentReportGeneratorStatus.StartRun;
                         break;
 
                     // RA flag progress updates the slot and the status text but never completes
