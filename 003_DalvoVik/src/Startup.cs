@@ -455,7 +455,7 @@ namespace DalvoVik
                     if (Directory.Exists(fromLoc))
                     {
                         // Takes the text after the last backslash or forward slash.
-                        var name = item.Path.Substring(item.Path.LastIndexOfAny(new[] { '\\', '/' }) + 1, item.Path.Length - item.Path.LastIndexOfAny(new[] { '\\', '/' }) - 1);
+                        var name = item.Path.Substring(item.Path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
                         var toLoc = Path.Combine(Global.CurrentBasedUploadFilePath, name);
                         if (!string.IsNullOrEmpty(name))
                         {

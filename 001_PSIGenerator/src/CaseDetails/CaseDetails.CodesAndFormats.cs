@@ -255,7 +255,6 @@ namespace PSIGenerator.CaseDetails
             var result = new List<QIFormat> { };
 
             var formatFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"Data", $@"{indicator}_Formats.csv");
-            var line = string.Empty;
             var data = new string[] { };
             using (var reader = new StreamReader(formatFile))
             using (var parser = new CsvHelper.CsvParser(reader))
